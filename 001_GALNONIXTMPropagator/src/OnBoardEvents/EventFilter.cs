@@ -10,11 +10,9 @@ namespace GALNONIX.TMPropagator.OnBoardEvents
     /// </summary>
     public class EventFilter : PacketFilter
     {
-        public string Name { get; set; }
         public Severity SeverityFlags { get; set; }
         public StringFilter StringFilter { get; set; }
         public IntegerFilter EvIdFilter { get; set; }
-        public bool IsLocal { get; set; }
 
         public EventFilter()
         {

@@ -1,0 +1,59 @@
+using System.Linq;
+using System.Xml.Linq;
+
+namespace GALNONIX.TMPropagator.VariablePackets
+{
+    /// <summary>
+    /// Matches variable telemetry packets by mnemonic; without a mnemonic filter every variable
+    /// packet passes.
+    /// </summary>
+    public class VariablePacketFilter : PacketFilter
+    {
+        public StringFilter MnemonicFilter { get; set; }
+
+        public VariablePacketFilter()
+        {
+        }
+
+        public override PacketFilter Clone()
+        {
+            var clone = new VariablePacketFilter();
+            clone.MnemonicFilter = MnemonicFilter?.Clone();
+            clone.Name = this.Name + " - copy";
+            clone.IsLocal = true;
+
+            return clone;
+        }
+
+        public override bool Apply(Packet packet)
+        {
+            var pkt = packet as VariableTmPacket;
+            if (pkt == null)
+                return false;
+
+            if (MnemonicFilter != null && !MnemonicFilter.Apply(pkt.mnemonic))
+                return false;
+
+            return true;
+        }
+
+        public VariablePacketFilter(XElement element)
+        {
+            Name = element.Element("Name").Value;
+            IsLocal = false;
+            MnemonicFilter = StringFilter.FromXml(element.Element("MnemonicFilter"));
+        }
+
+        public override XElement ToXml()
+        {
+            return new XElement("VariablePacketFilter",
+                new XElement("Name", this.Name),
+                MnemonicFilter?.ToXml("MnemonicFilter"));
+        }
+
+        public override string FilterClassName
+        {
+            get { return "VariablePacketFilter"; }
+        }
+    }
+}
