@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -25,6 +26,7 @@ using GALNONIX.TMPropagator.Monitoring;
 using GALNONIX.TMPropagator.TcHistory;
 using GALNONIX.TMPropagator.TcPackets;
 using static GALNONIX.LinePlot.Defaults;
+using Parameter = GALNONIX.Satmon.CoreLib.Parameter;
 
 namespace GALNONIX.TMPropagator
 {
@@ -1514,8 +1516,8 @@ namespace GALNONIX.TMPropagator
         private void UpdateTmPropParameter(string path, DateTime now, object value)
         {
             // GetParameter routes "tmprop/" paths to GetTmPropParameter, which returns a
-            // TmPropParam. If that is not a Parameter the cast gives null, and Add then throws
-            // because the key already exists.
+            // TmPropParam. TmPropParam derives from Parameter (through EpochParam), so the cast
+            // holds.
             var param = GetParameter(path) as Parameter;
             if (param == null)
             {
@@ -1897,8 +1899,8 @@ namespace GALNONIX.TMPropagator
 
         private void OnLastHandlerRemoved(object sender, EventArgs ea)
         {
-            // GetTmPropParameter also attaches this handler, so the sender may be a TmPropParam.
-            // The cast would then throw.
+            // GetTmPropParameter also attaches this handler, so the sender may be a TmPropParam,
+            // which derives from EpochParam.
             EpochParam param = (EpochParam)sender;
             mPendingUnregistrations.Add(param);
         }

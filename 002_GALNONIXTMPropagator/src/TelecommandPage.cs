@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using GALNONIX.TMPropagator.TcHistory;
 using GALNONIX.Satmon.CoreLib;
 using GALNONIX.Satmon.Controls;
+using Parameter = GALNONIX.TMPropagator.TcHistory.Parameter;
 
 namespace GALNONIX.TMPropagator
 {

@@ -1,0 +1,9 @@
+namespace GALNONIX.TMPropagator.TcPackets
+{
+    /// <summary>
+    /// Placeholder: ORSFDataSource.cs imports this namespace but uses nothing from it.
+    /// </summary>
+    internal static class TcPacketsPlaceholder
+    {
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using GALNONIX.Satmon;
+
+namespace Satmon.Tests
+{
+    /// <summary>
+    /// Runs Satmon's main window with its message loop and calls a test's step every 200 ms,
+    /// also while a modal dialog runs, until the step says it is done or the time runs out.
+    /// </summary>
+    internal static class Ui
+    {
+        public static string ConfigFile(string name)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", name);
+        }
+
+        public static void Run(Func<MainForm, bool> step, params string[] configPages)
+        {
+            var main = new MainForm(configPages.Select(p => new Uri(ConfigFile(p))).ToArray());
+            Exception failure = null;
+            bool done = false;
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            var timer = new Timer { Interval = 200 };
+            timer.Tick += delegate
+            {
+                if (done) return;
+                try
+                {
+                    done = step(main);
+                    if (!done && DateTime.UtcNow > deadline)
+                        throw new TimeoutException("the step did not finish in time");
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                    done = true;
+                }
+                if (done)
+                {
+                    timer.Stop();
+                    foreach (var f in OpenForms().Where(f => f.Modal)) f.Close();
+                    main.Close();
+                }
+            };
+            timer.Start();
+            Application.Run(main);
+            timer.Dispose();
+            if (failure != null) throw new Exception(failure.Message, failure);
+        }
+
+        public static List<Form> OpenForms()
+        {
+            return Application.OpenForms.Cast<Form>().ToList();
+        }
+
+        public static T Find<T>(Control parent) where T : Control
+        {
+            foreach (Control c in parent.Controls)
+            {
+                if (c is T) return (T)c;
+                var inner = Find<T>(c);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+    }
+}
