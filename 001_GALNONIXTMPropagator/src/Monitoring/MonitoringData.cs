@@ -35,7 +35,7 @@ namespace GALNONIX.TMPropagator.Monitoring
                 GatewayData gwData;
                 if (!_gateways.TryGetValue(gwName, out gwData))
                 {
-                    gwData = new GatewayData();
+                    gwData = new GatewayData { name = gwName };
                     _gateways[gwName] = gwData;
                 }
                 gwData.UpdateFromStream(reader);

@@ -1,0 +1,30 @@
+using System;
+using GALNONIX.TMPropagator;
+using Xunit;
+using static Satmon.Tests.LibraryHelpers;
+
+namespace Satmon.Tests
+{
+    public class TmPropHistoryBlockTests
+    {
+        [Theory]
+        [InlineData(TypeCode.Int32, -5, 70000)]
+        [InlineData(TypeCode.Int64, 5000000000L, -1L)]
+        [InlineData(TypeCode.Single, 1.5f, -0.25f)]
+        [InlineData(TypeCode.String, "on", "")]
+        public void Samples_WrittenAndReadBack(TypeCode type, object first, object second)
+        {
+            var start = new DateTimeOffset(2024, 3, 1, 12, 0, 0, TimeSpan.Zero);
+            var block = new TmPropHistoryBlock(start, type);
+            block.AddSample(start.AddMilliseconds(1500), first);
+            block.AddSample(start.AddSeconds(3599), second);
+
+            var back = Read(Write(block.Serialize), TmPropHistoryBlock.Deserialize);
+
+            Assert.Equal(start, back.StartTime);
+            Assert.Equal(type, back.ValueType);
+            Assert.Equal(new[] { 1500, 3599000 }, back.Timeoffsets);
+            Assert.Equal(new[] { first, second }, new[] { back.GetValue(0), back.GetValue(1) });
+        }
+    }
+}
