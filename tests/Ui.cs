@@ -4,6 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using GALNONIX.Satmon;
+using Xunit;
+
+// The tests share one display, one message loop at a time and the data source's fixed ports.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Satmon.Tests
 {

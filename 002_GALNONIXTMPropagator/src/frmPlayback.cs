@@ -25,7 +25,6 @@ namespace GALNONIX.TMPropagator
         private Label lblStart;
         private DateTimePicker dtpStart;
         private Button btnSetTime;
-        private Button btnPrevCommand;
         private Label lblStream;
         private ComboBox cmbStream;
         private Timer tmrRefresh;
@@ -119,12 +118,6 @@ namespace GALNONIX.TMPropagator
             RefreshState();
         }
 
-        private void btnPrevCommand_Click(object sender, EventArgs e)
-        {
-            mDataSource.CommandHistoryCache.SetTimeToPreviousCommand();
-            RefreshState();
-        }
-
         private void tmrRefresh_Tick(object sender, EventArgs e)
         {
             if (mDataSource != null)
@@ -155,7 +148,6 @@ namespace GALNONIX.TMPropagator
             this.lblStart = new Label();
             this.dtpStart = new DateTimePicker();
             this.btnSetTime = new Button();
-            this.btnPrevCommand = new Button();
             this.lblStream = new Label();
             this.cmbStream = new ComboBox();
             this.tmrRefresh = new Timer(this.components);
@@ -221,12 +213,6 @@ namespace GALNONIX.TMPropagator
             this.btnSetTime.Text = "Set";
             this.btnSetTime.Click += new EventHandler(this.btnSetTime_Click);
 
-            this.btnPrevCommand.Location = new Point(12, 106);
-            this.btnPrevCommand.Size = new Size(156, 23);
-            this.btnPrevCommand.Name = "btnPrevCommand";
-            this.btnPrevCommand.Text = "To previous command";
-            this.btnPrevCommand.Click += new EventHandler(this.btnPrevCommand_Click);
-
             this.lblStream.Location = new Point(12, 143);
             this.lblStream.Size = new Size(120, 20);
             this.lblStream.Text = "Live stream";
@@ -252,7 +238,6 @@ namespace GALNONIX.TMPropagator
             this.Controls.Add(this.lblStart);
             this.Controls.Add(this.dtpStart);
             this.Controls.Add(this.btnSetTime);
-            this.Controls.Add(this.btnPrevCommand);
             this.Controls.Add(this.lblStream);
             this.Controls.Add(this.cmbStream);
             this.FormBorderStyle = FormBorderStyle.FixedToolWindow;
