@@ -29,9 +29,37 @@ namespace Satmon.Tests
             bool done = false;
             var deadline = DateTime.UtcNow.AddSeconds(60);
             var timer = new Timer { Interval = 200 };
+            bool inStep = false;
+            DateTime closing = DateTime.MaxValue;
             timer.Tick += delegate
             {
-                if (done) return;
+                if (done)
+                {
+                    // The pages get two seconds to settle before the window closes (Mono's tree
+                    // view hangs when closed while it is still being filled); if closing does not
+                    // end a dialog's message loop, all loops are ended.
+                    foreach (var f in OpenForms().Where(f => f.Modal)) f.Close();
+                    if (DateTime.UtcNow > closing.AddSeconds(5))
+                        Application.Exit();
+                    else if (DateTime.UtcNow > closing && !main.IsDisposed)
+                        main.Close();
+                    return;
+                }
+                // A step that pumps messages (a modal dialog, DoEvents) is not entered again, but
+                // it may not block for ever.
+                // A message box that the program opens meanwhile (a system alert) is closed.
+                if (inStep)
+                {
+                    foreach (var f in OpenForms().Where(f => f.Modal && f.GetType().Name == "MessageBoxForm")) f.Close();
+                    if (DateTime.UtcNow > deadline.AddSeconds(30))
+                    {
+                        failure = new TimeoutException("the step was blocked");
+                        done = true;
+                        closing = DateTime.UtcNow;
+                    }
+                    return;
+                }
+                inStep = true;
                 try
                 {
                     done = step(main);
@@ -43,16 +71,14 @@ namespace Satmon.Tests
                     failure = ex;
                     done = true;
                 }
+                inStep = false;
                 if (done)
-                {
-                    timer.Stop();
-                    foreach (var f in OpenForms().Where(f => f.Modal)) f.Close();
-                    main.Close();
-                }
+                    closing = DateTime.UtcNow.AddSeconds(2);
             };
             timer.Start();
             Application.Run(main);
             timer.Dispose();
+            if (!main.IsDisposed) main.Dispose();
             if (failure != null) throw new Exception(failure.Message, failure);
         }
 
