@@ -28,7 +28,6 @@ namespace GALNONIX
         ApproachingCalibrationLimit = 0x8000,
         ReachedCalibrationLimit = 0x10000,
         BeyondCalibrationLimit = 0x20000,
-        StatusRegistrationFailed = 0x40000,
         NOCURRENT = 0x80000,
         NOTINDB = 0x100000,
         OUTDATED = 0x200000,
@@ -48,7 +47,10 @@ namespace GALNONIX
         YellowLow = LowWarning,
         YELLOWLOW = LowWarning,
         DeltaHigh = HighDelta,
-        DeltaLow = LowDelta
+        DeltaLow = LowDelta,
+        // The data source marks a name the server refused to register; the page shows it as not in
+        // the database.
+        StatusRegistrationFailed = NOTINDB
     }
 }
 

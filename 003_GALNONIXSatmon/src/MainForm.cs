@@ -42,6 +42,7 @@ namespace GALNONIX.Satmon
             ToolStripMenuItem fileMenu = new ToolStripMenuItem("&File");
             fileMenu.DropDownItems.Add("&Open page document...", null, OnOpenClicked);
             fileMenu.DropDownItems.Add("&Print", null, delegate { PrintCurrentPage(); });
+            fileMenu.DropDownItems.Add("&Copy page to clipboard", null, delegate { CopyCurrentPage(); });
             fileMenu.DropDownItems.Add(new ToolStripSeparator());
             fileMenu.DropDownItems.Add("E&xit", null, delegate { Close(); });
             menu.Items.Add(fileMenu);
@@ -93,6 +94,8 @@ namespace GALNONIX.Satmon
             page.Panel = panel;
             page.mKernel = this;
             page.mURL = url;
+            if (page.DefaultIcon != null)
+                child.Icon = page.DefaultIcon;
             child.FormClosed += OnPageClosed;
             mPages.Add(child, page);
             // Shown before the page reads its document, so that its controls have handles when
@@ -213,6 +216,16 @@ namespace GALNONIX.Satmon
                 if (dlg.ShowDialog(this) == DialogResult.OK)
                     printDoc.Print();
             }
+        }
+
+        /// <summary>
+        /// Copies the page in the active window to the clipboard, if it can be copied.
+        /// </summary>
+        public void CopyCurrentPage()
+        {
+            DisplayPageBase page;
+            if (ActiveMdiChild != null && mPages.TryGetValue(ActiveMdiChild, out page) && page.SupportsCopyToClipboard)
+                page.CopyToClipboard();
         }
 
         private void OnOpenClicked(object sender, EventArgs e)

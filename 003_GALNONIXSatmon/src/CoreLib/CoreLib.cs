@@ -2,7 +2,7 @@ using System;
 
 namespace GALNONIX.Satmon.CoreLib
 {
-    public static class CoreLib
+    public static partial class CoreLib
     {
         /// <summary>
         /// Formats a time as "yyyy-MM-dd HH:mm:ss", with ".fff" added when showMilliseconds is set.

@@ -52,6 +52,28 @@ namespace GALNONIX.Satmon.CoreLib
         {
         }
 
+        public virtual bool SupportsCopyToClipboard => false;
+
+        /// <summary>Puts the page's contents on the clipboard as text.</summary>
+        public virtual void CopyToClipboard()
+        {
+        }
+
+        /// <summary>The icon of the page's window; null keeps the window's own.</summary>
+        public virtual Icon DefaultIcon => null;
+
+        /// <summary>Whether the page can save a picture of itself.</summary>
+        public virtual bool CanDoSnapshot()
+        {
+            return false;
+        }
+
+        /// <summary>The file extension of the page's snapshot.</summary>
+        public virtual string SnapshotSuffix()
+        {
+            return "png";
+        }
+
         /// <summary>Called by the kernel when the page window closes, before Dispose.</summary>
         public virtual void OnClosing()
         {

@@ -9,6 +9,9 @@ namespace GALNONIX.Satmon.CoreLib
     {
         /// <summary>The property stored under name; null if there is none.</summary>
         object GetProjectProperty(string name);
+
+        /// <summary>The project's page index.</summary>
+        IndexService IndexService { get; }
     }
 
     /// <summary>
@@ -18,6 +21,7 @@ namespace GALNONIX.Satmon.CoreLib
     {
         public const string GRDTimePlotDefaultYAutoScaleEnabled = "GRDTimePlotDefaultYAutoScaleEnabled";
         public const string GRDDefaultAllowDrop = "GRDDefaultAllowDrop";
+        public const string ProjectRoot = "ProjectRoot";
     }
 
     /// <summary>
@@ -54,8 +58,11 @@ namespace GALNONIX.Satmon.CoreLib
 
         public Uri PageIndexUri { get; set; }
 
+        public IndexService IndexService { get; } = new IndexService();
+
         /// <summary>
-        /// Starts loading the page index document; it is kept once it has arrived.
+        /// Starts loading the page index document; once it has arrived, the pages it lists are
+        /// indexed.
         /// </summary>
         public void BeginLoadPageIndex()
         {
@@ -69,6 +76,7 @@ namespace GALNONIX.Satmon.CoreLib
                 XmlDocument doc = new XmlDocument();
                 doc.Load(new MemoryStream(bytes));
                 mPageIndex = doc;
+                IndexService.LoadPages(doc, PageIndexUri, Kernel.ResourceLoader);
             }
         }
 
