@@ -1,0 +1,300 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using GALNONIX.Satmon;
+using GALNONIX.Satmon.CoreLib;
+using GALNONIX.TMPropagator;
+using GALNONIX.TMPropagator.Monitoring;
+using Xunit;
+
+namespace Satmon.Tests
+{
+    /// <summary>
+    /// The monitoring pages, from the monitoring home page that the login opens (the entity's
+    /// directoryPage, config/MonitoringHome.xml), on the stand-in server's monitoring updates
+    /// (its own server TMPROP1 and the gateway GW1 of its data file).
+    /// </summary>
+    [Collection("UI")]
+    public class MonitoringPageTests : IClassFixture<MonitoringPageTests.ServerFixture>
+    {
+        public class ServerFixture : IDisposable
+        {
+            private readonly StandInServer mServer = new StandInServer();
+
+            public ServerFixture()
+            {
+                // The server monitors itself every 2 s from its start, also before the first login.
+                System.Threading.Thread.Sleep(2500);
+            }
+
+            public void Dispose()
+            {
+                mServer.Dispose();
+            }
+        }
+
+        private const string ServerName = "TMPROP1";
+
+        // When the last login was sent.
+        private static DateTime sLoginTime;
+
+        /// <summary>
+        /// Logs in from the start page as the operator of TestSat and calls step with the monitoring
+        /// home page's tree every 200 ms, once the tree shows the server and the gateway.
+        /// </summary>
+        private static void RunOnTree(Func<MainForm, TreeView, bool> step)
+        {
+            Ui.Run(main =>
+            {
+                var login = Ui.OpenForms().OfType<frmLogin>().FirstOrDefault();
+                if (login != null)
+                {
+                    login.txtUsername.Text = "operator";
+                    login.txtPassword.Text = "satmon-operator";
+                    login.comboEntities.SelectedItem = login.comboEntities.Items.Cast<EntityDef>().First(e => e.name == "TestSat");
+                    sLoginTime = DateTime.UtcNow;
+                    ((Button)login.AcceptButton).PerformClick();
+                    return false;
+                }
+                // The server's system alert opens a message box after the login.
+                var box = Ui.OpenForms().FirstOrDefault(f => f.Modal);
+                if (box != null)
+                {
+                    box.Close();
+                    return false;
+                }
+                var home = main.MdiChildren.FirstOrDefault(c => c.Text == "Monitoring");
+                var tree = home == null ? null : Ui.Find<TreeView>(home);
+                if (tree == null || tree.Nodes[0].Nodes.Count == 0 || tree.Nodes[1].Nodes.Count == 0)
+                    return false;
+                return step(main, tree);
+            }, "StartPage.xml");
+        }
+
+        private static TreeNode Node(TreeView tree, params string[] texts)
+        {
+            TreeNodeCollection nodes = tree.Nodes;
+            TreeNode node = null;
+            foreach (string text in texts)
+            {
+                node = nodes.Cast<TreeNode>().First(n => n.Text == text);
+                nodes = node.Nodes;
+            }
+            return node;
+        }
+
+        private static void Invoke(Control control, string method, EventArgs ea)
+        {
+            control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { ea.GetType() }, null)
+                .Invoke(control, new object[] { ea });
+        }
+
+        /// <summary>Double-clicks the node as the user does: select it, then double-click the tree.</summary>
+        private static void Open(TreeView tree, params string[] texts)
+        {
+            tree.SelectedNode = Node(tree, texts);
+            Invoke(tree, "OnDoubleClick", EventArgs.Empty);
+        }
+
+        private static Form Window(MainForm main, string title)
+        {
+            return main.MdiChildren.FirstOrDefault(c => c.Text == title);
+        }
+
+        private static T Named<T>(Form window, string name) where T : Control
+        {
+            return (T)window.Controls.Find(name, true).Single();
+        }
+
+        private static List<string[]> Rows(DataGridView grid)
+        {
+            return grid.Rows.Cast<DataGridViewRow>()
+                .Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value)).ToArray()).ToList();
+        }
+
+        private static string Cell(DataGridView grid, int row, string column)
+        {
+            return Convert.ToString(grid.Rows[row].Cells[column].Value);
+        }
+
+        [Fact]
+        public void HomeTreeListsTheGatewayAndTheServerWithTheirChildren()
+        {
+            RunOnTree((main, tree) =>
+            {
+                Assert.Equal(new[] { "GW1" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "Overview", "CPU Usage", "Memory Usage", "Server Endpoints", "Streams", "Log" },
+                    Node(tree, "Gateways", "GW1").Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "localhost_8740" }, Node(tree, "Gateways", "GW1", "Server Endpoints").Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "EVENTS", "GS1_TM", "GS2_TM" }, Node(tree, "Gateways", "GW1", "Streams").Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal("StreamMonitoring.xml?gatewayName=GW1&streamName=GS1_TM", Node(tree, "Gateways", "GW1", "Streams", "GS1_TM", "Overview").Tag);
+
+                Assert.Equal(new[] { ServerName }, tree.Nodes[1].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "Overview", "CPU Usage", "Memory Usage", "Entities", "Clients", "Log" },
+                    Node(tree, "Servers", ServerName).Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "TestSat", "OtherSat" }, Node(tree, "Servers", ServerName, "Entities").Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal("InstantLinePlot_tmprop/servers/" + ServerName + "/entities/TestSat/clientcount",
+                    Node(tree, "Servers", ServerName, "Entities", "TestSat", "Client Count").Tag);
+                return true;
+            });
+        }
+
+        [Fact]
+        public void EachLinkedPageOpensWithTheFiguresTheServerSent()
+        {
+            bool opened = false;
+            RunOnTree((main, tree) =>
+            {
+                if (!opened)
+                {
+                    Open(tree, "Gateways", "GW1", "Overview");
+                    Open(tree, "Gateways", "GW1", "Streams", "GS1_TM", "Overview");
+                    Open(tree, "Gateways", "GW1", "Log");
+                    Open(tree, "Servers", ServerName, "Overview");
+                    Open(tree, "Servers", ServerName, "Entities", "TestSat");
+                    Open(tree, "Servers", ServerName, "Clients");
+                    Open(tree, "Servers", ServerName, "Log");
+                    opened = true;
+                    return false;
+                }
+
+                var gateway = Window(main, "Gateway overview: GW1");
+                Assert.Equal("3.5", Named<Label>(gateway, "lblCpu").Text);
+                Assert.Equal("120", Named<Label>(gateway, "lblMem").Text);
+                var endpoints = Named<DataGridView>(gateway, "dgvServerEndpoints");
+                Assert.Equal("localhost", Cell(endpoints, 0, "Host"));
+                Assert.Equal("8740", Cell(endpoints, 0, "Port"));
+                var handlers = Rows(Named<DataGridView>(gateway, "dgvStreamHandlers"));
+                Assert.Equal(new[] { "EVENTS", "GS1_TM", "GS2_TM" }, handlers.Select(r => r[0]));
+                Assert.Equal(new[] { "GS2_TM", "Telemetry", "Stopped", "0" }, handlers[2].Take(4));
+
+                var stream = (TelemetryStreamHandlerData)Ui.Find<PropertyGrid>(Window(main, "Stream: GS1_TM, Gateway: GW1")).SelectedObject;
+                Assert.Equal("Running", stream.Status);
+                Assert.Equal("5001", stream.ListeningPort);
+                Assert.Equal("TestSat_v12.db", stream.Database);
+
+                var gatewayLog = Rows(Ui.Find<DataGridView>(Window(main, "GW1 log entries")));
+                Assert.Equal(new[] { "Gateway started", "GS2_TM: no connection from the MCS" }, gatewayLog.Select(r => r[1]));
+
+                var server = (ServerData)Ui.Find<PropertyGrid>(Window(main, "Server: " + ServerName)).SelectedObject;
+                Assert.Equal("1", server.ClientCount);
+                Assert.Equal("500", server.MaxParamsPerClient);
+                Assert.Equal("2", server.EntityCount);
+
+                var entityWindow = Window(main, "Entity: TestSat, server " + ServerName);
+                var entity = (EntityData)Ui.Find<PropertyGrid>(entityWindow).SelectedObject;
+                Assert.Equal("TestSat_v12.db", entity.Database);
+                Assert.Equal(1, entity.ClientCount);
+                var streams = Rows(Ui.Find<DataGridView>(entityWindow));
+                Assert.Equal(new[] { "EVENTS", "GS1_TM", "GS2_TM" }, streams.Select(r => r[0]));
+
+                var clients = Ui.Find<DataGridView>(Window(main, ServerName + " clients"));
+                Assert.Equal(1, clients.Rows.Count);
+                Assert.Equal("operator", Cell(clients, 0, "User"));
+                Assert.Equal("TestSat", Cell(clients, 0, "Entity"));
+                Assert.Equal("127.0.0.1", Cell(clients, 0, "IpAddress"));
+
+                var serverLog = Rows(Ui.Find<DataGridView>(Window(main, ServerName + " log entries")));
+                Assert.Contains(serverLog, r => r[1].StartsWith("login of operator to TestSat") && r[2] == "Info");
+                return true;
+            });
+        }
+
+        [Fact]
+        public void GatewayOverviewRefreshesAndOpensItsStreamAndLogPages()
+        {
+            string firstCount = null;
+            RunOnTree((main, tree) =>
+            {
+                var gateway = Window(main, "Gateway overview: GW1");
+                if (gateway == null)
+                {
+                    Open(tree, "Gateways", "GW1", "Overview");
+                    return false;
+                }
+                var handlers = Named<DataGridView>(gateway, "dgvStreamHandlers");
+                string count = Cell(handlers, 1, "SentMessages");
+                if (firstCount == null)
+                {
+                    firstCount = count;
+                    Invoke(handlers, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, 2));
+                    Named<Button>(gateway, "btnLog").PerformClick();
+                    return false;
+                }
+                // GS1_TM runs at 10 messages a second; the next monitoring update shows more sent.
+                if (count == firstCount)
+                    return false;
+                Assert.True(long.Parse(count.Replace(",", "")) > long.Parse(firstCount.Replace(",", "")));
+
+                var stream = (TelemetryStreamHandlerData)Ui.Find<PropertyGrid>(Window(main, "Stream: GS2_TM, Gateway: GW1")).SelectedObject;
+                Assert.Equal("Stopped", stream.Status);
+                Assert.Equal(2, Ui.Find<DataGridView>(Window(main, "GW1 log entries")).Rows.Count);
+                return true;
+            });
+        }
+
+        [Fact]
+        public void TmPropParametersTakeTheirValuesFromMonitoringUpdates()
+        {
+            RunOnTree((main, tree) =>
+            {
+                var ds = main.DefaultDataSource;
+                Assert.Equal(3.5f, ds.GetParameter("tmprop/gateways/GW1/CpuUsage").Value);
+                Assert.Equal(12, ds.GetParameter("tmprop/gateways/GW1/serverendpoints/localhost_8740/MessageRate").Value);
+                // Only running stream handlers give a message rate.
+                Assert.Equal(10, ds.GetParameter("tmprop/gateways/GW1/streamhandlers/GS1_TM/messagerate").Value);
+                Assert.Null(ds.GetParameter("tmprop/gateways/GW1/streamhandlers/GS2_TM/messagerate").Value);
+                // This client is the one logged in to TestSat.
+                return 1.Equals(ds.GetParameter("tmprop/servers/" + ServerName + "/entities/TestSat/clientcount").Value);
+            });
+        }
+
+        [Fact]
+        public void PlotNodeOpensTheInstantPlotWithTheServersHistoryAndCurrentValue()
+        {
+            RunOnTree((main, tree) =>
+            {
+                var window = Window(main, "TMPROP/SERVERS/" + ServerName + "/CPUUSAGE");
+                if (window == null)
+                {
+                    Open(tree, "Servers", ServerName, "CPU Usage");
+                    return false;
+                }
+                var plot = Ui.Find<LinePlot>(window);
+                var param = plot.LineplotArea.PlotLines[0].Param;
+                Assert.Same(main.DefaultDataSource.GetParameter("tmprop/servers/" + ServerName + "/CpuUsage"), param);
+                // The samples from before this login come from the server's RequestTmPropParamHistorys answer.
+                var shown = param.GetHistory(new TimePeriod(plot.StartTime, plot.EndTime)).Blocks
+                    .SelectMany(b => Enumerable.Range(0, b.Count).Select(i => b[i])).ToList();
+                if (!shown.Any(s => s.Time < sLoginTime) || param.Value == null)
+                    return false;
+                return plot.LPLegends[0].Controls.OfType<Label>().Last().Text == CoreLib.FormatValue(param.Value, DisplayFormat.Default, 4);
+            });
+        }
+
+        [Fact]
+        public void GatewayOverviewOfAnUnknownGatewayStaysEmpty()
+        {
+            DateTime openedAt = DateTime.MinValue;
+            RunOnTree((main, tree) =>
+            {
+                var gateway = Window(main, "Gateway overview: GW9");
+                if (gateway == null)
+                {
+                    main.LoadDoc(new Uri(main.DefaultPageBaseURL, "GatewayMonitoring.xml?name=GW9"));
+                    openedAt = DateTime.UtcNow;
+                    return false;
+                }
+                // Refreshes come and go without a gateway to show.
+                if (DateTime.UtcNow < openedAt.AddSeconds(2.5))
+                    return false;
+                Assert.Equal("", Named<Label>(gateway, "lblName").Text);
+                Assert.Equal(0, Named<DataGridView>(gateway, "dgvServerEndpoints").Rows.Count);
+                Assert.Equal(0, Named<DataGridView>(gateway, "dgvStreamHandlers").Rows.Count);
+                return true;
+            });
+        }
+    }
+}
