@@ -17,8 +17,10 @@ namespace GALNONIX.TMPropagator
     [KnownType(typeof(VariablePacketFilter))]
     public abstract class PacketFilter
     {
+        [DataMember]
         public string Name { get; set; }
 
+        [DataMember]
         public bool IsLocal { get; set; }
 
         public abstract PacketFilter Clone();

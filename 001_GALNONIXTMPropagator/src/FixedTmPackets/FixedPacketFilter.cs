@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Xml.Linq;
 
 namespace GALNONIX.TMPropagator.FixedTmPackets
@@ -7,22 +8,31 @@ namespace GALNONIX.TMPropagator.FixedTmPackets
     /// Matches fixed telemetry packets. Every non-null sub-filter must accept the packet, while a
     /// null sub-filter places no constraint on its field.
     /// </summary>
+    [DataContract]
     public class FixedPacketFilter : PacketFilter
     {
+        [DataMember]
         public StringFilter DataPartitionFilter { get; set; }
 
+        [DataMember]
         public StringFilter GroundStationFilter { get; set; }
 
+        [DataMember]
         public StringFilter MnemonicFilter { get; set; }
 
+        [DataMember]
         public IntegerFilter TypeFilter { get; set; }
 
+        [DataMember]
         public IntegerFilter SubTypeFilter { get; set; }
 
+        [DataMember]
         public IntegerFilter ApidFilter { get; set; }
 
+        [DataMember]
         public IntegerFilter Pi1Filter { get; set; }
 
+        [DataMember]
         public IntegerFilter Pi2Filter { get; set; }
 
         public FixedPacketFilter()

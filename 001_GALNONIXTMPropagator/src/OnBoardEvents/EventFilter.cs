@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Xml.Linq;
 
 namespace GALNONIX.TMPropagator.OnBoardEvents
@@ -8,10 +9,14 @@ namespace GALNONIX.TMPropagator.OnBoardEvents
     /// Filter over on-board events; a packet passes only if its severity is flagged and every
     /// filter that is set also passes it.
     /// </summary>
+    [DataContract]
     public class EventFilter : PacketFilter
     {
+        [DataMember]
         public Severity SeverityFlags { get; set; }
+        [DataMember]
         public StringFilter StringFilter { get; set; }
+        [DataMember]
         public IntegerFilter EvIdFilter { get; set; }
 
         public EventFilter()

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Xml.Linq;
 
 namespace GALNONIX.TMPropagator.VariablePackets
@@ -7,8 +8,10 @@ namespace GALNONIX.TMPropagator.VariablePackets
     /// Matches variable telemetry packets by mnemonic; without a mnemonic filter every variable
     /// packet passes.
     /// </summary>
+    [DataContract]
     public class VariablePacketFilter : PacketFilter
     {
+        [DataMember]
         public StringFilter MnemonicFilter { get; set; }
 
         public VariablePacketFilter()
