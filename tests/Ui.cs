@@ -47,18 +47,7 @@ namespace Satmon.Tests
                 }
                 // A step that pumps messages (a modal dialog, DoEvents) is not entered again, but
                 // it may not block for ever.
-                // A message box that the program opens meanwhile (a system alert) is closed.
-                if (inStep)
-                {
-                    foreach (var f in OpenForms().Where(f => f.Modal && f.GetType().Name == "MessageBoxForm")) f.Close();
-                    if (DateTime.UtcNow > deadline.AddSeconds(30))
-                    {
-                        failure = new TimeoutException("the step was blocked");
-                        done = true;
-                        closing = DateTime.UtcNow;
-                    }
-                    return;
-                }
+                if (inStep) return;
                 inStep = true;
                 try
                 {
@@ -75,8 +64,28 @@ namespace Satmon.Tests
                 if (done)
                     closing = DateTime.UtcNow.AddSeconds(2);
             };
+            // Mono does not fire a timer again while its Tick runs, so a second timer watches a step
+            // that pumps messages: a message box that the program opens meanwhile (a system alert)
+            // is closed, and a step blocked past the deadline ends the test.
+            var watch = new Timer { Interval = 500 };
+            watch.Tick += delegate
+            {
+                if (!inStep) return;
+                foreach (var f in OpenForms().Where(f => f.Modal && f.GetType().Name == "MessageBoxForm")) f.Close();
+                if (DateTime.UtcNow > deadline.AddSeconds(30))
+                {
+                    failure = failure ?? new TimeoutException("the step was blocked");
+                    done = true;
+                    foreach (var f in OpenForms().Where(f => f.Modal)) f.Close();
+                    main.Close();
+                }
+                if (DateTime.UtcNow > deadline.AddSeconds(40))
+                    Application.Exit();
+            };
             timer.Start();
+            watch.Start();
             Application.Run(main);
+            watch.Dispose();
             timer.Dispose();
             if (!main.IsDisposed) main.Dispose();
             if (failure != null) throw new Exception(failure.Message, failure);
