@@ -241,6 +241,43 @@ namespace Satmon.Tests
             Assert.Equal(5, html.Split(new[] { "<tr>" }, StringSplitOptions.None).Length - 1);
         }
 
+        /// <summary>
+        /// A telecommand page that is open when the login is made (the start's login cancelled, then
+        /// Login on the header) shows the history and the command released after the login.
+        /// </summary>
+        [Fact]
+        public void TelecommandPageOpenAtTheLoginGetsItsHistoryAndLiveCommands()
+        {
+            int logins = 0;
+            List<string> names = null;
+            using (new StandInServer())
+            {
+                Ui.Run(main =>
+                {
+                    var login = Ui.OpenForms().OfType<frmLogin>().FirstOrDefault();
+                    if (login != null)
+                    {
+                        login.txtUsername.Text = "operator";
+                        login.txtPassword.Text = "satmon-operator";
+                        ((Button)(logins++ == 0 ? login.CancelButton : login.AcceptButton)).PerformClick();
+                        return false;
+                    }
+                    foreach (var box in Ui.OpenForms().Where(f => f.Modal)) box.Close();
+                    var table = Table(main, "Telecommand History");
+                    if (table == null) return false;
+                    if (logins == 1)
+                    {
+                        logins++;
+                        Click(main, main.MdiChildren.First(c => c.Text == "TMPropagator"), "btnLogin");
+                        return false;
+                    }
+                    names = Column(table, "colName");
+                    return names.Contains("AOCS_SET_MODE") && names.Contains("STR2_RESET");
+                }, "StartPage.xml", "TelecommandPage.xml");
+            }
+            Assert.Equal(new[] { "STR2_RESET", "ORBIT_MANOEUVRE", "DUMP_START", "RW2_SET_LIMIT", "HTR3_ON", "STR1_RESET", "PAY_ON", "AOCS_SET_MODE" }, names);
+        }
+
         [Fact]
         public void PacketsTheUsersRolesDoNotAllowShowAsUnauthorised()
         {

@@ -204,7 +204,7 @@ namespace GALNONIX.TMPropagator
         public void IncrementTcHistoryReferenceCount()
         {
             _TcHistoryRefCount++;
-            // The server subscription is made only on the 0→1 transition.
+            // The server subscription is made on the 0→1 transition; Login makes it again for pages already open.
             if (_TcHistoryRefCount == 1)
                 _server?.RegisterForTcHistoryUpdates();
         }
@@ -983,6 +983,13 @@ namespace GALNONIX.TMPropagator
                     OnClientManagerError();
                 }
 
+                // Telecommand pages open before this login register again, and ask again for the
+                // history blocks they asked for without a server.
+                if (_TcHistoryRefCount > 0)
+                {
+                    CommandHistoryCache.Clear();
+                    _server.RegisterForTcHistoryUpdates();
+                }
 
                 // Reading starts only after login state and entity are set, so handlers find the
                 // source parameters ready.
