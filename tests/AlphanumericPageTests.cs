@@ -42,7 +42,7 @@ namespace Satmon.Tests
                         return false;
                     }
                     // The server's system alert after the login.
-                    var box = Ui.OpenForms().FirstOrDefault(f => f.Modal);
+                    var box = Ui.OpenForms().FirstOrDefault(f => f.Modal && f.GetType().Name == "MessageBoxForm");
                     if (box != null)
                     {
                         box.Close();
@@ -324,6 +324,34 @@ namespace Satmon.Tests
                 }
                 return true;
             });
+        }
+
+        /// <summary>
+        /// The header's Print button, clicked when the page was the last one worked in, opens the
+        /// print dialog for that page, not for the header the click activated.
+        /// </summary>
+        [Fact]
+        public void HeaderPrintButtonPrintsThePageLastWorkedIn()
+        {
+            string printed = null;
+            RunOnPage((main, page) =>
+            {
+                var dialog = Ui.OpenForms().FirstOrDefault(f => f.Modal && f.GetType().Name == "DialogForm");
+                if (dialog == null)
+                {
+                    // Clicked again until the dialog opens: a click while the system alert is open does nothing.
+                    page.Activate();
+                    var header = main.MdiChildren.First(c => c.Text == "TMPropagator");
+                    header.Activate();
+                    main.BeginInvoke((Action)(() => ((Button)header.Controls.Find("btnPrint", true).Single()).PerformClick()));
+                    return false;
+                }
+                // Mono's print dialog form belongs to the PrintDialog that PrintCurrentPage shows.
+                var print = (PrintDialog)dialog.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+                printed = print.Document.DocumentName;
+                return true;
+            });
+            Assert.Equal(PageTitle, printed);
         }
 
         [Fact]

@@ -187,6 +187,7 @@ namespace Satmon.Tests
                 var entity = (EntityData)Ui.Find<PropertyGrid>(entityWindow).SelectedObject;
                 Assert.Equal("TestSat_v12.db", entity.Database);
                 Assert.Equal(1, entity.ClientCount);
+                Assert.Equal(entityWindow.ClientSize, Ui.Find<SplitContainer>(entityWindow).Size);
                 var streams = Rows(Ui.Find<DataGridView>(entityWindow));
                 Assert.Equal(new[] { "EVENTS", "GS1_TM", "GS2_TM" }, streams.Select(r => r[0]));
 
@@ -251,26 +252,48 @@ namespace Satmon.Tests
             });
         }
 
+        /// <summary>
+        /// The server's memory usage (int samples, in MB) from its history and updates; the y-axis
+        /// scales itself around the value.
+        /// </summary>
         [Fact]
         public void PlotNodeOpensTheInstantPlotWithTheServersHistoryAndCurrentValue()
         {
             RunOnTree((main, tree) =>
             {
-                var window = Window(main, "TMPROP/SERVERS/" + ServerName + "/CPUUSAGE");
+                var window = Window(main, "TMPROP/SERVERS/" + ServerName + "/MEMUSAGE");
                 if (window == null)
                 {
-                    Open(tree, "Servers", ServerName, "CPU Usage");
+                    Open(tree, "Servers", ServerName, "Memory Usage");
                     return false;
                 }
                 var plot = Ui.Find<LinePlot>(window);
                 var param = plot.LineplotArea.PlotLines[0].Param;
-                Assert.Same(main.DefaultDataSource.GetParameter("tmprop/servers/" + ServerName + "/CpuUsage"), param);
+                Assert.Same(main.DefaultDataSource.GetParameter("tmprop/servers/" + ServerName + "/MemUsage"), param);
                 // The samples from before this login come from the server's RequestTmPropParamHistorys answer.
                 var shown = param.GetHistory(new TimePeriod(plot.StartTime, plot.EndTime)).Blocks
                     .SelectMany(b => Enumerable.Range(0, b.Count).Select(i => b[i])).ToList();
                 if (!shown.Any(s => s.Time < sLoginTime) || param.Value == null)
                     return false;
-                return plot.LPLegends[0].Controls.OfType<Label>().Last().Text == CoreLib.FormatValue(param.Value, DisplayFormat.Default, 4);
+                double value = Convert.ToDouble(param.Value);
+                return plot.LPLegends[0].Controls.OfType<Label>().Last().Text == CoreLib.FormatValue(param.Value, DisplayFormat.Default, 4)
+                    && plot.LineplotArea.YMin < value && value < plot.LineplotArea.YMax;
+            });
+        }
+
+        /// <summary>
+        /// The gateway page without the query that names its gateway cannot open: the kernel says
+        /// so in a message box, closes the page's window, and Satmon goes on.
+        /// </summary>
+        [Fact]
+        public void PageDocumentThatCannotOpenIsReportedAndSatmonGoesOn()
+        {
+            RunOnTree((main, tree) =>
+            {
+                main.LoadDoc(new Uri(main.DefaultPageBaseURL, "GatewayMonitoring.xml"));
+                Assert.Contains("Satmon", Ui.ClosedMessageBoxes);
+                Assert.DoesNotContain(main.MdiChildren, c => c.Text.StartsWith("Gateway overview"));
+                return true;
             });
         }
 

@@ -22,8 +22,12 @@ namespace Satmon.Tests
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", name);
         }
 
+        /// <summary>The captions of the message boxes that opened while a step ran.</summary>
+        public static readonly List<string> ClosedMessageBoxes = new List<string>();
+
         public static void Run(Func<MainForm, bool> step, params string[] configPages)
         {
+            ClosedMessageBoxes.Clear();
             var main = new MainForm(configPages.Select(p => new Uri(ConfigFile(p))).ToArray());
             Exception failure = null;
             bool done = false;
@@ -71,7 +75,11 @@ namespace Satmon.Tests
             watch.Tick += delegate
             {
                 if (!inStep) return;
-                foreach (var f in OpenForms().Where(f => f.Modal && f.GetType().Name == "MessageBoxForm")) f.Close();
+                foreach (var f in OpenForms().Where(f => f.Modal && f.GetType().Name == "MessageBoxForm"))
+                {
+                    ClosedMessageBoxes.Add(f.Text);
+                    f.Close();
+                }
                 if (DateTime.UtcNow > deadline.AddSeconds(30))
                 {
                     failure = failure ?? new TimeoutException("the step was blocked");

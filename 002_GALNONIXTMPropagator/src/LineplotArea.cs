@@ -700,8 +700,8 @@ namespace GALNONIX.TMPropagator
             double val;
             
                 // NaN marks "no numeric sample yet". If no plot line yields a number, both outputs
-                // stay NaN. Only strings with a mapping table, doubles and UInt32 values count;
-                // every other type is ignored.
+                // stay NaN. Only strings with a mapping table, doubles, floats, UInt32 and Int32
+                // values count; every other type is ignored.
                 yMin = Double.NaN;
                 yMax = Double.NaN;
                 foreach (PlotLine pl in mPlotLines)
@@ -717,7 +717,7 @@ namespace GALNONIX.TMPropagator
                                     val = pl.PlotlineDef.StringMappingTable.GetNumericValue(block[i].Value == null ? null : Convert.ToString(block[i].Value));
                                 else if (block[i].Value is Double)
                                     val = Convert.ToDouble(block[i].Value);
-                                else if (block[i].Value is UInt32)
+                                else if (block[i].Value is UInt32 || block[i].Value is Single || block[i].Value is Int32)
                                     val = Convert.ToDouble(block[i].Value);
                                 else
                                     val = Double.NaN;

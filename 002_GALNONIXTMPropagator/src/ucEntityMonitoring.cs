@@ -123,7 +123,7 @@ namespace GALNONIX.TMPropagator
             this.Controls.Add(this.splitContainer);
             this.Name = "ucEntityMonitoring";
             this.Size = new Size(800, 400);
-            this.ResumeLayout(false);
+            this.ResumeLayout();
         }
     }
 }

@@ -24,6 +24,9 @@ namespace GALNONIX.Satmon
         private HashSet<Form> mStartPageWindows = new HashSet<Form>();
         private Dictionary<string, IDataSource> mDataSources = new Dictionary<string, IDataSource>();
         private Dictionary<string, IParameter> mSystemParams = new Dictionary<string, IParameter>();
+        // The window that Print prints: the most recently active one, passing over the start pages
+        // that cannot print (the header's Print button activates the header first).
+        private Form mPrintWindow;
 
         /// <summary>
         /// startPages are opened when the window is first shown; CloseAllPages leaves them open.
@@ -78,38 +81,63 @@ namespace GALNONIX.Satmon
         /// </summary>
         private Form OpenPage(Uri url)
         {
-            byte[] bytes = LoadBytes(url);
-            XmlDocument doc = new XmlDocument();
-            doc.Load(new MemoryStream(bytes));
-            XmlElement root = doc.DocumentElement;
-            DisplayPageBase page = (DisplayPageBase)Activator.CreateInstance(FindType(root.Name, typeof(DisplayPageBase)), true);
-
-            Form child = new Form();
-            child.MdiParent = this;
-            child.Text = root.HasAttribute("title") ? root.GetAttribute("title") : Path.GetFileNameWithoutExtension(url.LocalPath);
-            Panel panel = new Panel();
-            panel.Dock = DockStyle.Fill;
-            child.Controls.Add(panel);
-
-            page.Panel = panel;
-            page.mKernel = this;
-            page.mURL = url;
-            if (page.DefaultIcon != null)
-                child.Icon = page.DefaultIcon;
-            child.FormClosed += OnPageClosed;
-            mPages.Add(child, page);
-            // Shown before the page reads its document, so that its controls have handles when
-            // it updates them from there (the start page logs in from SetSourceDoc).
-            child.Show();
-            page.SetSourceDoc(bytes, url);
-
-            child.ClientSize = page.PreferredSize;
-            if (!page.Resizable)
+            Form child = null;
+            try
             {
-                child.FormBorderStyle = FormBorderStyle.FixedSingle;
-                child.MaximizeBox = false;
+                byte[] bytes = LoadBytes(url);
+                XmlDocument doc = new XmlDocument();
+                doc.Load(new MemoryStream(bytes));
+                XmlElement root = doc.DocumentElement;
+                DisplayPageBase page = (DisplayPageBase)Activator.CreateInstance(FindType(root.Name, typeof(DisplayPageBase)), true);
+
+                child = new Form();
+                child.MdiParent = this;
+                child.Text = root.HasAttribute("title") ? root.GetAttribute("title") : Path.GetFileNameWithoutExtension(url.LocalPath);
+                Panel panel = new Panel();
+                panel.Dock = DockStyle.Fill;
+                child.Controls.Add(panel);
+
+                page.Panel = panel;
+                page.mKernel = this;
+                page.mURL = url;
+                if (page.DefaultIcon != null)
+                    child.Icon = page.DefaultIcon;
+                child.FormClosed += OnPageClosed;
+                mPages.Add(child, page);
+                // Shown before the page reads its document, so that its controls have handles when
+                // it updates them from there (the start page logs in from SetSourceDoc).
+                child.Show();
+                page.SetSourceDoc(bytes, url);
+
+                child.ClientSize = page.PreferredSize;
+                if (!page.Resizable)
+                {
+                    child.FormBorderStyle = FormBorderStyle.FixedSingle;
+                    child.MaximizeBox = false;
+                }
+                return child;
             }
-            return child;
+            catch (Exception ex)
+            {
+                // A document that cannot be opened is reported and its window closed, without the
+                // page's cleanup, which expects a page that opened; Satmon goes on.
+                MessageBox.Show(this, "The page document " + url + " cannot be opened:\r\n" + ex.Message, "Satmon", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (child != null)
+                {
+                    child.FormClosed -= OnPageClosed;
+                    mPages.Remove(child);
+                    child.Close();
+                }
+                return null;
+            }
+        }
+
+        protected override void OnMdiChildActivate(EventArgs e)
+        {
+            base.OnMdiChildActivate(e);
+            DisplayPageBase page;
+            if (ActiveMdiChild != null && mPages.TryGetValue(ActiveMdiChild, out page) && (!mStartPageWindows.Contains(ActiveMdiChild) || page.SupportsPrinting()))
+                mPrintWindow = ActiveMdiChild;
         }
 
         private void OnPageClosed(object sender, FormClosedEventArgs e)
@@ -195,18 +223,18 @@ namespace GALNONIX.Satmon
         }
 
         /// <summary>
-        /// Prints the page in the active window, if it can be printed.
+        /// Prints the page the user works in, if it can be printed.
         /// </summary>
         public void PrintCurrentPage()
         {
             DisplayPageBase page;
-            if (ActiveMdiChild == null || !mPages.TryGetValue(ActiveMdiChild, out page) || !page.SupportsPrinting())
+            if (mPrintWindow == null || !mPages.TryGetValue(mPrintWindow, out page) || !page.SupportsPrinting())
                 return;
 
             using (PrintDocument printDoc = new PrintDocument())
             using (PrintDialog dlg = new PrintDialog())
             {
-                printDoc.DocumentName = ActiveMdiChild.Text;
+                printDoc.DocumentName = mPrintWindow.Text;
                 printDoc.PrintPage += delegate (object sender, PrintPageEventArgs ea)
                 {
                     page.PrintHeader(ea);
