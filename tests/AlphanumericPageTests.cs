@@ -27,37 +27,9 @@ namespace Satmon.Tests
         /// </summary>
         private static void RunOnPage(Func<MainForm, Form, bool> step)
         {
-            bool opened = false;
             using (new StandInServer())
             {
-                Ui.Run(main =>
-                {
-                    var login = Ui.OpenForms().OfType<frmLogin>().FirstOrDefault();
-                    if (login != null)
-                    {
-                        login.txtUsername.Text = "operator";
-                        login.txtPassword.Text = "satmon-operator";
-                        login.comboEntities.SelectedItem = login.comboEntities.Items.Cast<EntityDef>().First(e => e.name == "TestSat");
-                        ((Button)login.AcceptButton).PerformClick();
-                        return false;
-                    }
-                    // The server's system alert after the login.
-                    var box = Ui.OpenForms().FirstOrDefault(f => f.Modal && f.GetType().Name == "MessageBoxForm");
-                    if (box != null)
-                    {
-                        box.Close();
-                        return false;
-                    }
-                    if (!opened)
-                    {
-                        var ds = main.DefaultDataSource;
-                        if (ds == null || !true.Equals(ds.GetParameter("src/LoggedIn").Value))
-                            return false;
-                        main.LoadDoc(new Uri(Ui.ConfigFile("Alphanumeric.xml")));
-                        opened = true;
-                    }
-                    return step(main, main.MdiChildren.First(c => c.Text == PageTitle));
-                }, "StartPage.xml");
+                Ui.RunLoggedIn(main => step(main, Ui.Window(main, PageTitle)), "operator", "satmon-operator", "Alphanumeric.xml");
             }
         }
 
@@ -80,10 +52,9 @@ namespace Satmon.Tests
         }
 
         /// <summary>Opens the value label's context menu as a right click over it does.</summary>
-        private static ContextMenuStrip OpenMenu(MonoSpaceLabel valueLabel)
+        internal static ContextMenuStrip OpenMenu(MonoSpaceLabel valueLabel)
         {
-            typeof(Control).GetMethod("OnMouseEnter", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(valueLabel, new object[] { EventArgs.Empty });
+            Ui.Invoke(valueLabel, "OnMouseEnter", EventArgs.Empty);
             valueLabel.ContextMenuStrip.Show(valueLabel, new Point(1, 1));
             return valueLabel.ContextMenuStrip;
         }
@@ -97,10 +68,9 @@ namespace Satmon.Tests
         /// Clicks an item of the context menu itself: the page acts on the menu's ItemClicked,
         /// which Mono's PerformClick does not raise.
         /// </summary>
-        private static void ClickMenuItem(ContextMenuStrip menu, string text)
+        internal static void ClickMenuItem(ContextMenuStrip menu, string text)
         {
-            typeof(ToolStrip).GetMethod("OnItemClicked", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(menu, new object[] { new ToolStripItemClickedEventArgs(menu.Items.Cast<ToolStripItem>().First(i => i.Text == text)) });
+            Ui.Invoke(menu, "OnItemClicked", new ToolStripItemClickedEventArgs(menu.Items.Cast<ToolStripItem>().First(i => i.Text == text)));
         }
 
         [Fact]
@@ -213,16 +183,16 @@ namespace Satmon.Tests
         public void HoveringAValueShowsAPopupThatFollowsItsUpdates()
         {
             var seen = new HashSet<string>();
-            MethodInfo onMouse = null;
+            bool entered = false;
             RunOnPage((main, page) =>
             {
                 var value = Row(page, "BATT_VOLT")[1];
                 if (value.Text == "")
                     return false;
-                if (onMouse == null)
+                if (!entered)
                 {
-                    onMouse = typeof(Control).GetMethod("OnMouseEnter", BindingFlags.NonPublic | BindingFlags.Instance);
-                    onMouse.Invoke(value, new object[] { EventArgs.Empty });
+                    Ui.Invoke(value, "OnMouseEnter", EventArgs.Empty);
+                    entered = true;
                     return false;
                 }
                 // After half a second of hovering the popup shows the value as the row does.
@@ -235,8 +205,7 @@ namespace Satmon.Tests
                     return false;
 
                 // Leaving the value hides it.
-                typeof(Control).GetMethod("OnMouseLeave", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(value, new object[] { EventArgs.Empty });
+                Ui.Invoke(value, "OnMouseLeave", EventArgs.Empty);
                 Assert.False(popup.Visible);
                 return true;
             });
@@ -261,7 +230,7 @@ namespace Satmon.Tests
                     items.First(i => i.Text == "Thermal").PerformClick();
                     return false;
                 }
-                return main.MdiChildren.Any(c => c.Text == "Thermal");
+                return Ui.Window(main, "Thermal") != null;
             });
         }
 
@@ -341,9 +310,9 @@ namespace Satmon.Tests
                 {
                     // Clicked again until the dialog opens: a click while the system alert is open does nothing.
                     page.Activate();
-                    var header = main.MdiChildren.First(c => c.Text == "TMPropagator");
+                    var header = Ui.Window(main, "TMPropagator");
                     header.Activate();
-                    main.BeginInvoke((Action)(() => ((Button)header.Controls.Find("btnPrint", true).Single()).PerformClick()));
+                    Ui.Click(main, header, "btnPrint");
                     return false;
                 }
                 // Mono's print dialog form belongs to the PrintDialog that PrintCurrentPage shows.
@@ -370,7 +339,7 @@ namespace Satmon.Tests
                     requested = true;
                     return false;
                 }
-                var scroll = main.MdiChildren.FirstOrDefault(c => c.Text == "Instant scroll page: BATT_VOLT");
+                var scroll = Ui.Window(main, "Instant scroll page: BATT_VOLT");
                 var grid = scroll == null ? null : Ui.Find<DataGridView>(scroll);
                 if (grid == null || grid.Rows.Count < 100)
                     return false;

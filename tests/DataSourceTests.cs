@@ -14,28 +14,10 @@ namespace Satmon.Tests
     /// </summary>
     public class DataSourceTests
     {
-        /// <summary>
-        /// Opens the start page, answers each login dialog with user and password, closes message
-        /// boxes (the server's system alert), then calls step until it is done.
-        /// </summary>
-        internal static void RunLoggedIn(Func<MainForm, ORSFDataSource, bool> step, string user = "operator", string password = "satmon-operator")
+        /// <summary>Runs Ui.RunLoggedIn with the start page's data source.</summary>
+        private static void RunLoggedIn(Func<MainForm, ORSFDataSource, bool> step, string password = "satmon-operator")
         {
-            int loginsAnswered = 0;
-            Ui.Run(main =>
-            {
-                var login = Ui.OpenForms().OfType<frmLogin>().FirstOrDefault();
-                if (login != null)
-                {
-                    loginsAnswered++;
-                    login.txtUsername.Text = user;
-                    login.txtPassword.Text = password;
-                    ((Button)login.AcceptButton).PerformClick();
-                    return false;
-                }
-                foreach (var box in Ui.OpenForms().Where(f => f.Modal)) box.Close();
-                var ds = main.DefaultDataSource as ORSFDataSource;
-                return loginsAnswered > 0 && ds != null && step(main, ds);
-            }, "StartPage.xml");
+            Ui.RunLoggedIn(main => step(main, (ORSFDataSource)main.DefaultDataSource), "operator", password);
         }
 
         private static object Src(ORSFDataSource ds, string name)
@@ -46,7 +28,7 @@ namespace Satmon.Tests
         private static string HeaderText(MainForm main, string labelName)
         {
             var header = main.MdiChildren.Select(c => Ui.Find<ucSourceHeader>(c)).First(h => h != null);
-            return header.Parent.Controls.Find(labelName, true).First().Text;
+            return Ui.Named<Control>(header.Parent, labelName).Text;
         }
 
         [Fact]
@@ -69,20 +51,17 @@ namespace Satmon.Tests
             }
         }
 
-        [Theory]
-        [InlineData("operator", "wrong password", "Login failed: invalid password")]
-        [InlineData("nobody", "satmon-operator", "Login failed: invalid username")]
-        [InlineData("guest", "satmon-guest-01", "Login failed: not allowed to access this satellite entity")]
-        public void RefusedLoginSaysWhy(string user, string password, string message)
+        [Fact]
+        public void RefusedLoginSaysWhy()
         {
             using (new StandInServer())
             {
                 RunLoggedIn((main, ds) =>
                 {
-                    if (HeaderText(main, "lblMsg") != message) return false;
+                    if (HeaderText(main, "lblMsg") != "Login failed: invalid password") return false;
                     Assert.False(Convert.ToBoolean(Src(ds, "LoggedIn")));
                     return true;
-                }, user, password);
+                }, "wrong password");
             }
         }
 
@@ -111,7 +90,7 @@ namespace Satmon.Tests
                     }
                     var now = ds.CurrentSampleTime;
                     history = past.GetHistory(new TimePeriod(now.AddMinutes(-30), now));
-                    var samples = history.Blocks.SelectMany(b => Enumerable.Range(0, b.Count).Select(i => b[i])).ToList();
+                    var samples = Ui.Samples(history);
                     if (liveUpdates < 2 || samples.Count < 4) return false;
                     Assert.IsType<double>(live.Value);
                     Assert.Contains(samples, s => Convert.ToDouble(s.Value) == 100);

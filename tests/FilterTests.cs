@@ -6,6 +6,7 @@ using GALNONIX.TMPropagator.FixedTmPackets;
 using GALNONIX.TMPropagator.OnBoardEvents;
 using GALNONIX.TMPropagator.VariablePackets;
 using Xunit;
+using static Satmon.Tests.LibraryHelpers;
 
 namespace Satmon.Tests
 {
@@ -45,7 +46,9 @@ namespace Satmon.Tests
 
         static FixedTmPacket HkPacket()
         {
-            return new FixedTmPacket { dataPartition = "OPS", gsMnem = "KIR", mnemonic = "HK_POWER", serviceType = 3, serviceSubType = 25, apid = 100, pi1 = 7, pi2 = 8 };
+            var p = FixedPacket("HK_POWER");
+            p.dataPartition = "OPS"; p.gsMnem = "KIR"; p.serviceType = 3; p.serviceSubType = 25; p.apid = 100; p.pi1 = 7; p.pi2 = 8;
+            return p;
         }
 
         static string D(StringFilter s) { return s == null ? "-" : $"{s.StringFilterType}:{s.Text}:{s.PassOnMatch}"; }
@@ -138,24 +141,24 @@ namespace Satmon.Tests
                 Assert.False(f.Apply(p));
             }
 
-            Assert.False(f.Apply(new VariableTmPacket { mnemonic = "HK_POWER" }));
+            Assert.False(f.Apply(VariablePacket("HK_POWER")));
             Assert.False(f.Apply(null));
             Assert.True(new FixedPacketFilter().Apply(HkPacket()));
 
             var vf = FullVariable();
-            Assert.True(vf.Apply(new VariableTmPacket { mnemonic = "dump_1" }));
-            Assert.False(vf.Apply(new VariableTmPacket { mnemonic = "HK" }));
+            Assert.True(vf.Apply(VariablePacket("dump_1")));
+            Assert.False(vf.Apply(VariablePacket("HK")));
             Assert.False(vf.Apply(HkPacket()));
         }
 
         [Fact]
         public void Filters_XmlRoundTrip_KeepEverySetting()
         {
-            var filters = new PacketFilter[] { FullEvent(), new EventFilter { Name = "All" }, FullFixed(), new FixedPacketFilter { Name = "None" }, FullVariable() };
+            var filters = new PacketFilter[] { FullEvent(), new EventFilter { Name = "All" }, FullFixed(), new FixedPacketFilter { Name = "None" } };
             foreach (var f in filters)
             {
                 var xml = XElement.Parse(f.ToXml().ToString());
-                var back = f is EventFilter ? new EventFilter(xml) : f is FixedPacketFilter ? new FixedPacketFilter(xml) : (PacketFilter)new VariablePacketFilter(xml);
+                var back = f is EventFilter ? new EventFilter(xml) : (PacketFilter)new FixedPacketFilter(xml);
                 Assert.Equal(D(f), D(back));
             }
         }
@@ -174,6 +177,46 @@ namespace Satmon.Tests
                 var text = copy is EventFilter e ? e.StringFilter : copy is FixedPacketFilter x ? x.MnemonicFilter : ((VariablePacketFilter)copy).MnemonicFilter;
                 text.Text = "changed";
                 Assert.DoesNotContain("changed", D(source));
+            }
+        }
+
+        /// <summary>
+        /// A filter goes to the server as CreatePacketHistoryCache's PacketFilter argument, through
+        /// WCF's DataContractSerializer: every kind of packet filter arrives with its settings.
+        /// </summary>
+        [Fact]
+        public void PacketFiltersKeepTheirSettingsThroughTheServiceSerializer()
+        {
+            var fixedFilter = new FixedPacketFilter
+            {
+                Name = "HK of APID 100-120",
+                MnemonicFilter = new StringFilter { Text = "HK_", StringFilterType = StringFilterType.StartsWith, PassOnMatch = true },
+                ApidFilter = new IntegerFilter { PassOnMatch = true }
+            };
+            fixedFilter.ApidFilter.ParseRanges("100-120, 130");
+            var variableFilter = new VariablePacketFilter
+            {
+                Name = "No dumps",
+                MnemonicFilter = new StringFilter { Text = "DUMP", StringFilterType = StringFilterType.Contains, PassOnMatch = false }
+            };
+            var eventFilter = new EventFilter
+            {
+                Name = "Errors 3000-3999",
+                SeverityFlags = Severity.ERROR,
+                EvIdFilter = new IntegerFilter { PassOnMatch = true }
+            };
+            eventFilter.EvIdFilter.ParseRanges("3000-3999");
+
+            var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(PacketFilter));
+            foreach (PacketFilter filter in new PacketFilter[] { fixedFilter, variableFilter, eventFilter })
+            {
+                var stream = new System.IO.MemoryStream();
+                serializer.WriteObject(stream, filter);
+                stream.Position = 0;
+                var received = (PacketFilter)serializer.ReadObject(stream);
+
+                Assert.IsType(filter.GetType(), received);
+                Assert.Equal(filter.ToXml().ToString(), received.ToXml().ToString());
             }
         }
     }

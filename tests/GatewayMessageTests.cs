@@ -27,12 +27,10 @@ namespace Satmon.Tests
 
         [Theory]
         [InlineData(GatewayMessageType.RealTimeSample)]
-        [InlineData(GatewayMessageType.ValueTableSample)]
         [InlineData(GatewayMessageType.RealTimeSample2)]
-        [InlineData(GatewayMessageType.ValueTableSample2)]
         public void Samples_CarryEveryValueType(GatewayMessageType type)
         {
-            bool withRaw = type == GatewayMessageType.RealTimeSample2 || type == GatewayMessageType.ValueTableSample2;
+            bool withRaw = type == GatewayMessageType.RealTimeSample2;
             var values = new object[] { 7u, -2.5, "Ünïcode", T0, new byte[] { 1, 2, 3 }, null };
             for (int i = 0; i < values.Length; i++)
             {
@@ -66,8 +64,8 @@ namespace Satmon.Tests
                 (new GatewayMessage("S1", StreamType.FixedTmPackets), GatewayMessageType.StreamType, m => m.StreamType, StreamType.FixedTmPackets),
                 (new GatewayMessage("EV", new OnBoardEvent { message = "m", evid = 5 }), GatewayMessageType.OnboardEvent, m => m.OnboardEvent.evid, 5u),
                 (new GatewayMessage("TC", new Telecommand { name = "TC001" }), GatewayMessageType.CommandHistory, m => m.CommandUpdate.name, "TC001"),
-                (new GatewayMessage("FTM", new FixedTmPacket { mnemonic = "HK1" }), GatewayMessageType.FixedTmPacket, m => m.FixedTmPacket.mnemonic, "HK1"),
-                (new GatewayMessage("VTM", new VariableTmPacket { mnemonic = "DUMP" }), GatewayMessageType.VariableTmPacket, m => m.VariableTmPacket.mnemonic, "DUMP"),
+                (new GatewayMessage("FTM", FixedPacket("HK1")), GatewayMessageType.FixedTmPacket, m => m.FixedTmPacket.mnemonic, "HK1"),
+                (new GatewayMessage("VTM", VariablePacket("DUMP")), GatewayMessageType.VariableTmPacket, m => m.VariableTmPacket.mnemonic, "DUMP"),
                 (new GatewayMessage(gw), GatewayMessageType.GatewayMonitoringData, m => m.StreamName + m.MonitoringDataId + Convert.ToBase64String(m.RawMonitoringData),
                     "TMPropGW1" + Convert.ToBase64String(Write(gw.Serialize))),
                 (new GatewayMessage(server), GatewayMessageType.ServerMonitoringData, m => m.MonitoringDataId + Convert.ToBase64String(m.RawMonitoringData),

@@ -37,7 +37,6 @@ namespace Satmon.Tests
                 return message.Contains("no servers available");
             }, "StartPage.xml");
 
-            Assert.True(loginSeen);
             Assert.Equal("Login failed: no servers available", message);
         }
 

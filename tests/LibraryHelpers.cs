@@ -3,6 +3,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using GALNONIX.TMPropagator.FixedTmPackets;
+using GALNONIX.TMPropagator.VariablePackets;
 using Xunit;
 
 namespace Satmon.Tests
@@ -33,6 +35,24 @@ namespace Satmon.Tests
                 Assert.Equal(bytes.Length, ms.Position);
                 return result;
             }
+        }
+
+        /// <summary>A fixed telemetry packet without parameters, read from the bytes the server sends.</summary>
+        public static FixedTmPacket FixedPacket(string mnemonic)
+        {
+            var bytes = Write(w =>
+            {
+                w.Write((byte)1); w.Write(T0.Ticks); w.Write(T0.Ticks); w.Write(1u); w.Write(""); w.Write(""); w.Write(mnemonic);
+                w.Write((byte)0); w.Write((byte)0); w.Write((ushort)0); w.Write(0u); w.Write(0u); w.Write((ushort)0);
+            });
+            return Read(bytes, r => new FixedTmPacket(r, false));
+        }
+
+        /// <summary>A variable telemetry packet without data, read from the bytes the server sends.</summary>
+        public static VariableTmPacket VariablePacket(string mnemonic)
+        {
+            var bytes = Write(w => { w.Write((byte)1); w.Write(T0.Ticks); w.Write(T0.Ticks); w.Write(1u); w.Write(mnemonic); w.Write(0); });
+            return Read(bytes, r => new VariableTmPacket(r, false));
         }
 
         static bool IsSimple(Type t)

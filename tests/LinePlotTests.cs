@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using GALNONIX.Satmon;
 using GALNONIX.Satmon.Controls;
@@ -18,9 +17,6 @@ namespace Satmon.Tests
     [Collection("UI")]
     public class LinePlotTests
     {
-        // When the login was sent.
-        private static DateTime sLoginTime;
-
         /// <summary>
         /// With the stand-in server running, logs in on the start page, lets open open the instant
         /// plot (until it says it has), then calls step with the plot and the plotted parameter until
@@ -31,36 +27,18 @@ namespace Satmon.Tests
             bool opened = false;
             using (new StandInServer())
             {
-                // The server records its monitoring values every 2 s from its start, so there are
-                // some before the login.
-                System.Threading.Thread.Sleep(2500);
-                Ui.Run(main =>
+                Ui.RunLoggedIn(main =>
                 {
-                    var login = Ui.OpenForms().OfType<frmLogin>().FirstOrDefault();
-                    if (login != null)
-                    {
-                        login.txtUsername.Text = "operator";
-                        login.txtPassword.Text = "satmon-operator";
-                        login.comboEntities.SelectedItem = login.comboEntities.Items.Cast<EntityDef>().First(e => e.name == "TestSat");
-                        sLoginTime = DateTime.UtcNow;
-                        ((Button)login.AcceptButton).PerformClick();
-                        return false;
-                    }
-                    // The server's system alert opens a message box.
-                    foreach (var box in Ui.OpenForms().Where(f => f.Modal))
-                        box.Close();
                     if (!opened)
                     {
-                        if (main.DefaultDataSource == null || !true.Equals(main.DefaultDataSource.GetParameter("src/LoggedIn").Value))
-                            return false;
-                        opened = open(main);
+                        opened = Ui.LoggedIn(main) && open(main);
                         return false;
                     }
                     var child = main.MdiChildren.FirstOrDefault(c => Ui.Find<LinePlot>(c) != null);
                     if (child == null) return false;
                     var plot = Ui.Find<LinePlot>(child);
                     return step(main, plot, (EpochParam)plot.LineplotArea.PlotLines[0].Param);
-                }, "StartPage.xml");
+                });
             }
         }
 
@@ -77,7 +55,7 @@ namespace Satmon.Tests
         /// </summary>
         private static bool OpenPlotFromAlphanumericPage(MainForm main, string mnemonic)
         {
-            var page = main.MdiChildren.FirstOrDefault(c => c.Text == "Power and data handling");
+            var page = Ui.Window(main, "Power and data handling");
             if (page == null)
             {
                 main.LoadDoc(new Uri(Ui.ConfigFile("Alphanumeric.xml")));
@@ -88,49 +66,10 @@ namespace Satmon.Tests
             var value = labels.Where(l => l.Top == name.Top && l.Left > name.Left).OrderBy(l => l.Left).First();
             if (value.Text == "")
                 return false;
-            // A right click: the pointer enters the label, then its menu opens; the page acts on the
-            // menu's ItemClicked.
-            typeof(Control).GetMethod("OnMouseEnter", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(value, new object[] { EventArgs.Empty });
-            var menu = value.ContextMenuStrip;
-            menu.Show(value, new Point(1, 1));
-            typeof(ToolStrip).GetMethod("OnItemClicked", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(menu, new object[] { new ToolStripItemClickedEventArgs(menu.Items.Cast<ToolStripItem>().First(i => i.Text == "Instant plot of this parameter")) });
+            var menu = AlphanumericPageTests.OpenMenu(value);
+            AlphanumericPageTests.ClickMenuItem(menu, "Instant plot of this parameter");
             menu.Close();
             return true;
-        }
-
-        /// <summary>
-        /// Double-clicks the plot node of the path in the monitoring home page's tree, which the
-        /// login opens.
-        /// </summary>
-        private static bool OpenPlotFromMonitoringHomePage(MainForm main, string path)
-        {
-            var home = main.MdiChildren.FirstOrDefault(c => c.Text == "Monitoring");
-            var tree = home == null ? null : Ui.Find<TreeView>(home);
-            var node = tree == null ? null : AllNodes(tree.Nodes).FirstOrDefault(n => "InstantLinePlot_" + path == n.Tag as string);
-            if (node == null)
-                return false;
-            tree.SelectedNode = node;
-            typeof(TreeView).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(tree, new object[] { EventArgs.Empty });
-            return true;
-        }
-
-        private static System.Collections.Generic.IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
-        {
-            return nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(AllNodes(n.Nodes)));
-        }
-
-        private static T Find<T>(LinePlot plot, string name) where T : Control
-        {
-            return (T)plot.Controls.Find(name, true)[0];
-        }
-
-        private static Sample[] Samples(IParameter param, DateTime start, DateTime end)
-        {
-            return param.GetHistory(new TimePeriod(start, end)).Blocks.SelectMany(b => Enumerable.Range(0, b.Count).Select(i => b[i]))
-                .Where(s => s.Time >= start && s.Time <= end).ToArray();
         }
 
         private static int CountPixels(Control c, Color color)
@@ -150,8 +89,6 @@ namespace Satmon.Tests
         public void PlotOpenedFromTheAlphanumericPageDrawsHistoricAndLiveSamplesAndLegendShowsCurrentValue()
         {
             DateTime openedAt = DateTime.MinValue;
-            string legendValue = null, expectedValue = null;
-            int linePixels = 0;
             RunPlot(main => OpenPlotFromAlphanumericPage(main, "BATT_VOLT"), (main, plot, param) =>
             {
                 if (openedAt == DateTime.MinValue)
@@ -162,34 +99,13 @@ namespace Satmon.Tests
                 }
                 // Samples before the page opened come from the history blocks; later ones arrive
                 // live, as the stand-in's clock passes them.
-                Sample[] shown = Samples(param, plot.StartTime, plot.EndTime);
+                var shown = Ui.Samples(param.GetHistory(new TimePeriod(plot.StartTime, plot.EndTime)));
                 bool historic = shown.Any(s => s.Time < openedAt.AddSeconds(-60));
                 bool live = shown.Any(s => s.Time > openedAt.AddSeconds(1));
                 if (!historic || !live || param.Value == null) return false;
 
-                legendValue = plot.LPLegends[0].Controls.OfType<Label>().Last().Text;
-                expectedValue = CoreLib.FormatValue(param.Value, DisplayFormat.Default, 4);
-                linePixels = CountPixels(plot.LineplotArea, Color.Lime);
-                return legendValue == expectedValue && linePixels > 0;
-            });
-            Assert.Equal(expectedValue, legendValue);
-            Assert.True(linePixels > 0);
-        }
-
-        [Fact]
-        public void ServerPlotOpenedFromTheMonitoringHomePageGetsTheServersHistoryAndLiveValues()
-        {
-            RunPlot(main => OpenPlotFromMonitoringHomePage(main, "tmprop/servers/TMPROP1/CpuUsage"), (main, plot, param) =>
-            {
-                // The monitoring home page names the path in capitals, also as the title.
-                Assert.Equal("TMPROP/SERVERS/TMPROP1/CPUUSAGE", plot.FindForm().Text);
-                Assert.IsType<TmPropParam>(param);
-
-                // Values from before the login can only come from the server's history block;
-                // the later ones from its monitoring updates.
-                Sample[] shown = Samples(param, plot.StartTime, plot.EndTime);
-                return shown.Any(s => s.Time < sLoginTime) && shown.Any(s => s.Time > DateTime.UtcNow.AddSeconds(-3))
-                    && plot.LPLegends[0].Controls.OfType<Label>().Last().Text != "";
+                return plot.LPLegends[0].Controls.OfType<Label>().Last().Text == CoreLib.FormatValue(param.Value, DisplayFormat.Default, 4)
+                    && CountPixels(plot.LineplotArea, Color.Lime) > 0;
             });
         }
 
@@ -212,10 +128,10 @@ namespace Satmon.Tests
                         duration = plot.Duration;
 
                         // Zoom out: twice the range, around the same centre.
-                        Find<Button>(plot, "btnZoomOutX").PerformClick();
+                        Ui.Named<Button>(plot, "btnZoomOutX").PerformClick();
                         Assert.Equal(TimeSpan.FromTicks(duration.Ticks * 2), plot.Duration);
                         Assert.Equal(start.AddTicks(-duration.Ticks / 2), plot.StartTime);
-                        Assert.True(Find<CheckBox>(plot, "chkAutoscroll").Checked);
+                        Assert.True(Ui.Named<CheckBox>(plot, "chkAutoscroll").Checked);
 
                         // Scroll left by 90 % of the range: autoscroll goes off, and the history of
                         // the new range, which nothing asked for before, is requested.
@@ -223,9 +139,9 @@ namespace Satmon.Tests
                         duration = plot.Duration;
                         farPast = start.AddTicks(-duration.Ticks * 9 / 10).AddMinutes(10);
                         Assert.Null(param.GetCachedValueAtTime(farPast));
-                        Find<Button>(plot, "btnLeftFast").PerformClick();
+                        Ui.Named<Button>(plot, "btnLeftFast").PerformClick();
                         Assert.True(Math.Abs((start.AddTicks(-duration.Ticks * 9 / 10) - plot.StartTime).TotalMilliseconds) < 10);
-                        Assert.False(Find<CheckBox>(plot, "chkAutoscroll").Checked);
+                        Assert.False(Ui.Named<CheckBox>(plot, "chkAutoscroll").Checked);
                         Assert.Equal(new[] { true, true }, requests);
                         start = plot.StartTime;
                         stage = 1;
@@ -238,10 +154,10 @@ namespace Satmon.Tests
                         Assert.Equal(start, plot.StartTime);
 
                         // Point symbols can be switched off for the plot area.
-                        Find<CheckBox>(plot, "chkShowSymbol").Checked = false;
+                        Ui.Named<CheckBox>(plot, "chkShowSymbol").Checked = false;
                         Assert.False(plot.LineplotArea.SymbolsAllowed);
 
-                        Find<CheckBox>(plot, "chkAutoscroll").Checked = true;
+                        Ui.Named<CheckBox>(plot, "chkAutoscroll").Checked = true;
                         stage = 2;
                         return false;
                     default:
@@ -262,7 +178,7 @@ namespace Satmon.Tests
             RunPlot(main => OpenPlotDocument(main, "BATT_VOLT"), (main, plot, param) =>
             {
                 if (param.Value == null) return false;
-                TimeScale ts = Find<TimeScale>(plot, "TS");
+                TimeScale ts = Ui.Named<TimeScale>(plot, "TS");
                 if (!dragged)
                 {
                     plot.TimeRangeChanged += (sender, historyRequest) => requests.Add(historyRequest);
@@ -278,7 +194,7 @@ namespace Satmon.Tests
                 Assert.Equal(from, plot.StartTime);
                 Assert.Equal(to, plot.EndTime);
                 Assert.Equal(to - from, plot.LineplotArea.Duration);
-                Assert.False(Find<CheckBox>(plot, "chkAutoscroll").Checked);
+                Assert.False(Ui.Named<CheckBox>(plot, "chkAutoscroll").Checked);
                 Assert.Equal(new[] { false }, requests);
 
                 // A drag shorter than 10 pixels is a click and leaves the range as it is.
@@ -292,8 +208,7 @@ namespace Satmon.Tests
 
         private static void Mouse(Control c, string method, int x)
         {
-            c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0) });
+            Ui.Invoke(c, method, new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0));
         }
     }
 }

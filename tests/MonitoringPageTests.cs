@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using GALNONIX.Satmon;
 using GALNONIX.Satmon.CoreLib;
@@ -37,40 +36,20 @@ namespace Satmon.Tests
 
         private const string ServerName = "TMPROP1";
 
-        // When the last login was sent.
-        private static DateTime sLoginTime;
-
         /// <summary>
         /// Logs in from the start page as the operator of TestSat and calls step with the monitoring
         /// home page's tree every 200 ms, once the tree shows the server and the gateway.
         /// </summary>
         private static void RunOnTree(Func<MainForm, TreeView, bool> step)
         {
-            Ui.Run(main =>
+            Ui.RunLoggedIn(main =>
             {
-                var login = Ui.OpenForms().OfType<frmLogin>().FirstOrDefault();
-                if (login != null)
-                {
-                    login.txtUsername.Text = "operator";
-                    login.txtPassword.Text = "satmon-operator";
-                    login.comboEntities.SelectedItem = login.comboEntities.Items.Cast<EntityDef>().First(e => e.name == "TestSat");
-                    sLoginTime = DateTime.UtcNow;
-                    ((Button)login.AcceptButton).PerformClick();
-                    return false;
-                }
-                // The server's system alert opens a message box after the login.
-                var box = Ui.OpenForms().FirstOrDefault(f => f.Modal);
-                if (box != null)
-                {
-                    box.Close();
-                    return false;
-                }
-                var home = main.MdiChildren.FirstOrDefault(c => c.Text == "Monitoring");
+                var home = Ui.Window(main, "Monitoring");
                 var tree = home == null ? null : Ui.Find<TreeView>(home);
                 if (tree == null || tree.Nodes[0].Nodes.Count == 0 || tree.Nodes[1].Nodes.Count == 0)
                     return false;
                 return step(main, tree);
-            }, "StartPage.xml");
+            });
         }
 
         private static TreeNode Node(TreeView tree, params string[] texts)
@@ -85,27 +64,11 @@ namespace Satmon.Tests
             return node;
         }
 
-        private static void Invoke(Control control, string method, EventArgs ea)
-        {
-            control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { ea.GetType() }, null)
-                .Invoke(control, new object[] { ea });
-        }
-
         /// <summary>Double-clicks the node as the user does: select it, then double-click the tree.</summary>
         private static void Open(TreeView tree, params string[] texts)
         {
             tree.SelectedNode = Node(tree, texts);
-            Invoke(tree, "OnDoubleClick", EventArgs.Empty);
-        }
-
-        private static Form Window(MainForm main, string title)
-        {
-            return main.MdiChildren.FirstOrDefault(c => c.Text == title);
-        }
-
-        private static T Named<T>(Form window, string name) where T : Control
-        {
-            return (T)window.Controls.Find(name, true).Single();
+            Ui.Invoke(tree, "OnDoubleClick", EventArgs.Empty);
         }
 
         private static List<string[]> Rows(DataGridView grid)
@@ -160,30 +123,30 @@ namespace Satmon.Tests
                     return false;
                 }
 
-                var gateway = Window(main, "Gateway overview: GW1");
-                Assert.Equal("3.5", Named<Label>(gateway, "lblCpu").Text);
-                Assert.Equal("120", Named<Label>(gateway, "lblMem").Text);
-                var endpoints = Named<DataGridView>(gateway, "dgvServerEndpoints");
+                var gateway = Ui.Window(main, "Gateway overview: GW1");
+                Assert.Equal("3.5", Ui.Named<Label>(gateway, "lblCpu").Text);
+                Assert.Equal("120", Ui.Named<Label>(gateway, "lblMem").Text);
+                var endpoints = Ui.Named<DataGridView>(gateway, "dgvServerEndpoints");
                 Assert.Equal("localhost", Cell(endpoints, 0, "Host"));
                 Assert.Equal("8740", Cell(endpoints, 0, "Port"));
-                var handlers = Rows(Named<DataGridView>(gateway, "dgvStreamHandlers"));
+                var handlers = Rows(Ui.Named<DataGridView>(gateway, "dgvStreamHandlers"));
                 Assert.Equal(new[] { "EVENTS", "GS1_TM", "GS2_TM" }, handlers.Select(r => r[0]));
                 Assert.Equal(new[] { "GS2_TM", "Telemetry", "Stopped", "0" }, handlers[2].Take(4));
 
-                var stream = (TelemetryStreamHandlerData)Ui.Find<PropertyGrid>(Window(main, "Stream: GS1_TM, Gateway: GW1")).SelectedObject;
+                var stream = (TelemetryStreamHandlerData)Ui.Find<PropertyGrid>(Ui.Window(main, "Stream: GS1_TM, Gateway: GW1")).SelectedObject;
                 Assert.Equal("Running", stream.Status);
                 Assert.Equal("5001", stream.ListeningPort);
                 Assert.Equal("TestSat_v12.db", stream.Database);
 
-                var gatewayLog = Rows(Ui.Find<DataGridView>(Window(main, "GW1 log entries")));
+                var gatewayLog = Rows(Ui.Find<DataGridView>(Ui.Window(main, "GW1 log entries")));
                 Assert.Equal(new[] { "Gateway started", "GS2_TM: no connection from the MCS" }, gatewayLog.Select(r => r[1]));
 
-                var server = (ServerData)Ui.Find<PropertyGrid>(Window(main, "Server: " + ServerName)).SelectedObject;
+                var server = (ServerData)Ui.Find<PropertyGrid>(Ui.Window(main, "Server: " + ServerName)).SelectedObject;
                 Assert.Equal("1", server.ClientCount);
                 Assert.Equal("500", server.MaxParamsPerClient);
                 Assert.Equal("2", server.EntityCount);
 
-                var entityWindow = Window(main, "Entity: TestSat, server " + ServerName);
+                var entityWindow = Ui.Window(main, "Entity: TestSat, server " + ServerName);
                 var entity = (EntityData)Ui.Find<PropertyGrid>(entityWindow).SelectedObject;
                 Assert.Equal("TestSat_v12.db", entity.Database);
                 Assert.Equal(1, entity.ClientCount);
@@ -191,13 +154,13 @@ namespace Satmon.Tests
                 var streams = Rows(Ui.Find<DataGridView>(entityWindow));
                 Assert.Equal(new[] { "EVENTS", "GS1_TM", "GS2_TM" }, streams.Select(r => r[0]));
 
-                var clients = Ui.Find<DataGridView>(Window(main, ServerName + " clients"));
+                var clients = Ui.Find<DataGridView>(Ui.Window(main, ServerName + " clients"));
                 Assert.Equal(1, clients.Rows.Count);
                 Assert.Equal("operator", Cell(clients, 0, "User"));
                 Assert.Equal("TestSat", Cell(clients, 0, "Entity"));
                 Assert.Equal("127.0.0.1", Cell(clients, 0, "IpAddress"));
 
-                var serverLog = Rows(Ui.Find<DataGridView>(Window(main, ServerName + " log entries")));
+                var serverLog = Rows(Ui.Find<DataGridView>(Ui.Window(main, ServerName + " log entries")));
                 Assert.Contains(serverLog, r => r[1].StartsWith("login of operator to TestSat") && r[2] == "Info");
                 return true;
             });
@@ -209,19 +172,19 @@ namespace Satmon.Tests
             string firstCount = null;
             RunOnTree((main, tree) =>
             {
-                var gateway = Window(main, "Gateway overview: GW1");
+                var gateway = Ui.Window(main, "Gateway overview: GW1");
                 if (gateway == null)
                 {
                     Open(tree, "Gateways", "GW1", "Overview");
                     return false;
                 }
-                var handlers = Named<DataGridView>(gateway, "dgvStreamHandlers");
+                var handlers = Ui.Named<DataGridView>(gateway, "dgvStreamHandlers");
                 string count = Cell(handlers, 1, "SentMessages");
                 if (firstCount == null)
                 {
                     firstCount = count;
-                    Invoke(handlers, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, 2));
-                    Named<Button>(gateway, "btnLog").PerformClick();
+                    Ui.Invoke(handlers, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, 2));
+                    Ui.Named<Button>(gateway, "btnLog").PerformClick();
                     return false;
                 }
                 // GS1_TM runs at 10 messages a second; the next monitoring update shows more sent.
@@ -229,9 +192,9 @@ namespace Satmon.Tests
                     return false;
                 Assert.True(long.Parse(count.Replace(",", "")) > long.Parse(firstCount.Replace(",", "")));
 
-                var stream = (TelemetryStreamHandlerData)Ui.Find<PropertyGrid>(Window(main, "Stream: GS2_TM, Gateway: GW1")).SelectedObject;
+                var stream = (TelemetryStreamHandlerData)Ui.Find<PropertyGrid>(Ui.Window(main, "Stream: GS2_TM, Gateway: GW1")).SelectedObject;
                 Assert.Equal("Stopped", stream.Status);
-                Assert.Equal(2, Ui.Find<DataGridView>(Window(main, "GW1 log entries")).Rows.Count);
+                Assert.Equal(2, Ui.Find<DataGridView>(Ui.Window(main, "GW1 log entries")).Rows.Count);
                 return true;
             });
         }
@@ -261,7 +224,7 @@ namespace Satmon.Tests
         {
             RunOnTree((main, tree) =>
             {
-                var window = Window(main, "TMPROP/SERVERS/" + ServerName + "/MEMUSAGE");
+                var window = Ui.Window(main, "TMPROP/SERVERS/" + ServerName + "/MEMUSAGE");
                 if (window == null)
                 {
                     Open(tree, "Servers", ServerName, "Memory Usage");
@@ -271,9 +234,8 @@ namespace Satmon.Tests
                 var param = plot.LineplotArea.PlotLines[0].Param;
                 Assert.Same(main.DefaultDataSource.GetParameter("tmprop/servers/" + ServerName + "/MemUsage"), param);
                 // The samples from before this login come from the server's RequestTmPropParamHistorys answer.
-                var shown = param.GetHistory(new TimePeriod(plot.StartTime, plot.EndTime)).Blocks
-                    .SelectMany(b => Enumerable.Range(0, b.Count).Select(i => b[i])).ToList();
-                if (!shown.Any(s => s.Time < sLoginTime) || param.Value == null)
+                var shown = Ui.Samples(param.GetHistory(new TimePeriod(plot.StartTime, plot.EndTime)));
+                if (!shown.Any(s => s.Time < Ui.LoginTime) || param.Value == null)
                     return false;
                 double value = Convert.ToDouble(param.Value);
                 return plot.LPLegends[0].Controls.OfType<Label>().Last().Text == CoreLib.FormatValue(param.Value, DisplayFormat.Default, 4)
@@ -303,7 +265,7 @@ namespace Satmon.Tests
             DateTime openedAt = DateTime.MinValue;
             RunOnTree((main, tree) =>
             {
-                var gateway = Window(main, "Gateway overview: GW9");
+                var gateway = Ui.Window(main, "Gateway overview: GW9");
                 if (gateway == null)
                 {
                     main.LoadDoc(new Uri(main.DefaultPageBaseURL, "GatewayMonitoring.xml?name=GW9"));
@@ -313,9 +275,9 @@ namespace Satmon.Tests
                 // Refreshes come and go without a gateway to show.
                 if (DateTime.UtcNow < openedAt.AddSeconds(2.5))
                     return false;
-                Assert.Equal("", Named<Label>(gateway, "lblName").Text);
-                Assert.Equal(0, Named<DataGridView>(gateway, "dgvServerEndpoints").Rows.Count);
-                Assert.Equal(0, Named<DataGridView>(gateway, "dgvStreamHandlers").Rows.Count);
+                Assert.Equal("", Ui.Named<Label>(gateway, "lblName").Text);
+                Assert.Equal(0, Ui.Named<DataGridView>(gateway, "dgvServerEndpoints").Rows.Count);
+                Assert.Equal(0, Ui.Named<DataGridView>(gateway, "dgvStreamHandlers").Rows.Count);
                 return true;
             });
         }

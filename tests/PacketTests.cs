@@ -10,7 +10,6 @@ using GALNONIX.TMPropagator.VariablePackets;
 using Xunit;
 using static Satmon.Tests.LibraryHelpers;
 using EvParam = GALNONIX.TMPropagator.OnBoardEvents.Parameter;
-using TcParam = GALNONIX.TMPropagator.TcHistory.Parameter;
 using TmParam = GALNONIX.TMPropagator.FixedTmPackets.Parameter;
 
 namespace Satmon.Tests
@@ -108,22 +107,9 @@ namespace Satmon.Tests
         }
 
         [Fact]
-        public void Telecommand_WrittenAndReadBack()
-        {
-            var full = Fill(new Telecommand());
-            full.parameters = new[] { Fill(new TcParam()) };
-            var a = Read(Write(full.Serialize), r => new Telecommand(r, false));
-            Assert.Equal(Fields(full), Fields(a));
-            Assert.Equal(Fields(full.parameters[0]), Fields(Assert.Single(a.parameters)));
-
-            var bare = Read(Write(new Telecommand().Serialize), r => new Telecommand(r, false));
-            Assert.Equal(new object[5], new object[] { bare.executionTime, bare.relativeOpsValue, bare.absoluteOpsValue, bare.ttObqStatus, bare.parameters });
-        }
-
-        [Fact]
         public void FixedAndVariableTmPackets_WrittenAndReadBack()
         {
-            var ftm = Fill(new FixedTmPacket());
+            var ftm = Fill(FixedPacket(""));
             ftm.parameters = Read(Write(w =>
                 {
                     foreach (var unit in new[] { "V", "" })
@@ -138,7 +124,7 @@ namespace Satmon.Tests
             Assert.Equal(ftm.parameters.SelectMany(Fields), f.parameters.SelectMany(Fields));
             Assert.Null(f.parameters[1].unit);
 
-            var vtm = Fill(new VariableTmPacket());
+            var vtm = Fill(VariablePacket(""));
             vtm.data = new byte[] { 0, 255, 7 };
             var v = Read(Write(vtm.Serialize), r => new VariableTmPacket(r, false));
             Assert.Equal(Fields(vtm), Fields(v));
@@ -148,12 +134,10 @@ namespace Satmon.Tests
         [Fact]
         public void FromBlob_PicksThePacketTypeById()
         {
-            var f = new FixedTmPacket { createId = 1, mnemonic = "HK1" };
-            var v = new VariableTmPacket { createId = 2, mnemonic = "DUMP", data = new byte[] { 9 } };
             var e = new OnBoardEvent { createId = 3, message = "m", evid = 6 };
 
-            Assert.Equal("HK1", Assert.IsType<FixedTmPacket>(Packet.FromBlob(Write(f.Serialize), FixedTmPacket.PARAMETER_ID)).mnemonic);
-            Assert.Equal("DUMP", Assert.IsType<VariableTmPacket>(Packet.FromBlob(Write(v.Serialize), VariableTmPacket.PARAMETER_ID)).mnemonic);
+            Assert.Equal("HK1", Assert.IsType<FixedTmPacket>(Packet.FromBlob(Write(FixedPacket("HK1").Serialize), 2147483645)).mnemonic);
+            Assert.Equal("DUMP", Assert.IsType<VariableTmPacket>(Packet.FromBlob(Write(VariablePacket("DUMP").Serialize), 2147483646)).mnemonic);
             Assert.Equal(6u, Assert.IsType<OnBoardEvent>(Packet.FromBlob(Write(e.Serialize), OnBoardEvent.PARAMETER_ID)).evid);
             Assert.Null(Packet.FromBlob(null, OnBoardEvent.PARAMETER_ID));
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using GALNONIX.Satmon;
 using GALNONIX.Satmon.CoreLib;
@@ -25,55 +24,18 @@ namespace Satmon.Tests
         private static readonly string LocalEventFilters =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Satmon", "local_event_filters.xml");
 
-        /// <summary>
-        /// Logs in as user on the start page (closing the server's system alert), opens the page
-        /// documents, then calls step until it says it is done.
-        /// </summary>
         private static void RunPages(string user, string password, string[] pages, Func<MainForm, bool> step)
         {
-            bool opened = false;
             using (new StandInServer())
             {
-                Ui.Run(main =>
-                {
-                    var forms = Ui.OpenForms();
-                    var login = forms.OfType<frmLogin>().FirstOrDefault();
-                    if (login != null)
-                    {
-                        login.txtUsername.Text = user;
-                        login.txtPassword.Text = password;
-                        login.comboEntities.SelectedItem = login.comboEntities.Items.Cast<EntityDef>().First(e => e.name == "TestSat");
-                        ((Button)login.AcceptButton).PerformClick();
-                        return false;
-                    }
-                    var box = forms.FirstOrDefault(f => f.Modal && !(f is frmTcFilter) && !(f is frmEventFilter));
-                    if (box != null)
-                    {
-                        box.Close();
-                        return false;
-                    }
-                    if (!opened)
-                    {
-                        IDataSource ds = main.GetDataSource(new Uri(Ui.ConfigFile("DataSource.xml")).ToString());
-                        if (!true.Equals(ds.GetParameter("src/LoggedIn").Value)) return false;
-                        opened = true;
-                        foreach (string page in pages)
-                            main.LoadDoc(new Uri(Ui.ConfigFile(page)));
-                        return false;
-                    }
-                    return step(main);
-                }, "StartPage.xml");
+                Ui.RunLoggedIn(step, user, password, pages);
             }
         }
 
         private static ScrollingTableControl Table(MainForm main, string title)
         {
-            return main.MdiChildren.Where(c => c.Text == title).Select(c => Ui.Find<ScrollingTableControl>(c)).FirstOrDefault();
-        }
-
-        private static T Named<T>(Control parent, string name) where T : Control
-        {
-            return (T)parent.Controls.Find(name, true).Single();
+            var window = Ui.Window(main, title);
+            return window == null ? null : Ui.Find<ScrollingTableControl>(window);
         }
 
         /// <summary>The text of a column in every row, as the grid shows it.</summary>
@@ -95,23 +57,15 @@ namespace Satmon.Tests
             return colour;
         }
 
-        private static void Click(MainForm main, Control parent, string button)
-        {
-            // Later, from the message loop: a filter dialog runs modally from the click.
-            main.BeginInvoke((Action)(() => Named<Button>(parent, button).PerformClick()));
-        }
-
         private static void DoubleClickRow(ScrollingTableControl table, int row)
         {
-            typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(table.dgvPackets, new object[] { new DataGridViewCellEventArgs(0, row) });
+            Ui.Invoke(table.dgvPackets, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, row));
         }
 
         /// <summary>Xvfb has no window manager to activate a dialog; this does what activation does.</summary>
         private static void ActivateForm(Form form)
         {
-            typeof(Form).GetMethod("OnActivated", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(form, new object[] { EventArgs.Empty });
+            Ui.Invoke(form, "OnActivated", EventArgs.Empty);
         }
 
         [Fact]
@@ -127,7 +81,7 @@ namespace Satmon.Tests
                 {
                     var table = Table(main, "On-board Events");
                     if (table == null) return false;
-                    var combo = Named<ComboBox>(table, "cmbFilter");
+                    var combo = Ui.Named<ComboBox>(table, "cmbFilter");
                     switch (stage)
                     {
                         case 0:
@@ -142,7 +96,7 @@ namespace Satmon.Tests
                         case 1:
                             if (table.dgvPackets.RowCount == 0) return false;
                             alerts = Column(table, "colMessageText");
-                            Click(main, table, "btnNewFilter");
+                            Ui.Click(main, table, "btnNewFilter");
                             stage = 2;
                             return false;
                         case 2:
@@ -150,11 +104,11 @@ namespace Satmon.Tests
                             var dlg = Ui.OpenForms().OfType<frmEventFilter>().FirstOrDefault();
                             if (dlg == null) return false;
                             ActivateForm(dlg);
-                            Named<TextBox>(dlg, "txtName").Text = "Star trackers";
+                            Ui.Named<TextBox>(dlg, "txtName").Text = "Star trackers";
                             // Leaving the name box checks the name, which enables OK.
-                            Named<TextBox>(dlg, "txtMessage").Focus();
-                            Named<TextBox>(dlg, "txtMessage").Text = "star tracker";
-                            Named<Button>(dlg, "btnOK").PerformClick();
+                            Ui.Named<TextBox>(dlg, "txtMessage").Focus();
+                            Ui.Named<TextBox>(dlg, "txtMessage").Text = "star tracker";
+                            Ui.Named<Button>(dlg, "btnOK").PerformClick();
                             stage = 3;
                             return false;
                         }
@@ -210,10 +164,10 @@ namespace Satmon.Tests
                 orbitVerification = Column(table, "colVerificationState")[all.IndexOf("ORBIT_MANOEUVRE")];
 
                 // The predefined filter "Failed" (F and N), RW2_SET_LIMIT expanded, copied.
-                Named<ComboBox>(table, "cmbFilter").SelectedIndex = 1;
+                Ui.Named<ComboBox>(table, "cmbFilter").SelectedIndex = 1;
                 failed = Column(table, "colName");
                 DoubleClickRow(table, failed.IndexOf("RW2_SET_LIMIT"));
-                Named<Button>(table, "btnCopyToClipboard").PerformClick();
+                Ui.Named<Button>(table, "btnCopyToClipboard").PerformClick();
                 html = Clipboard.GetText();
                 return true;
             });
@@ -257,9 +211,10 @@ namespace Satmon.Tests
                     var login = Ui.OpenForms().OfType<frmLogin>().FirstOrDefault();
                     if (login != null)
                     {
-                        login.txtUsername.Text = "operator";
-                        login.txtPassword.Text = "satmon-operator";
-                        ((Button)(logins++ == 0 ? login.CancelButton : login.AcceptButton)).PerformClick();
+                        if (logins++ == 0)
+                            ((Button)login.CancelButton).PerformClick();
+                        else
+                            Ui.AnswerLogin(login, "operator", "satmon-operator");
                         return false;
                     }
                     foreach (var box in Ui.OpenForms().Where(f => f.Modal)) box.Close();
@@ -268,7 +223,7 @@ namespace Satmon.Tests
                     if (logins == 1)
                     {
                         logins++;
-                        Click(main, main.MdiChildren.First(c => c.Text == "TMPropagator"), "btnLogin");
+                        Ui.Click(main, Ui.Window(main, "TMPropagator"), "btnLogin");
                         return false;
                     }
                     names = Column(table, "colName");
@@ -291,12 +246,12 @@ namespace Satmon.Tests
                 if (eventsTable.dgvPackets.RowCount < 7 || commandsTable.dgvPackets.RowCount < 7) return false;
 
                 events = Enumerable.Range(0, eventsTable.dgvPackets.RowCount).Select(eventsTable.GetRowObject).ToList();
-                Named<Button>(eventsTable, "btnCopyToClipboard").PerformClick();
+                Ui.Named<Button>(eventsTable, "btnCopyToClipboard").PerformClick();
                 eventsHtml = Clipboard.GetText();
 
                 DoubleClickRow(commandsTable, Column(commandsTable, "colName").IndexOf("RW2_SET_LIMIT"));
                 commandRows = Enumerable.Range(0, commandsTable.dgvPackets.RowCount).Select(commandsTable.GetRowObject).ToList();
-                Named<Button>(commandsTable, "btnCopyToClipboard").PerformClick();
+                Ui.Named<Button>(commandsTable, "btnCopyToClipboard").PerformClick();
                 commandsHtml = Clipboard.GetText();
                 return true;
             });
@@ -337,7 +292,7 @@ namespace Satmon.Tests
                     case 0:
                         if (events.RowCount < 7 || commands.RowCount < 7) return false;
                         commandsBefore = Column(commandsTable, "colName");
-                        Named<Button>(commandsTable, "btnPrevious").PerformClick();
+                        Ui.Named<Button>(commandsTable, "btnPrevious").PerformClick();
                         stage = 1;
                         return false;
                     case 1:
@@ -348,7 +303,7 @@ namespace Satmon.Tests
                         var ds = (ORSFDataSource)main.GetDataSource(new Uri(Ui.ConfigFile("DataSource.xml")).ToString());
                         if (((Packet)eventsTable.GetRowObject(0)).filingTime > ds.CurrentSampleTime) return false;
                         eventsBefore = Column(eventsTable, "colMessageText");
-                        Named<Button>(eventsTable, "btnPrevious").PerformClick();
+                        Ui.Named<Button>(eventsTable, "btnPrevious").PerformClick();
                         stage = 2;
                         return false;
                     }
@@ -360,46 +315,6 @@ namespace Satmon.Tests
 
             Assert.Equal(commandsBefore.Skip(1), commandsAfter);
             Assert.Equal(eventsBefore.Skip(1), eventsAfter);
-        }
-
-        /// <summary>
-        /// A filter goes to the server as CreatePacketHistoryCache's PacketFilter argument, through
-        /// WCF's DataContractSerializer: every kind of packet filter arrives with its settings.
-        /// </summary>
-        [Fact]
-        public void PacketFiltersKeepTheirSettingsThroughTheServiceSerializer()
-        {
-            var fixedFilter = new GALNONIX.TMPropagator.FixedTmPackets.FixedPacketFilter
-            {
-                Name = "HK of APID 100-120",
-                MnemonicFilter = new StringFilter { Text = "HK_", StringFilterType = StringFilterType.StartsWith, PassOnMatch = true },
-                ApidFilter = new IntegerFilter { PassOnMatch = true }
-            };
-            fixedFilter.ApidFilter.ParseRanges("100-120, 130");
-            var variableFilter = new GALNONIX.TMPropagator.VariablePackets.VariablePacketFilter
-            {
-                Name = "No dumps",
-                MnemonicFilter = new StringFilter { Text = "DUMP", StringFilterType = StringFilterType.Contains, PassOnMatch = false }
-            };
-            var eventFilter = new GALNONIX.TMPropagator.OnBoardEvents.EventFilter
-            {
-                Name = "Errors 3000-3999",
-                SeverityFlags = GALNONIX.TMPropagator.OnBoardEvents.Severity.ERROR,
-                EvIdFilter = new IntegerFilter { PassOnMatch = true }
-            };
-            eventFilter.EvIdFilter.ParseRanges("3000-3999");
-
-            var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(PacketFilter));
-            foreach (PacketFilter filter in new PacketFilter[] { fixedFilter, variableFilter, eventFilter })
-            {
-                var stream = new MemoryStream();
-                serializer.WriteObject(stream, filter);
-                stream.Position = 0;
-                var received = (PacketFilter)serializer.ReadObject(stream);
-
-                Assert.IsType(filter.GetType(), received);
-                Assert.Equal(filter.ToXml().ToString(), received.ToXml().ToString());
-            }
         }
 
         /// <summary>
@@ -418,15 +333,15 @@ namespace Satmon.Tests
                 if (stage == 0)
                 {
                     stage = 1;
-                    Click(main, table, "btnNewFilter");
+                    Ui.Click(main, table, "btnNewFilter");
                     return false;
                 }
                 var dlg = Ui.OpenForms().OfType<frmTcFilter>().FirstOrDefault();
                 if (dlg == null) return stage == 5;
-                var name = Named<TextBox>(dlg, "txtName");
-                var other = Named<TextBox>(dlg, "txtCommandName");
-                var ok = Named<Button>(dlg, "btnOK");
-                var error = Named<Label>(dlg, "lblValidationError");
+                var name = Ui.Named<TextBox>(dlg, "txtName");
+                var other = Ui.Named<TextBox>(dlg, "txtCommandName");
+                var ok = Ui.Named<Button>(dlg, "btnOK");
+                var error = Ui.Named<Label>(dlg, "lblValidationError");
                 if (stage == 1)
                 {
                     ActivateForm(dlg);

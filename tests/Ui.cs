@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using GALNONIX.Satmon;
+using GALNONIX.Satmon.CoreLib;
+using GALNONIX.TMPropagator;
 using Xunit;
 
 // The tests share one display, one message loop at a time and the data source's fixed ports.
@@ -99,6 +102,57 @@ namespace Satmon.Tests
             if (failure != null) throw new Exception(failure.Message, failure);
         }
 
+        /// <summary>When the last login dialog was answered.</summary>
+        public static DateTime LoginTime;
+
+        public static void AnswerLogin(frmLogin login, string user, string password)
+        {
+            login.txtUsername.Text = user;
+            login.txtPassword.Text = password;
+            login.comboEntities.SelectedItem = login.comboEntities.Items.Cast<EntityDef>().First(e => e.name == "TestSat");
+            LoginTime = DateTime.UtcNow;
+            ((Button)login.AcceptButton).PerformClick();
+        }
+
+        public static bool LoggedIn(MainForm main)
+        {
+            return main.DefaultDataSource != null && true.Equals(main.DefaultDataSource.GetParameter("src/LoggedIn").Value);
+        }
+
+        /// <summary>
+        /// Opens the start page, answers each login dialog as user of TestSat and closes the message
+        /// boxes that open (the server's system alert); once logged in, opens the page documents.
+        /// Then, from the first login answered on, calls step until it says it is done.
+        /// </summary>
+        public static void RunLoggedIn(Func<MainForm, bool> step, string user = "operator", string password = "satmon-operator", params string[] pages)
+        {
+            bool answered = false, opened = pages.Length == 0;
+            Run(main =>
+            {
+                var login = OpenForms().OfType<frmLogin>().FirstOrDefault();
+                if (login != null)
+                {
+                    AnswerLogin(login, user, password);
+                    answered = true;
+                    return false;
+                }
+                var box = OpenForms().FirstOrDefault(f => f.Modal && f.GetType().Name == "MessageBoxForm");
+                if (box != null)
+                {
+                    box.Close();
+                    return false;
+                }
+                if (!opened)
+                {
+                    if (!LoggedIn(main)) return false;
+                    foreach (string page in pages)
+                        main.LoadDoc(new Uri(ConfigFile(page)));
+                    opened = true;
+                }
+                return answered && step(main);
+            }, "StartPage.xml");
+        }
+
         public static List<Form> OpenForms()
         {
             return Application.OpenForms.Cast<Form>().ToList();
@@ -113,6 +167,36 @@ namespace Satmon.Tests
                 if (inner != null) return inner;
             }
             return null;
+        }
+
+        public static T Named<T>(Control parent, string name) where T : Control
+        {
+            return (T)parent.Controls.Find(name, true).Single();
+        }
+
+        /// <summary>The page window with that title, or null.</summary>
+        public static Form Window(MainForm main, string title)
+        {
+            return main.MdiChildren.FirstOrDefault(c => c.Text == title);
+        }
+
+        /// <summary>Calls the control's protected On... method, as the event it stands for does.</summary>
+        public static void Invoke(object control, string method, EventArgs ea)
+        {
+            control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { ea.GetType() }, null)
+                .Invoke(control, new object[] { ea });
+        }
+
+        /// <summary>Clicks the button later, from the message loop: a dialog may run modally from the click.</summary>
+        public static void Click(MainForm main, Control parent, string button)
+        {
+            main.BeginInvoke((Action)(() => Named<Button>(parent, button).PerformClick()));
+        }
+
+        /// <summary>The samples of the history's blocks.</summary>
+        public static List<Sample> Samples(HistoryResponse history)
+        {
+            return history.Blocks.SelectMany(b => Enumerable.Range(0, b.Count).Select(i => b[i])).ToList();
         }
     }
 }

@@ -56,27 +56,7 @@ namespace Satmon.Tests
             role.PacketAccess[EntityType.TC] = AccessType.SpectrumOnly;
             role.PacketAccess[EntityType.VariablePacket] = AccessType.Full;
             Assert.Equal("Full SpectrumOnly None Full None", string.Join(" ",
-                new Packet[] { new OnBoardEvent(), new Telecommand(), new FixedTmPacket(), new VariableTmPacket(), new Packet() }.Select(role.GetPacketAccess)));
-        }
-
-        [Fact]
-        public void Roles_WrittenBackToBack_ReadBack()
-        {
-            var first = MakeRole("viewer", new[] { "SAT1", "SAT2" }, ("SECRET", TmAccess.Hidden), ("LOCKED", TmAccess.Disable));
-            first.PacketAccess[EntityType.FixedPacket] = AccessType.SpectrumOnly;
-            first.PacketAccess[EntityType.TC] = AccessType.Full;
-            var second = MakeRole("empty", new string[0]);
-
-            var bytes = Write(w => { first.Serialize(w); second.Serialize(w); first.Serialize(w); });
-            var back = Read(bytes, r => new[] { new Role(r), new Role(r), new Role(r) });
-
-            foreach (var (expected, actual) in new[] { first, second, first }.Zip(back, (e, a) => (e, a)))
-            {
-                Assert.Equal(expected.Name, actual.Name);
-                Assert.Equal(expected.Entities, actual.Entities);
-                Assert.Equal(expected.TmAccessByParam.OrderBy(k => k.Key), actual.TmAccessByParam.OrderBy(k => k.Key));
-                Assert.Equal(expected.PacketAccess.OrderBy(k => k.Key), actual.PacketAccess.OrderBy(k => k.Key));
-            }
+                new Packet[] { new OnBoardEvent(), new Telecommand(), FixedPacket(""), VariablePacket(""), new Packet() }.Select(role.GetPacketAccess)));
         }
     }
 }

@@ -8,7 +8,6 @@ namespace GALNONIX.TMPropagator.FixedTmPackets
     /// </summary>
     public class FixedTmPacket : Packet
     {
-        public const int PARAMETER_ID = 2147483645;
         public const byte CURRENT_VERSION = 1;
 
         public string dataPartition { get; set; }
@@ -21,10 +20,6 @@ namespace GALNONIX.TMPropagator.FixedTmPackets
         public uint pi2 { get; set; }
 
         public Parameter[] parameters { get; set; }
-
-        public FixedTmPacket()
-        {
-        }
 
         public FixedTmPacket(BinaryReader reader, bool isVersion1) : base()
         {

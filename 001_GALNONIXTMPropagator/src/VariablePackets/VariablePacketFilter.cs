@@ -14,10 +14,6 @@ namespace GALNONIX.TMPropagator.VariablePackets
         [DataMember]
         public StringFilter MnemonicFilter { get; set; }
 
-        public VariablePacketFilter()
-        {
-        }
-
         public override PacketFilter Clone()
         {
             var clone = new VariablePacketFilter();
@@ -38,13 +34,6 @@ namespace GALNONIX.TMPropagator.VariablePackets
                 return false;
 
             return true;
-        }
-
-        public VariablePacketFilter(XElement element)
-        {
-            Name = element.Element("Name").Value;
-            IsLocal = false;
-            MnemonicFilter = StringFilter.FromXml(element.Element("MnemonicFilter"));
         }
 
         public override XElement ToXml()

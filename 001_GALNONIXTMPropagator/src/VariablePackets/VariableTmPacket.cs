@@ -9,15 +9,10 @@ namespace GALNONIX.TMPropagator.VariablePackets
     /// </summary>
     public class VariableTmPacket : Packet
     {
-        public const int PARAMETER_ID = 2147483646;
         public const byte CURRENT_VERSION = 1;
 
         public string mnemonic { get; set; }
         public byte[] data { get; set; }
-
-        public VariableTmPacket()
-        {
-        }
 
         public VariableTmPacket(BinaryReader reader, bool isVersion1) : base()
         {

@@ -26,16 +26,5 @@ namespace GALNONIX.Satmon.CoreLib
         {
             mMnemonics.Add(mnemonic.ToUpperInvariant());
         }
-
-        public override bool Equals(object obj)
-        {
-            PageInfo other = obj as PageInfo;
-            return other != null && Uri.Equals(other.Uri);
-        }
-
-        public override int GetHashCode()
-        {
-            return Uri.GetHashCode();
-        }
     }
 }

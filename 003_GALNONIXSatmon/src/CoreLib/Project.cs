@@ -50,7 +50,6 @@ namespace GALNONIX.Satmon.CoreLib
     {
         private Dictionary<string, object> mProperties = new Dictionary<string, object>();
         private Dictionary<int, Dictionary<string, object>> mStyles = new Dictionary<int, Dictionary<string, object>>();
-        private XmlDocument mPageIndex;
 
         public ISatmonKernel Kernel { get; set; }
 
@@ -75,7 +74,6 @@ namespace GALNONIX.Satmon.CoreLib
             {
                 XmlDocument doc = new XmlDocument();
                 doc.Load(new MemoryStream(bytes));
-                mPageIndex = doc;
                 IndexService.LoadPages(doc, PageIndexUri, Kernel.ResourceLoader);
             }
         }
