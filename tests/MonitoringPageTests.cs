@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using GALNONIX.Satmon;
@@ -166,12 +167,24 @@ namespace Satmon.Tests
             });
         }
 
+        /// <summary>
+        /// The home page closed and opened again as File > Open does, from a Uri made from the file's
+        /// path: its gateway node, a link with a query, opens the gateway's page.
+        /// </summary>
         [Fact]
         public void GatewayOverviewRefreshesAndOpensItsStreamAndLogPages()
         {
             string firstCount = null;
+            bool reopened = false;
             RunOnTree((main, tree) =>
             {
+                if (!reopened)
+                {
+                    Ui.Window(main, "Monitoring").Close();
+                    main.LoadDoc(new Uri(Path.Combine(main.DefaultPageBaseURL.LocalPath, "MonitoringHome.xml")));
+                    reopened = true;
+                    return false;
+                }
                 var gateway = Ui.Window(main, "Gateway overview: GW1");
                 if (gateway == null)
                 {

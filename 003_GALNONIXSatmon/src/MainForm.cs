@@ -81,6 +81,9 @@ namespace GALNONIX.Satmon
         /// </summary>
         private Form OpenPage(Uri url)
         {
+            // Under Mono a Uri made from a file path escapes a relative link's query into the path;
+            // one parsed from its text keeps the query, as the data source's URLs do.
+            url = new Uri(url.AbsoluteUri);
             Form child = null;
             try
             {
