@@ -97,6 +97,13 @@ namespace Satmon.Tests
             AssertSameEvent(expected, ev);
             // Missing unit and radix come back empty, so the event can be written.
             AssertSameEvent(expected, Read(Write(ev.Serialize), r => new OnBoardEvent(r, false)));
+
+            // The flat reader, on the same XML with no whitespace between the elements, reads every
+            // field but spid and the parameters.
+            expected.spid = 0;
+            expected.parameters = null;
+            using (var reader = System.Xml.XmlReader.Create(new System.IO.StringReader(EventXml("4711").ToString(SaveOptions.DisableFormatting))))
+                AssertSameEvent(expected, new OnBoardEvent(reader));
         }
 
         [Fact]

@@ -21,7 +21,15 @@ namespace GALNONIX.TMPropagator
             int second = int.Parse(res.Groups[5].ToString());
             int millisecond = int.Parse(res.Groups[6].ToString());
 
-            time = new DateTime(year, 1, 1, hour, minute, second, millisecond).AddDays(dayOfYear - 1);
+            try
+            {
+                time = new DateTime(year, 1, 1, hour, minute, second, millisecond).AddDays(dayOfYear - 1);
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                time = DateTime.MinValue;
+                return false;
+            }
             return true;
         }
 

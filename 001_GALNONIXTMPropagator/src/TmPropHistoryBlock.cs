@@ -68,7 +68,7 @@ namespace GALNONIX.TMPropagator
 
         public void Serialize(BinaryWriter writer)
         {
-            writer.Write(StartTime.Ticks);
+            writer.Write(StartTime.UtcTicks);
             writer.Write((Int32)ValueType);
             writer.Write(Timeoffsets.Count);
             Timeoffsets.ForEach(offset => writer.Write(offset));

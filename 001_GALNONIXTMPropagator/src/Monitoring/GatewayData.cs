@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -21,18 +22,18 @@ namespace GALNONIX.TMPropagator.Monitoring
         public int MemUsage { get; set; }
 
 		/// <summary>
-		/// Plain dictionaries, not thread-safe, unlike the maps in EntityData and MonitoringData.
+		/// Thread-safe, like the maps in EntityData and MonitoringData.
 		/// </summary>
-		Dictionary<string, ServerEndpointData> _serverEndpoints { get; set; }
-        Dictionary<string, StreamHandlerData> _dicStreamHandlers { get; set; }		
+		ConcurrentDictionary<string, ServerEndpointData> _serverEndpoints { get; set; }
+        ConcurrentDictionary<string, StreamHandlerData> _dicStreamHandlers { get; set; }		
 
         [Browsable(false)]
         public List<LogEntry> LogEntries { get; set; }
 
         public GatewayData()
         {
-            _serverEndpoints = new Dictionary<string, ServerEndpointData>();
-            _dicStreamHandlers = new Dictionary<string, StreamHandlerData>();
+            _serverEndpoints = new ConcurrentDictionary<string, ServerEndpointData>();
+            _dicStreamHandlers = new ConcurrentDictionary<string, StreamHandlerData>();
         }
 
         public void AddServerEndpoint(ServerEndpointData ep)
@@ -83,7 +84,7 @@ namespace GALNONIX.TMPropagator.Monitoring
                 ServerEndpointData savedEpData;
                 if (!_serverEndpoints.TryGetValue(id, out savedEpData))
                 {
-                    _serverEndpoints.Add(id, epData);
+                    _serverEndpoints[id] = epData;
                 }
                 else
                 {
@@ -111,21 +112,23 @@ namespace GALNONIX.TMPropagator.Monitoring
                     {
                         savedData = new PacketStreamHandlerData();
                     }
-                    _dicStreamHandlers.Add(key, savedData);
+                    _dicStreamHandlers[key] = savedData;
                 }
                 savedData.Type = type;
                 savedData.UpdateFromStream(reader);
             }
 
             count = reader.ReadInt32();
-            // Log entries are replaced wholesale on each update, not merged.
-            LogEntries = new List<LogEntry>();
+            // Log entries are replaced wholesale on each update, not merged; the new list is filled
+            // before it replaces the old one, so Serialize never sees it change.
+            var logEntries = new List<LogEntry>();
             for (int i = 0; i < count; i++)
             {
                 var logEntry = new LogEntry();
                 logEntry.UpdateFromStream(reader);
-                LogEntries.Add(logEntry);
+                logEntries.Add(logEntry);
             }
+            LogEntries = logEntries;
         }
 
         public void Serialize(BinaryWriter writer)
@@ -133,16 +136,18 @@ namespace GALNONIX.TMPropagator.Monitoring
             writer.Write(CpuUsage);
             writer.Write(MemUsage);
 
-            //write server endpoint entries
-            writer.Write(_serverEndpoints.Count);
-            foreach (var epData in _serverEndpoints.Values)
+            //write server endpoint entries, from one snapshot so that the count matches them
+            var serverEndpoints = ServerEndpoints;
+            writer.Write(serverEndpoints.Length);
+            foreach (var epData in serverEndpoints)
             {
                 epData.Serialize(writer);
             }
 
             //write stream handler entries
-            writer.Write(_dicStreamHandlers.Count);
-            foreach (var kvp in _dicStreamHandlers)
+            var streamHandlers = _dicStreamHandlers.ToArray();
+            writer.Write(streamHandlers.Length);
+            foreach (var kvp in streamHandlers)
             {
                 writer.Write(kvp.Key);
                 writer.Write((int)kvp.Value.Type);

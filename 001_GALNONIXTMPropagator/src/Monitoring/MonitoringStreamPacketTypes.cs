@@ -37,10 +37,10 @@ namespace GALNONIX.TMPropagator.Monitoring
         public string MaxParamsPerClient { get; set; } = string.Empty;
 
         /// <summary>
-        /// Throws if Clients is null, which it is until UpdateFromStream has run once.
+        /// Zero while Clients is null, which it is until UpdateFromStream has run once.
         /// </summary>
         [Category("Monitoring"), Description("Current client count")]
-        public string ClientCount { get { return Clients.Count.ToString("N0"); } }
+        public string ClientCount { get { return (Clients?.Count ?? 0).ToString("N0"); } }
 
         /// <summary>
         /// Counts every entity ever seen, because entities are only added, never removed by a

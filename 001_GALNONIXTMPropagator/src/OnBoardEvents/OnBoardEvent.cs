@@ -235,14 +235,15 @@ namespace GALNONIX.TMPropagator.OnBoardEvents
         /// </summary>
         public OnBoardEvent(XmlReader reader) : base()
         {
-            while (reader.Read())
+            bool read = reader.Read();
+            while (read)
             {
                 switch (reader.NodeType)
                 {
                     case XmlNodeType.Element: // The node is an element.
                         Console.WriteLine("Start Element {0}", reader.Name);
-                        // ReadElementContentAsString moves the reader past the element, so the
-                        // next Read skips a node; an element right after it may be missed.
+                        // ReadElementContentAsString moves the reader past the element onto the
+                        // next node, so after a field the loop goes on from there without a Read.
                         switch (reader.Name)
                         {
                             case "createTime":
@@ -297,13 +298,16 @@ namespace GALNONIX.TMPropagator.OnBoardEvents
                             case "distributionFlag":
                                 distributionFlag = reader.ReadElementContentAsBoolean();
                                 break;
+                            default:
+                                read = reader.Read();
+                                break;
                         }
-                        break;
+                        continue;
                     case XmlNodeType.Text:
                     case XmlNodeType.EndElement:
                         break;
                 }
-
+                read = reader.Read();
             }
         }
 #endregion
