@@ -264,35 +264,45 @@ namespace Satmon.Tests
                     return false;
                 var pages = (Dictionary<Form, GALNONIX.Satmon.CoreLib.DisplayPageBase>)typeof(MainForm)
                     .GetField("mPages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
-                var margins = new Rectangle(50, 50, 700, 1000);
-                using (var sheet = new Bitmap(800, 1100))
-                using (var g = Graphics.FromImage(sheet))
-                {
-                    g.Clear(Color.White);
-                    pages[page].OnPrintPage(main, new System.Drawing.Printing.PrintPageEventArgs(g, margins, new Rectangle(0, 0, 800, 1100), null));
-
-                    // The frame's left edge spans the page's 8 rows; row 7 of the document is empty.
-                    var area = GALNONIX.Satmon.CoreLib.DisplayPageBase.CalcPrintArea(new System.Drawing.Printing.PrintPageEventArgs(g, margins, margins, null));
-                    int left = (int)area.Left, top = (int)area.Top;
-                    int bottom = top;
-                    while (sheet.GetPixel(left, bottom + 1).ToArgb() == Color.Black.ToArgb())
-                        bottom++;
-                    int right = left;
-                    while (sheet.GetPixel(right + 1, top).ToArgb() == Color.Black.ToArgb())
-                        right++;
-                    double rowHeight = (bottom - top) / 8.0;
-                    Assert.True(rowHeight > 5);
-                    for (int row = 0; row < 8; row++)
-                    {
-                        bool ink = false;
-                        for (int y = (int)(top + row * rowHeight) + 2; y < (int)(top + (row + 1) * rowHeight) - 1 && !ink; y++)
-                            for (int x = left + 2; x < right - 1 && !ink; x++)
-                                ink = sheet.GetPixel(x, y).ToArgb() != Color.White.ToArgb();
-                        Assert.True(ink == (row != 6), "row " + (row + 1));
-                    }
-                }
+                AssertPrintedRows(pages[page]);
+                // Scrolled down in a smaller window, the page prints the same rows.
+                page.ClientSize = new Size(page.ClientSize.Width, page.ClientSize.Height / 2);
+                ((ScrollableControl)page.Controls[0]).AutoScrollPosition = new Point(0, page.ClientSize.Height);
+                Assert.True(((ScrollableControl)page.Controls[0]).AutoScrollPosition.Y < 0);
+                AssertPrintedRows(pages[page]);
                 return true;
             });
+        }
+
+        private static void AssertPrintedRows(GALNONIX.Satmon.CoreLib.DisplayPageBase page)
+        {
+            var margins = new Rectangle(50, 50, 700, 1000);
+            using (var sheet = new Bitmap(800, 1100))
+            using (var g = Graphics.FromImage(sheet))
+            {
+                g.Clear(Color.White);
+                page.OnPrintPage(page, new System.Drawing.Printing.PrintPageEventArgs(g, margins, new Rectangle(0, 0, 800, 1100), null));
+
+                // The frame's left edge spans the page's 8 rows; row 7 of the document is empty.
+                var area = GALNONIX.Satmon.CoreLib.DisplayPageBase.CalcPrintArea(new System.Drawing.Printing.PrintPageEventArgs(g, margins, margins, null));
+                int left = (int)area.Left, top = (int)area.Top;
+                int bottom = top;
+                while (sheet.GetPixel(left, bottom + 1).ToArgb() == Color.Black.ToArgb())
+                    bottom++;
+                int right = left;
+                while (sheet.GetPixel(right + 1, top).ToArgb() == Color.Black.ToArgb())
+                    right++;
+                double rowHeight = (bottom - top) / 8.0;
+                Assert.True(rowHeight > 5);
+                for (int row = 0; row < 8; row++)
+                {
+                    bool ink = false;
+                    for (int y = (int)(top + row * rowHeight) + 2; y < (int)(top + (row + 1) * rowHeight) - 1 && !ink; y++)
+                        for (int x = left + 2; x < right - 1 && !ink; x++)
+                            ink = sheet.GetPixel(x, y).ToArgb() != Color.White.ToArgb();
+                    Assert.True(ink == (row != 6), "row " + (row + 1));
+                }
+            }
         }
 
         /// <summary>

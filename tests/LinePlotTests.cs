@@ -197,13 +197,29 @@ namespace Satmon.Tests
                 Assert.False(Ui.Named<CheckBox>(plot, "chkAutoscroll").Checked);
                 Assert.Equal(new[] { false }, requests);
 
-                // A drag shorter than 10 pixels is a click and leaves the range as it is.
+                // A drag shorter than 10 pixels is a click and leaves the range as it is; the plot
+                // area repaints again.
                 Mouse(ts, "OnMouseDown", 50);
                 Mouse(ts, "OnMouseMove", 55);
                 Mouse(ts, "OnMouseUp", 55);
                 Assert.Equal(from, plot.StartTime);
+                Assert.False(plot.LineplotArea.SupressRepaints);
+
+                // Closing the page's window releases the plot area too.
+                plot.FindForm().Close();
+                Assert.True(plot.LineplotArea.IsDisposed);
                 return true;
             });
+        }
+
+        /// <summary>A time scale without width, as in a minimized window, draws nothing and returns.</summary>
+        [Fact]
+        public void TimeScaleWithoutWidthDrawsNothing()
+        {
+            var scale = new TimeScale { Width = 0 };
+            using (var sheet = new Bitmap(10, 10))
+            using (var g = Graphics.FromImage(sheet))
+                Assert.True(System.Threading.Tasks.Task.Run(() => scale.DrawScale(g)).Wait(10000), "DrawScale did not return");
         }
 
         private static void Mouse(Control c, string method, int x)

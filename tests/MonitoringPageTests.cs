@@ -272,6 +272,59 @@ namespace Satmon.Tests
             });
         }
 
+        /// <summary>A monitoring update as the data source applies it from the server's frame.</summary>
+        private static void Update(MainForm main, DataMessageType type, string id, Action<BinaryWriter> write)
+        {
+            using (var reader = new BinaryReader(new MemoryStream(LibraryHelpers.Write(write))))
+                ((ORSFDataSource)main.DefaultDataSource).MonitoringData.OnDataUpdate(type, id, reader);
+        }
+
+        /// <summary>The gateway GW_T with three log lines and those streams, and the server SV_T with three clients.</summary>
+        private static void UpdateGatewayAndServer(MainForm main, params string[] streams)
+        {
+            var gateway = new GatewayData { LogEntries = Enumerable.Range(0, 3).Select(i => new LogEntry { Message = "line " + i }).ToList() };
+            foreach (string stream in streams)
+                gateway.AddStreamHandler(stream, new TelemetryStreamHandlerData { Type = StreamType.Telemetry });
+            Update(main, DataMessageType.GatewayMonitoringData, "GW_T", gateway.Serialize);
+            var server = LibraryHelpers.Fill(new ServerData());
+            server.Clients = Enumerable.Range(0, 3).Select(i => LibraryHelpers.Fill(new ClientData())).ToList();
+            server.LogEntries = new List<LogEntry>();
+            Update(main, DataMessageType.ServerMonitoringData, "SV_T", server.Serialize);
+        }
+
+        /// <summary>
+        /// Pages opened before their gateway or server is known fill in once it is; a stream that joins
+        /// its gateway later joins the home tree.
+        /// </summary>
+        [Fact]
+        public void PagesOpenedBeforeTheirDataFillInAndLaterStreamsJoinTheTree()
+        {
+            int phase = 0;
+            RunOnTree((main, tree) =>
+            {
+                switch (phase)
+                {
+                    case 0:
+                        main.LoadDoc(new Uri(main.DefaultPageBaseURL, "StreamMonitoring.xml?gatewayName=GW_T&streamName=LATE"));
+                        main.LoadDoc(new Uri(main.DefaultPageBaseURL, "Log.xml?gatewayName=GW_T"));
+                        main.LoadDoc(new Uri(main.DefaultPageBaseURL, "Clients.xml?serverName=SV_T"));
+                        UpdateGatewayAndServer(main);
+                        phase = 1;
+                        return false;
+                    case 1:
+                        if (Ui.Find<DataGridView>(Ui.Window(main, "GW_T log entries")).Rows.Count != 3
+                            || Ui.Find<DataGridView>(Ui.Window(main, "SV_T clients")).Rows.Count != 3 || !tree.Nodes[0].Nodes.ContainsKey("GW_T"))
+                            return false;
+                        UpdateGatewayAndServer(main, "LATE");
+                        phase = 2;
+                        return false;
+                    default:
+                        var stream = Ui.Find<PropertyGrid>(Ui.Window(main, "Stream: LATE, Gateway: GW_T")).SelectedObject;
+                        return stream != null && Node(tree, "Gateways", "GW_T", "Streams").Nodes.ContainsKey("LATE");
+                }
+            });
+        }
+
         [Fact]
         public void GatewayOverviewOfAnUnknownGatewayStaysEmpty()
         {

@@ -70,9 +70,8 @@ namespace GALNONIX.TMPropagator
             lock (md)
             {
                 var server = md.GetServerData(serverName);
-                // Returning inside the lock releases it but skips the restart, so refresh stops
-                // for an unknown server.
-                if (server == null) return;
+                // An unknown server shows nothing yet; the refresh goes on until it is known.
+                if (server == null) { _timer.Start(); return; }
                 // The clients are copied to an array under the lock so binding does not see
                 // concurrent changes.
                 clients = server.Clients.ToArray();
@@ -84,7 +83,8 @@ namespace GALNONIX.TMPropagator
             int v_pos = this.dgvClients.FirstDisplayedScrollingRowIndex;
 
             this.dgvClients.DataSource = clients;
-            if (v_pos >= 0) this.dgvClients.FirstDisplayedScrollingRowIndex = v_pos;
+            // A shorter list keeps its last row in view.
+            if (v_pos >= 0 && this.dgvClients.RowCount > 0) this.dgvClients.FirstDisplayedScrollingRowIndex = Math.Min(v_pos, this.dgvClients.RowCount - 1);
             this.dgvClients.HorizontalScrollingOffset = h_pos;
             this.dgvClients.ClearSelection(); // was the same row as the last time
 

@@ -862,8 +862,8 @@ namespace GALNONIX.TMPropagator
 				return;
 			}
 
-			// Repaints are held off for the whole drag and released only after the new range is
-			// applied.
+			// Repaints are held off for the whole drag and released when it ends: after a click, or
+			// after the new range is applied.
 			LPA.SupressRepaints = true;
 			if(mXDragging) //If we were dragging
 			{
@@ -873,6 +873,7 @@ namespace GALNONIX.TMPropagator
 				if(Math.Abs(mEndXDrag - mStartXDrag) < 10)
 				{
 					//If the user just clicks without dragging
+					LPA.SupressRepaints = false;
 					LPA.Invalidate(); //Repaint with highlight turned off
 				}
 				else

@@ -709,6 +709,8 @@ namespace GALNONIX.TMPropagator
                     if (pl.Param != null)
                     {
                         GALNONIX.Satmon.CoreLib.HistoryResponse data = pl.Param.GetHistory(tRange);
+                        // A response without blocks gives no values, as in DrawPlotLines.
+                        if (data.Blocks == null) continue;
                         foreach (ParamHistoryBlock block in data.Blocks)
                         {
                             for (int i = 0; i < block.Count; i++)
@@ -802,6 +804,7 @@ namespace GALNONIX.TMPropagator
 				this.mBackBmp.Dispose();	
 				this.mBackBmp=null;
 			}
+			base.Dispose(disposing);
 		}
 	
 		/// <summary>

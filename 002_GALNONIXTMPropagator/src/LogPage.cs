@@ -113,8 +113,9 @@ namespace GALNONIX.TMPropagator
             int h_pos = dgv.HorizontalScrollingOffset;
             int v_pos = dgv.FirstDisplayedScrollingRowIndex;
             dgv.DataSource = logEntries;
-            // A value of -1 means no rows were shown, and assigning it would throw.
-            if (v_pos >= 0) dgv.FirstDisplayedScrollingRowIndex = v_pos;
+            // A value of -1 means no rows were shown, and assigning it would throw; a shorter list
+            // keeps its last row in view.
+            if (v_pos >= 0 && dgv.RowCount > 0) dgv.FirstDisplayedScrollingRowIndex = Math.Min(v_pos, dgv.RowCount - 1);
             dgv.HorizontalScrollingOffset = h_pos;
             dgv.ClearSelection(); // was the same row as the last time
 
@@ -147,6 +148,8 @@ namespace GALNONIX.TMPropagator
         {
             if (disposing)
             {
+                // The timer may be null if no source document was ever set.
+                _timer?.Stop();
             }
             base.Dispose(disposing);
         }

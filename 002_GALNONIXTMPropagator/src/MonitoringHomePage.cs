@@ -114,12 +114,12 @@ namespace GALNONIX.TMPropagator
 			MonitoringData monitoringData = (DataSource as ORSFDataSource).MonitoringData;
 			foreach (GatewayData gatewayData in monitoringData.Gateways)
 			{
-				// A gateway's subtree is built only the first time its name appears; endpoints or
-				// streams that show up on later ticks are not added, unlike server entities, which
-				// are re-checked every tick.
-				if (_gatewaysNode.Nodes.Find(gatewayData.name, false).Length == 0)  // Not already present
+				// A gateway's subtree is built the first time its name appears; its endpoints and
+				// streams are re-checked every tick, like server entities, so later ones are added.
+				TreeNode gatewayNode = _gatewaysNode.Nodes.Find(gatewayData.name, false).FirstOrDefault<TreeNode>();
+				if (gatewayNode == null)  // Not already present
 				{
-					TreeNode gatewayNode = _gatewaysNode.Nodes.Add(gatewayData.name, gatewayData.name);
+					gatewayNode = _gatewaysNode.Nodes.Add(gatewayData.name, gatewayData.name);
 					TreeNode gwMonNode = gatewayNode.Nodes.Add("Overview", "Overview");
 					gwMonNode.Tag = "GatewayMonitoring.xml?name=" + gatewayData.name;
 					gwMonNode.ImageIndex = _leanProcImageIndex;
@@ -135,49 +135,52 @@ namespace GALNONIX.TMPropagator
 					memPlotNode.ImageIndex = _linePlotImageIndex;
 					memPlotNode.SelectedImageIndex = _linePlotImageIndex;
 
-					TreeNode seNode = gatewayNode.Nodes.Add("Server Endpoints", "Server Endpoints");
-					foreach (ServerEndpointData seData in gatewayData.ServerEndpoints)
-					{
-						// Find matches on the node key, which is the endpoint Id here, so an Id
-						// repeated within one gateway gives a single node.
-						TreeNode child = seNode.Nodes.Find(seData.Id, false).FirstOrDefault<TreeNode>();
-						if (child == null)
-						{
-							child = seNode.Nodes.Add(seData.Id, seData.Id);
-							TreeNode currentNode = child.Nodes.Add("Message rate");
-							currentNode.Tag = "InstantLinePlot_" + "tmprop/gateways/" + gatewayData.name + "/serverendpoints/" + seData.Id + "/MessageRate";
-							currentNode.ImageIndex                = _linePlotImageIndex;
-							currentNode.SelectedImageIndex        = _linePlotImageIndex;
-							currentNode                           = child.Nodes.Add("Current queue size");
-							currentNode.Tag                       = "InstantLinePlot_" + "tmprop/gateways/" + gatewayData.name + "/serverendpoints/" + seData.Id + "/CurrentQueueSize";
-							currentNode.ImageIndex                = _linePlotImageIndex;
-							currentNode.SelectedImageIndex        = _linePlotImageIndex;
-						}
-					}
-
-					TreeNode stNode = gatewayNode.Nodes.Add("Streams", "Streams");
-					foreach (string hdName in gatewayData.GetStreamHandlerNames())
-					{
-						TreeNode child = stNode.Nodes.Find(hdName, false).FirstOrDefault<TreeNode>();
-						if (child == null)
-						{
-							child = stNode.Nodes.Add(hdName, hdName);
-							TreeNode currentNode = child.Nodes.Add("Overview", "Overview");
-							currentNode.Tag = "StreamMonitoring.xml?gatewayName=" + gatewayData.name + "&streamName=" + hdName;
-							currentNode.ImageIndex = _leanProcImageIndex;
-							currentNode.SelectedImageIndex = _leanProcImageIndex;
-							// The key gets "_Plot" so it cannot collide with the stream name used
-							// as the parent's key when searching by key.
-							currentNode = child.Nodes.Add(hdName+"_Plot", "Message rate");
-							currentNode.Tag = "InstantLinePlot_" + "tmprop/gateways/" + gatewayData.name + "/streamhandlers/" + hdName + "/MessageRate";
-							currentNode.ImageIndex = _linePlotImageIndex;
-							currentNode.SelectedImageIndex = _linePlotImageIndex;
-						}
-					}
-
-					
+					gatewayNode.Nodes.Add("Server Endpoints", "Server Endpoints");
+					gatewayNode.Nodes.Add("Streams", "Streams");
 					TreeNode logNode = gatewayNode.Nodes.Add("Log", "Log");
 					logNode.Tag = "Log.xml?gatewayName=" + gatewayData.name;
+				}
+
+				// Every gateway node gets these children when it is created, so First() finds
+				// them on every tick.
+				TreeNode seNode = gatewayNode.Nodes.Find("Server Endpoints", false).First();
+				foreach (ServerEndpointData seData in gatewayData.ServerEndpoints)
+				{
+					// Find matches on the node key, which is the endpoint Id here, so an Id
+					// repeated within one gateway gives a single node.
+					TreeNode child = seNode.Nodes.Find(seData.Id, false).FirstOrDefault<TreeNode>();
+					if (child == null)
+					{
+						child = seNode.Nodes.Add(seData.Id, seData.Id);
+						TreeNode currentNode = child.Nodes.Add("Message rate");
+						currentNode.Tag = "InstantLinePlot_" + "tmprop/gateways/" + gatewayData.name + "/serverendpoints/" + seData.Id + "/MessageRate";
+						currentNode.ImageIndex                = _linePlotImageIndex;
+						currentNode.SelectedImageIndex        = _linePlotImageIndex;
+						currentNode                           = child.Nodes.Add("Current queue size");
+						currentNode.Tag                       = "InstantLinePlot_" + "tmprop/gateways/" + gatewayData.name + "/serverendpoints/" + seData.Id + "/CurrentQueueSize";
+						currentNode.ImageIndex                = _linePlotImageIndex;
+						currentNode.SelectedImageIndex        = _linePlotImageIndex;
+					}
+				}
+
+				TreeNode stNode = gatewayNode.Nodes.Find("Streams", false).First();
+				foreach (string hdName in gatewayData.GetStreamHandlerNames())
+				{
+					TreeNode child = stNode.Nodes.Find(hdName, false).FirstOrDefault<TreeNode>();
+					if (child == null)
+					{
+						child = stNode.Nodes.Add(hdName, hdName);
+						TreeNode currentNode = child.Nodes.Add("Overview", "Overview");
+						currentNode.Tag = "StreamMonitoring.xml?gatewayName=" + gatewayData.name + "&streamName=" + hdName;
+						currentNode.ImageIndex = _leanProcImageIndex;
+						currentNode.SelectedImageIndex = _leanProcImageIndex;
+						// The key gets "_Plot" so it cannot collide with the stream name used
+						// as the parent's key when searching by key.
+						currentNode = child.Nodes.Add(hdName+"_Plot", "Message rate");
+						currentNode.Tag = "InstantLinePlot_" + "tmprop/gateways/" + gatewayData.name + "/streamhandlers/" + hdName + "/MessageRate";
+						currentNode.ImageIndex = _linePlotImageIndex;
+						currentNode.SelectedImageIndex = _linePlotImageIndex;
+					}
 				}
 			}
 			foreach (string serverName in monitoringData.ServerNames)
@@ -290,6 +293,13 @@ namespace GALNONIX.TMPropagator
 		{
 			mPanel.SuspendLayout();
 			mPanel.ResumeLayout();
+		}
+
+		public override void OnClosing()
+		{
+			base.OnClosing();
+			// Without stopping, ticks would keep filling the tree after the page closes.
+			_timer.Stop();
 		}
 
 

@@ -1078,12 +1078,14 @@ namespace GALNONIX.TMPropagator
             int msgSizeType = 0;
 
             mNetworkStream = new NetworkStream(mDataSocket, FileAccess.Read, false);
-            mNetworkReader = new BinaryReader(mNetworkStream);
+            // Each receive task keeps its own reader, so a task still ending after a logout never
+            // reads from the socket of the next login.
+            BinaryReader reader = mNetworkReader = new BinaryReader(mNetworkStream);
             while (true)
             {
                 try
                 {
-                    b = mNetworkReader.ReadByte();
+                    b = reader.ReadByte();
                     // The first byte packs the size-field width in its top three bits and the
                     // message type in its low five bits. For example, 0x45 gives msgSizeType 2 (a
                     // two-byte length follows) and type 5.
@@ -1095,15 +1097,15 @@ namespace GALNONIX.TMPropagator
                         // field, so the body is msgSize minus 2, 3 or 5. Any other width leaves
                         // msgSize and bodySize as they were from the previous frame.
                         case 1:
-                            msgSize = mNetworkReader.ReadByte();
+                            msgSize = reader.ReadByte();
                             bodySize = msgSize - 2;
                             break;
                         case 2:
-                            msgSize = Convert.ToInt32(mNetworkReader.ReadUInt16());
+                            msgSize = Convert.ToInt32(reader.ReadUInt16());
                             bodySize = msgSize - 3;
                             break;
                         case 4:
-                            msgSize = mNetworkReader.ReadInt32();
+                            msgSize = reader.ReadInt32();
                             bodySize = msgSize - 5;
                             break;
                     }
@@ -1112,7 +1114,7 @@ namespace GALNONIX.TMPropagator
                     mBytesReceived += msgSize;
                     // A negative body size throws here, and that ends the read loop and drops the
                     // connection. A stream that ends early yields a shorter body and no error.
-                    msg = ReadMessageBody(mNetworkReader, bodySize);
+                    msg = ReadMessageBody(reader, bodySize);
                 }
                 catch (Exception e)
                 {
@@ -1317,12 +1319,6 @@ namespace GALNONIX.TMPropagator
                 time = new DateTime(br.ReadInt64());
 
                 param = (EpochParam)mdicParamsByID[paramID];
-                // An unknown ID skips the rest of the item without reading its value bytes. Any
-                // items after it are then read from the wrong offset.
-                if (param == null)
-                {
-                    continue;
-                }
                 value = ReadValue(br);
                 // Special packet IDs decode their blob into a Packet, as in the other handlers.
                 if (paramID >= 0x7FFFFFFF - 2)
@@ -1337,6 +1333,12 @@ namespace GALNONIX.TMPropagator
                 }
                 catch (Exception ex2)
                 {
+                }
+                // An unknown ID's item is read to its end, values included, and then skipped, so
+                // the items after it are read from their own offsets.
+                if (param == null)
+                {
+                    continue;
                 }
 
                 ParamUpdateEventArgs ea = new ParamUpdateEventArgs(new EpochSample(time, value, rawValue, status), false);
@@ -1804,8 +1806,11 @@ namespace GALNONIX.TMPropagator
                 }
             }
 
-            // When shutting down, only the server-side logout is done and local state stays as it
-            // is.
+            // The data socket closes on every logout, so its receive task ends.
+            mDataSocket?.Close();
+
+            // When shutting down, only the server-side logout and the socket's close are done, and
+            // local state stays as it is.
             if (!shuttingDown)
             {
                 try
@@ -1907,8 +1912,10 @@ namespace GALNONIX.TMPropagator
         private void OnLastHandlerRemoved(object sender, EventArgs ea)
         {
             // GetTmPropParameter also attaches this handler, so the sender may be a TmPropParam,
-            // which derives from EpochParam.
+            // which derives from EpochParam. The server never registered it, so it has no ID to
+            // unregister.
             EpochParam param = (EpochParam)sender;
+            if (param is TmPropParam) return;
             mPendingUnregistrations.Add(param);
         }
 

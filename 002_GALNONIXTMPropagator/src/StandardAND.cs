@@ -656,8 +656,9 @@ namespace GALNONIX.TMPropagator
 
         fontX = ea.MarginBounds.Left;
         // Dividing Top by the screen row height gives back the 0-based row, because Top was set to
-        // (row - 1) * mRowHeight. Document row 3 becomes index 2.
-        int intRow = Convert.ToInt32(paramRow.NameLabel.Top / mRowHeight);
+        // (row - 1) * mRowHeight, less the panel's scroll (AutoScrollPosition.Y is 0 or negative).
+        // Document row 3 becomes index 2.
+        int intRow = Convert.ToInt32((paramRow.NameLabel.Top - mPanel.AutoScrollPosition.Y) / mRowHeight);
         fontY = pageArea.Top + fontRowHeight * intRow;
         ea.Graphics.DrawString(prntStr,
                                font,

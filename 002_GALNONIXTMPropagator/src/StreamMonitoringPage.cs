@@ -89,9 +89,8 @@ namespace GALNONIX.TMPropagator
             lock (md)
             {
                 var g_data = md.GetGatewayData(gatewayName);
-                // Returning here skips the restart, so once the gateway is not found the page
-                // stops refreshing.
-                if (g_data == null) return;
+                // An unknown gateway shows nothing yet; the refresh goes on until it is known.
+                if (g_data == null) { _timer.Start(); return; }
                 sh_data = g_data.GetStreamData(streamName);
             }
             // A missing stream leaves the previously shown object in the grid.

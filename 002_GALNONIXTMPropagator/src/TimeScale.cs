@@ -20,6 +20,9 @@ namespace GALNONIX.TMPropagator
 
         public void DrawScale(Graphics g)
         {
+            // Without a width there is no scale to draw, and the tick spacing would be zero.
+            if (this.Width <= 0) return;
+
             long ticks = 0;
             Pen largepen = null;
             Pen smallpen = null;
@@ -71,8 +74,7 @@ namespace GALNONIX.TMPropagator
             stringSize = g.MeasureString(testString, this.Font);
 
             // The major interval doubles until one label fits between two ticks, e.g. a 60 px
-            // label over 40 px spacing becomes 80 px. This loop assumes a positive spacing; a zero
-            // interval or an empty range would not end it.
+            // label over 40 px spacing becomes 80 px. The spacing is positive, since the width is.
             while (stringSize.Width >= largeTickSpacing)
             {
                 LTickInterval = LTickInterval * 2;

@@ -194,7 +194,7 @@ namespace GALNONIX.TMPropagator.StandInServer
                 LogEntries = new List<LogEntry>()
             };
 
-            foreach (var e in gwElem.Elements("ServerEndpoint"))
+            foreach (var e in gwElem.Elements("ServerEndpoint").Where(e => seconds >= ((int?)e.Attribute("from") ?? 0)))
             {
                 int rate = (int)e.Attribute("messageRate");
                 long messages = rate * seconds;
@@ -213,7 +213,7 @@ namespace GALNONIX.TMPropagator.StandInServer
                 });
             }
 
-            foreach (var e in gwElem.Elements("StreamHandler"))
+            foreach (var e in gwElem.Elements("StreamHandler").Where(e => seconds >= ((int?)e.Attribute("from") ?? 0)))
             {
                 var type = (StreamType)Enum.Parse(typeof(StreamType), (string)e.Attribute("type"));
                 string status = (string)e.Attribute("status");
