@@ -1,5 +1,10 @@
+using System;
+using System.Collections;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
+using GALNONIX.Satmon;
 using GALNONIX.TMPropagator;
 using Xunit;
 
@@ -41,17 +46,37 @@ namespace Satmon.Tests
         }
 
         [Fact]
-        public void AndTestPageOpensInItsWindow()
+        public void AndTestPageOpensInItsWindowAndIsReleasedWhenClosed()
         {
+            WeakReference page = null;
             Ui.Run(main =>
             {
-                var child = main.MdiChildren.FirstOrDefault();
-                if (child == null) return false;
+                if (page != null)
+                {
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                    GC.Collect();
+                    Assert.False(page.IsAlive);
+                    return true;
+                }
+                // The window closed is not the active one: Mono's MDI client holds its active child.
+                if (main.MdiChildren.Length < 2) return false;
+                var child = main.MdiChildren.First(c => c != main.ActiveMdiChild);
                 Assert.Equal("AND test page", child.Text);
                 Assert.Equal(400, child.ClientSize.Width);
                 Assert.Equal(300, child.ClientSize.Height);
-                return true;
-            }, "ANDTestPage.xml");
+                page = PageOf(main, child);
+                child.Close();
+                return false;
+            }, "ANDTestPage.xml", "ANDTestPage.xml");
+        }
+
+        // Out of line, so that no strong reference to the page stays on the step's stack.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference PageOf(MainForm main, Form child)
+        {
+            var pages = (IDictionary)typeof(MainForm).GetField("mPages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
+            return new WeakReference(pages[child]);
         }
     }
 }

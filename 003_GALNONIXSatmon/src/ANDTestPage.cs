@@ -22,6 +22,7 @@ namespace GALNONIX.Satmon
 
 		private int _width = 200;
 		private int _height = 200;
+		private readonly Font mFont = new Font("Lucida Console", 12);
 
 		public ANDTestPage()
 		{
@@ -40,7 +41,7 @@ namespace GALNONIX.Satmon
                 base.Panel = value;
                 mForm = mPanel.FindForm();
                 Panel.AutoScroll = true;
-                mPanel.Font = new Font("Lucida Console", 12);
+                mPanel.Font = mFont;
                 mPanel.AutoScroll = false;
                 mPanel.Resize += new EventHandler(Panel_Resize);
                 mPanel.Paint += new PaintEventHandler(Panel_Paint);
@@ -69,6 +70,9 @@ namespace GALNONIX.Satmon
 
         protected override void Dispose(bool disposing)
 		{
+			// Application.Idle is static: its handler would keep the page alive after it closes.
+			Application.Idle -= new EventHandler(IdleEv);
+			if (disposing) mFont.Dispose();
 			base.Dispose(disposing);
 		}
 
