@@ -38,7 +38,7 @@ namespace GALNONIX.TMPropagator
             // Get the server name from the URL.
             //
             string query = sourceURL.Query;
-            this.serverName = new System.Text.RegularExpressions.Regex("serverName=([^&]*)").Match(query)?.Groups[1]?.ToString();
+            this.serverName = Uri.UnescapeDataString(new System.Text.RegularExpressions.Regex("serverName=([^&]*)").Match(query)?.Groups[1]?.ToString());
             mPanel.Parent.Text = this.serverName + " clients";
 
             this.dgvClients = new DataGridView() { Left = 0, Top = 0, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
@@ -59,6 +59,7 @@ namespace GALNONIX.TMPropagator
             
             // Call once at start to populate the data.
             _timer_Tick(null, null);
+            mPanel.ResumeLayout();
         }
         void _timer_Tick(object sender, EventArgs e)
         {

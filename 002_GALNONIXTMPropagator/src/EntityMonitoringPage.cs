@@ -49,8 +49,8 @@ namespace GALNONIX.TMPropagator
             String query = sourceURL.Query;
             // This page uses "server" and "entity" as query keys, unlike the serverName keys of
             // the other pages.
-            serverName = new System.Text.RegularExpressions.Regex("server=([^&]*)").Match(query)?.Groups[1]?.ToString();
-            entityName = new System.Text.RegularExpressions.Regex("entity=([^&]*)").Match(query)?.Groups[1]?.ToString();
+            serverName = Uri.UnescapeDataString(new System.Text.RegularExpressions.Regex("server=([^&]*)").Match(query)?.Groups[1]?.ToString());
+            entityName = Uri.UnescapeDataString(new System.Text.RegularExpressions.Regex("entity=([^&]*)").Match(query)?.Groups[1]?.ToString());
 
             // Set the entity and server name on the tab page.
             mPanel.Parent.Text = "Entity: " + entityName + ", server " + serverName;
@@ -65,6 +65,7 @@ namespace GALNONIX.TMPropagator
             mPanel.Resize += mPanel_Resize;
 
             _uc.Initialize();
+            mPanel.ResumeLayout();
         }
 
         void mPanel_Resize(object sender, EventArgs e)

@@ -46,7 +46,7 @@ namespace GALNONIX.TMPropagator
             {
                 // The server name is everything after the first '='; a query with no '=' gives
                 // IndexOf -1, so the whole query including '?' is taken.
-                ServerName = query.Substring(query.IndexOf('=') + 1);
+                ServerName = Uri.UnescapeDataString(query.Substring(query.IndexOf('=') + 1));
             }
 
             _uc = new ucGatewayMonitoring() { Top = 0, Left = 0, Kernel = this.mKernel };
@@ -70,6 +70,7 @@ namespace GALNONIX.TMPropagator
             }
 
             _uc.Initialize();
+            mPanel.ResumeLayout();
         }
 
         // Handle the panel resizing to embed the custom control.

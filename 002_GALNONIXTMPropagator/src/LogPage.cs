@@ -48,12 +48,12 @@ namespace GALNONIX.TMPropagator
             String query = sourceURL.Query;
             // Server and gateway names are both read; if both are present, the gateway title wins
             // but ticks use the server.
-            _serverName = new System.Text.RegularExpressions.Regex("serverName=([^&]*)").Match(query)?.Groups[1]?.ToString();
+            _serverName = Uri.UnescapeDataString(new System.Text.RegularExpressions.Regex("serverName=([^&]*)").Match(query)?.Groups[1]?.ToString());
             if (!String.IsNullOrEmpty(_serverName)) mPanel.Parent.Text = _serverName + " log entries";
 
             // Alternatively, get the gateway name from the URL.
             //
-            _gatewayName = new System.Text.RegularExpressions.Regex("gatewayName=([^&]*)").Match(query)?.Groups[1]?.ToString();
+            _gatewayName = Uri.UnescapeDataString(new System.Text.RegularExpressions.Regex("gatewayName=([^&]*)").Match(query)?.Groups[1]?.ToString());
             if (!String.IsNullOrEmpty(_gatewayName)) mPanel.Parent.Text = _gatewayName + " log entries";
 
             dgv = new DataGridView() { Left = 0, Top = 0, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
@@ -71,6 +71,7 @@ namespace GALNONIX.TMPropagator
 
             // Call once at start to populate the data.
             _timer_Tick(null, null);
+            mPanel.ResumeLayout();
         }
 
         // Check if new information in monitoring data.

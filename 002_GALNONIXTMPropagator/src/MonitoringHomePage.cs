@@ -88,8 +88,9 @@ namespace GALNONIX.TMPropagator
 		private void _treeView_DoubleClick(object sender, EventArgs e)
 		{
 			if (_treeView.SelectedNode == null) return;
-			// Nodes without a tag, such as grouping folders, do nothing on double-click.
-			if (_treeView.SelectedNode.Tag == null) return;
+			// Nodes without a tag, such as grouping folders, and the two root folders do nothing on
+			// double-click.
+			if (_treeView.SelectedNode.Tag == null || _treeView.SelectedNode.Parent == null) return;
 			string tag = _treeView.SelectedNode.Tag as string;
 			if (tag.StartsWith("InstantLinePlot_"))
 			{
@@ -260,6 +261,7 @@ namespace GALNONIX.TMPropagator
 				{
 					var projUrl = ((IDataSource)DataSource).Project.GetProjectProperty(ProjectProperties.ProjectRoot) as Uri;
 					urlTemplate = new Uri(projUrl, "Pages/InstantLinePlot.xml");
+					if (urlTemplate.IsFile && !File.Exists(urlTemplate.LocalPath)) urlTemplate = null;
 				}
 				catch (Exception) { }
 			}

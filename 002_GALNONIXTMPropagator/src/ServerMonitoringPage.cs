@@ -32,7 +32,7 @@ namespace GALNONIX.TMPropagator
             //
             DataSource = mKernel.DefaultDataSource as ORSFDataSource;
 
-            serverName = new System.Text.RegularExpressions.Regex("serverName=([^&]*)").Match(sourceURL.Query).Groups[1].ToString();
+            serverName = Uri.UnescapeDataString(new System.Text.RegularExpressions.Regex("serverName=([^&]*)").Match(sourceURL.Query).Groups[1].ToString());
 
             mPanel.Parent.Text = "Server: " + serverName;
 

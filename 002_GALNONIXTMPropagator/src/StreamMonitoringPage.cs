@@ -45,8 +45,8 @@ namespace GALNONIX.TMPropagator
             String query = sourceURL.Query;
             // A missing parameter gives an unsuccessful match whose group 1 is an empty string, so
             // the name becomes empty, not null.
-            gatewayName = new System.Text.RegularExpressions.Regex("gatewayName=([^&]*)").Match(query)?.Groups[1]?.ToString();
-            streamName = new System.Text.RegularExpressions.Regex("streamName=([^&]*)").Match(query)?.Groups[1]?.ToString();
+            gatewayName = Uri.UnescapeDataString(new System.Text.RegularExpressions.Regex("gatewayName=([^&]*)").Match(query)?.Groups[1]?.ToString());
+            streamName = Uri.UnescapeDataString(new System.Text.RegularExpressions.Regex("streamName=([^&]*)").Match(query)?.Groups[1]?.ToString());
 
             // Set the stream and gateway name on the tab page.
             //
@@ -63,6 +63,7 @@ namespace GALNONIX.TMPropagator
 
             // Call once at start to populate the data.
             _timer_Tick(null, null);
+            mPanel.ResumeLayout();
         }
 
         void mPanel_Resize(object sender, EventArgs e)
