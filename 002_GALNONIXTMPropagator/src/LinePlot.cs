@@ -641,7 +641,9 @@ namespace GALNONIX.TMPropagator
 						pl.PlotlineDef.Param.Update -= new UpdateEventHandler( lpl.OnValueUpdated );
 						pl.PlotlineDef.Param.HistoryUpdate -= new HistoryUpdateEventHandler(pl.onHistoryUpdate);
 					}
-						
+					lpl.ValueEntered -= new LinePlotLegend.ValueEnteredEventHandler(OnLegendMouseEnter);
+					lpl.ValueLeft -= new LinePlotLegend.ValueLeftEventHandler(OnLegendMouseLeave);
+					lpl.Dispose();
 
 					// Leave the loop at once. The legend was removed from the collection being
 					// enumerated, and continuing would throw.
@@ -1651,10 +1653,11 @@ namespace GALNONIX.TMPropagator
 				if(value == LPA.AutoYScale)
 					return;
 
+				// The plot area takes the value first, so the checkbox's handler, which sets this
+				// property again, finds no change.
+				LPA.AutoYScale = value;
 				this.chkAutoYScale.Checked = value;
 
-
-				LPA.AutoYScale = value;
 				LPA.RepaintBmp();
 
 				// Manual y-axis buttons are disabled while autoscaling, because the plot area

@@ -52,6 +52,8 @@ namespace GALNONIX.TMPropagator
         {
             if (disposing)
             {
+                // Unhooks DefChanged, so a definition that lives on no longer calls this legend.
+                mDef = null;
                 if (!(components == null))
                 {
                     components.Dispose();
@@ -285,7 +287,8 @@ namespace GALNONIX.TMPropagator
             iy = Y - Convert.ToInt32(mDef.PointSymbolWidth / 2.0);
             if (PSymbol == PointSymbol.Point)
             {
-                g.FillEllipse(new System.Drawing.SolidBrush(LColor), ix, iy, mDef.PointSymbolWidth, mDef.PointSymbolWidth);
+                using (System.Drawing.SolidBrush br = new System.Drawing.SolidBrush(LColor))
+                    g.FillEllipse(br, ix, iy, mDef.PointSymbolWidth, mDef.PointSymbolWidth);
             }
             else
             {

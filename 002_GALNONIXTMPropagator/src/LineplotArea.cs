@@ -115,7 +115,7 @@ namespace GALNONIX.TMPropagator
                     if (InfoVisibilityChanged != null) InfoVisibilityChanged.Invoke(sender, true);
 
                     mPnlInfo.Show();
-					mVerticalCrossHair.Top=this.Top;
+					mVerticalCrossHair.Top=0;
 					mVerticalCrossHair.Height=this.Height;
 					mVerticalCrossHair.Left=e.X;
 					mVerticalCrossHair.Visible=true;
@@ -559,7 +559,7 @@ namespace GALNONIX.TMPropagator
                                 // A plain pixel is set directly in the back bitmap, so the point
                                 // appears even when g draws somewhere else. The bounds test keeps
                                 // SetPixel from throwing on off-screen points.
-                                if (mBackBmp != null && P0x >= 0 && P0x < mBackBmp.Width && P0y > 0 && P0y < mBackBmp.Height)
+                                if (mBackBmp != null && P0x >= 0 && P0x < mBackBmp.Width && P0y >= 0 && P0y < mBackBmp.Height)
                                 {
                                     mBackBmp.SetPixel(P0x, P0y, LineColor);
                                 }

@@ -136,6 +136,7 @@ namespace GALNONIX.TMPropagator
             largepen.Dispose();
             smallpen.Dispose();
             textBrush.Dispose();
+            drawFormat.Dispose();
         }
         #endregion
 
