@@ -747,6 +747,11 @@ namespace GALNONIX.TMPropagator
                 }
             }
 
+            // The channels of the servers not chosen are closed at once.
+            foreach (var tpl in serverClientCounts)
+                if (tpl.Item1 != null && tpl.Item1 != clientManager)
+                    ((ICommunicationObject)tpl.Item1).Abort();
+
             if (clientManager == null)
             {
                 foreach (var tpl in serverClientCounts)
@@ -838,6 +843,7 @@ namespace GALNONIX.TMPropagator
             }
             else
                 res = LoginResult.Cancel;
+            dlg.Dispose();
 
             SetMessageFromLoginResult(res);
 
@@ -922,14 +928,15 @@ namespace GALNONIX.TMPropagator
                 if (os.StartsWith("Microsoft "))
                     os = os.Substring(10);
 
-                // Any exception leaves res as UnknownError, and the code below then treats the
-                // login as failed.
+                // An exception in the call is a network failure, and the code below then treats
+                // the login as failed.
                 res = _server.Login(usernameash, pwhash, entity, mServerDef.Host, os);
                 noNetworkFailure = true;
             }
             catch (Exception e)
             {
             }
+            if (!noNetworkFailure) res = LoginResult.NetworkError;
 
             if (res == LoginResult.Ok)
             {
@@ -953,6 +960,9 @@ namespace GALNONIX.TMPropagator
                 }
                 catch (Exception ex)
                 {
+                    mDataSocket.Close();
+                    (_server as ICommunicationObject)?.Abort();
+                    _server = null;
                     return LoginResult.DataConnectionFailure;
                 }
 
@@ -998,6 +1008,7 @@ namespace GALNONIX.TMPropagator
             }
             else
             {
+                (_server as ICommunicationObject)?.Abort();
                 _server = null;
                 mLoggedIn.UpdateSample(new Sample(false));
             }
@@ -1815,6 +1826,7 @@ namespace GALNONIX.TMPropagator
             {
                 try
                 {
+                    (_server as ICommunicationObject)?.Abort();
                     _server = null;
                     mUserName.UpdateSample(new Sample(string.Empty));
                     ChangeEntity(string.Empty);

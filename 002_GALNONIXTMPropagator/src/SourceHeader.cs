@@ -309,7 +309,15 @@ namespace GALNONIX.TMPropagator
          if (!mDisposed)
          {
             if (mDataSource != null)
+            {
                mDataSource.Logout(true);
+               // The data source and its parameters outlive the page: its handlers are removed.
+               mDataSource.GetParameter(@"src/LoggedIn").Update -= OnLoginChange;
+               mDataSource.GetParameter(@"src/MaxParamCountExceeded").Update -= OnMaxParamCountExceededChange;
+               mDataSource.GetParameter(@"src/LastMessage").Update -= OnLastMsgChange;
+               mDataSource.GetParameter(@"src/PlaybackSpeed").Update -= OnSpeedChange;
+               mDataSource = null;
+            }
          }
          mDisposed = true;
          base.Dispose();
