@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -323,7 +324,7 @@ namespace GALNONIX.TMPropagator
 
                         // FormattedValue carries the display text, so times and E/D flags match
                         // the grid rather than the raw values.
-                        sb.Append(string.Format("<td style='background-color:{0}'>{1}</td>", sBackgroundColour, cell.FormattedValue));
+                        sb.Append(string.Format("<td style='background-color:{0}'>{1}</td>", sBackgroundColour, WebUtility.HtmlEncode(Convert.ToString(cell.FormattedValue))));
                     }
                 }
                 else if (rowObject is OnBoardEvents.Parameter)
@@ -333,13 +334,13 @@ namespace GALNONIX.TMPropagator
 
                     // The leading empty cell puts parameter fields under the second column,
                     // echoing the indented on-screen layout.
-                    sb.Append("<td></td><td style='background-color:" + sBackgroundColour + "'>" + p.name + "</td>");
-                    sb.Append("<td style='background-color:" + sBackgroundColour + "'>" + p.description + "</td>");
-                    sb.Append("<td style='background-color:" + sBackgroundColour + "'>" + p.value + "</td>");
+                    sb.Append("<td></td><td style='background-color:" + sBackgroundColour + "'>" + WebUtility.HtmlEncode(p.name) + "</td>");
+                    sb.Append("<td style='background-color:" + sBackgroundColour + "'>" + WebUtility.HtmlEncode(p.description) + "</td>");
+                    sb.Append("<td style='background-color:" + sBackgroundColour + "'>" + WebUtility.HtmlEncode(p.value) + "</td>");
                     // The clipboard order is value then radix, while the display draws radix
                     // before value.
-                    sb.Append("<td style='background-color:" + sBackgroundColour + "'>" + p.radix + "</td>");
-                    sb.Append("<td style='background-color:" + sBackgroundColour + "'>" + p.unit + "</td>");
+                    sb.Append("<td style='background-color:" + sBackgroundColour + "'>" + WebUtility.HtmlEncode(p.radix) + "</td>");
+                    sb.Append("<td style='background-color:" + sBackgroundColour + "'>" + WebUtility.HtmlEncode(p.unit) + "</td>");
                 }
                 else
                     sb.Append(GetHtmlForNonauthorizedObject(rowObject, "event"));

@@ -350,8 +350,9 @@ namespace GALNONIX.TMPropagator
       info.Title = root.GetAttribute("title");
       foreach (XmlNode child in root.GetElementsByTagName("Point"))
       {
-        // Every Point element is indexed, including ones with blank names that SetSourceDoc skips.
-        info.AddParameter(ds, child.Attributes["name"].Value);
+        // Every Point element is indexed, including ones with blank or missing names that
+        // SetSourceDoc skips.
+        info.AddParameter(ds, ((XmlElement)child).GetAttribute("name"));
       }
     }
     #endregion
@@ -670,8 +671,8 @@ namespace GALNONIX.TMPropagator
         prntStr = paramRow.ValueLabel.Text;
         format.Alignment = StringAlignment.Far;
         // With far alignment the x position is the right edge, so the value ends one cell before
-        // the status column.
-        fontX = pageArea.Left + fontColWidth * (mPointNameWidth + mPointValueWidth - 1);
+        // the status column. Each field starts one gap cell after the previous one, as on screen.
+        fontX = pageArea.Left + fontColWidth * (mPointNameWidth + 1 + mPointValueWidth);
         ea.Graphics.DrawString(prntStr,
                                font,
                                brush,
@@ -681,7 +682,7 @@ namespace GALNONIX.TMPropagator
 
         prntStr = paramRow.StatusLabel.Text;
         format.Alignment = StringAlignment.Near;
-        fontX = pageArea.Left + fontColWidth * (mPointNameWidth + mPointValueWidth);
+        fontX = pageArea.Left + fontColWidth * (mPointNameWidth + mPointValueWidth + 2);
         ea.Graphics.DrawString(prntStr,
                                font,
                                brush,
@@ -691,7 +692,7 @@ namespace GALNONIX.TMPropagator
 
         prntStr = paramRow.UnitsLabel.Text;
         fontX = pageArea.Left + fontColWidth *
-          (mPointNameWidth + mPointValueWidth + mPointStatusWidth);
+          (mPointNameWidth + mPointValueWidth + mPointStatusWidth + 3);
         ea.Graphics.DrawString(prntStr,
                                font,
                                brush,
@@ -701,13 +702,14 @@ namespace GALNONIX.TMPropagator
 
         prntStr = paramRow.DescLabel.Text;
         fontX = pageArea.Left + fontColWidth *
-                (mPointNameWidth + mPointValueWidth + mPointStatusWidth + mPointUnitWidth);
+                (mPointNameWidth + mPointValueWidth + mPointStatusWidth + mPointUnitWidth + 4);
         ea.Graphics.DrawString(prntStr,
                                font,
                                brush,
                                fontX,
                                fontY,
                                format);
+        brush.Dispose();
       }
       font.Dispose();
     }

@@ -95,18 +95,20 @@ namespace GALNONIX.TMPropagator
                 if (edSvc != null)
                 {
                     // Display the editor dialog
-                    frmStringMappingTableEditor fEditor = new frmStringMappingTableEditor();
-                    // A null value is passed through as a null table; the form must cope with that
-                    // case.
-                    fEditor.Table = (StringMappingTable)value;
-                  
-                    if (edSvc.ShowDialog(fEditor) == DialogResult.OK)
+                    using (frmStringMappingTableEditor fEditor = new frmStringMappingTableEditor())
                     {
-                        // The form's Table is returned, which may be a different instance from the
-                        // one passed in, so the grid sees a changed value.
-                        return fEditor.Table;
+                        // A null value is passed through as a null table; the form must cope with that
+                        // case.
+                        fEditor.Table = (StringMappingTable)value;
+
+                        if (edSvc.ShowDialog(fEditor) == DialogResult.OK)
+                        {
+                            // The form's Table is returned, which may be a different instance from the
+                            // one passed in, so the grid sees a changed value.
+                            return fEditor.Table;
+                        }
+                        else return value;
                     }
-                    else return value;
                 }
                 return value;
             }

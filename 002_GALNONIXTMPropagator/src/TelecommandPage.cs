@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
@@ -149,8 +150,8 @@ namespace GALNONIX.TMPropagator
 
             // Get the position of the spaces in the verification column header. We use these to position the VERIFIED message
             int col = 0;
-            // The list is appended to and never cleared, so a second load adds duplicate
-            // positions.
+            // The list is rebuilt on every load, like the colour defaults above.
+            _verificationStateSpacePositions.Clear();
             foreach (char c in _verificationColumnHeader.ToCharArray())
             {
                 // Positions are recorded against the full header. Inserting them in ascending
@@ -509,7 +510,7 @@ namespace GALNONIX.TMPropagator
         protected override string CreateClipboardText(DataGridView dgv)
         {
             StringBuilder sbHtml = new StringBuilder();
-            // Header and cell text are inserted into the HTML without escaping.
+            // Cell and parameter texts are HTML-encoded; the headers are the page's own column names.
             sbHtml.AppendLine("<html><body><table border='1'>");
 
             // Generate the header
@@ -541,7 +542,7 @@ namespace GALNONIX.TMPropagator
                             // colour override applies here as well.
                             bgcol = ColorToHexString(GetStatusBackgroundColor((Telecommand)rowObj));
                         }
-                        sbHtml.Append(string.Format("<td style='background-color:{0}'>{1}</td>", bgcol, cell.FormattedValue));
+                        sbHtml.Append(string.Format("<td style='background-color:{0}'>{1}</td>", bgcol, WebUtility.HtmlEncode(Convert.ToString(cell.FormattedValue))));
                     }
                 }
                 else if (rowObj is Parameter)
@@ -550,12 +551,12 @@ namespace GALNONIX.TMPropagator
                     bgcol = ColorToHexString(_scrollingTableControl.ParameterBackgroundColour);
                     // The empty first cell offsets parameter values by one column, mirroring the
                     // indent on screen.
-                    sbHtml.Append("<td></td><td style='background-color:" + bgcol + "'>" + parm.name + "</td>");
-                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + parm.description + "</td>");
-                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + parm.value + "</td>");
-                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + parm.presentation + "</td>");
-                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + parm.radix + "</td>");
-                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + parm.unit + "</td>");
+                    sbHtml.Append("<td></td><td style='background-color:" + bgcol + "'>" + WebUtility.HtmlEncode(parm.name) + "</td>");
+                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + WebUtility.HtmlEncode(parm.description) + "</td>");
+                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + WebUtility.HtmlEncode(parm.value) + "</td>");
+                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + WebUtility.HtmlEncode(parm.presentation) + "</td>");
+                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + WebUtility.HtmlEncode(parm.radix) + "</td>");
+                    sbHtml.Append("<td style='background-color:" + bgcol + "'>" + WebUtility.HtmlEncode(parm.unit) + "</td>");
                 }
                 else
                     sbHtml.Append(GetHtmlForNonauthorizedObject(rowObj, "command"));
