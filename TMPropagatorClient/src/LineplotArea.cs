@@ -196,9 +196,9 @@ namespace GALNONIX.TMPropagator
             StringFormat strFormat = new StringFormat();
             strFormat.Alignment = StringAlignment.Far;
 
-            SolidBrush redBrush = new SolidBrush(mPnlInfo.BackColor);
-            g.FillRectangle(redBrush, -1, -1, bmp.Width + 2, bmp.Height + 2);
-            redBrush.Dispose();
+            SolidBrush backBrush = new SolidBrush(mPnlInfo.BackColor);
+            g.FillRectangle(backBrush, -1, -1, bmp.Width + 2, bmp.Height + 2);
+            backBrush.Dispose();
             g.DrawString("Cross-hair coordinates", mPnlInfo.Font, Brushes.Black, 0, 0);
             txt = CoreLib.TimeToString(t, false);
             g.DrawString("time", mPnlInfo.Font, Brushes.Black, 0, mPnlInfo.Font.Height);
