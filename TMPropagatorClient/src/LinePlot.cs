@@ -1479,16 +1479,16 @@ namespace GALNONIX.TMPropagator
 			double X = 0;
 			int width = 0;
 			long ticks = 0;
-			double millisPerPixel = 0;
+			double ticksPerPixel = 0;
 			long xTicks = 0;
 
 			width = LPA.Width;
 			ticks = this.mDuration.Ticks;
-			// This holds ticks per pixel. For example, one hour (36,000,000,000 ticks) over 600
-			// pixels gives 60,000,000 ticks per pixel.
-			millisPerPixel  = ticks / (double)width;
+			// For example, one hour (36,000,000,000 ticks) over 600 pixels gives 60,000,000
+			// ticks per pixel.
+			ticksPerPixel  = ticks / (double)width;
 			xTicks = Time.Ticks - this.mStartTime.Ticks;
-			X = (double)xTicks / millisPerPixel;
+			X = (double)xTicks / ticksPerPixel;
 			// Clamped to ±1,000,000 so times far outside the range still convert to an int.
 			if(X < -1000000)
 				X = -1000000;
