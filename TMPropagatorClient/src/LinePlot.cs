@@ -1331,7 +1331,7 @@ namespace GALNONIX.TMPropagator
 
 			// Inverse of ValueFromYPixel. Pixel y grows downward, so YMax maps to 0 and YMin maps
 			// to Height.
-			y = (double)(this.Height * (YS.YMax - Value) / (YS.YMax - YS.YMin));
+			y = this.Height * (YS.YMax - Value) / (YS.YMax - YS.YMin);
 
 			// Values far off scale are clamped to ±30000, so Convert.ToInt32 cannot overflow and
 			// the drawn lines stay at bounded coordinates.
@@ -1488,7 +1488,7 @@ namespace GALNONIX.TMPropagator
 			// ticks per pixel.
 			ticksPerPixel  = ticks / (double)width;
 			xTicks = Time.Ticks - this.mStartTime.Ticks;
-			X = (double)xTicks / ticksPerPixel;
+			X = xTicks / ticksPerPixel;
 			// Clamped to ±1,000,000 so times far outside the range still convert to an int.
 			if(X < -1000000)
 				X = -1000000;
