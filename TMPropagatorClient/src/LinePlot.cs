@@ -1293,8 +1293,8 @@ namespace GALNONIX.TMPropagator
 				return;
 			}
 
-			// Adds half the span on each side, so the span triples. For example, -1..1 becomes
-			// -2..2... actually -2..2 is span 4; with offset 1, -1..1 becomes -2..2.
+			// Adds half the span on each side, so the span doubles. For example, -1..1 becomes
+			// -2..2.
 			offset = ((YS.YMax - YS.YMin) / 2);
 
 			YS.YMax = YS.YMax + offset;
