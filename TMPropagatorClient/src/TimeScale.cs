@@ -102,17 +102,17 @@ namespace GALNONIX.TMPropagator
 
                 g.DrawLine(largepen, intPos, scaleTop, intPos, scaleTop + mLTickHeight);
 
-                System.DateTime x = new DateTime(ticks);
+                System.DateTime tickTime = new DateTime(ticks);
 
                 if (DateFormat == "ddd H:mm")
                 {
                     // Labels show the day of the year and time of day, matching the width measured
                     // above.
-                    testString = x.DayOfYear.ToString() + " " + x.ToString("H:mm");
+                    testString = tickTime.DayOfYear.ToString() + " " + tickTime.ToString("H:mm");
                 }
                 else
                 {
-                    testString = x.ToString(DateFormat);
+                    testString = tickTime.ToString(DateFormat);
                 }
 
                 g.DrawString(testString, this.Font, textBrush, intPos, scaleTop + mLTickHeight, drawFormat);
