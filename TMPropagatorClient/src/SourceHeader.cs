@@ -120,23 +120,23 @@ namespace GALNONIX.TMPropagator
          // stacking.
          mPanel.Controls.Add(mSourceHeader);
 
-         Panel fimp2 = new Panel();
-         fimp2.BackColor = Color.White;
-         fimp2.Height = 1;
-         fimp2.Dock = DockStyle.Top;
-         mPanel.Controls.Add(fimp2);
+         Panel separator = new Panel();
+         separator.BackColor = Color.White;
+         separator.Height = 1;
+         separator.Dock = DockStyle.Top;
+         mPanel.Controls.Add(separator);
 
-         fimp2 = new Panel();
-         fimp2.BackColor = Color.DarkGray;
-         fimp2.Height = 1;
-         fimp2.Dock = DockStyle.Top;
-         mPanel.Controls.Add(fimp2);
+         separator = new Panel();
+         separator.BackColor = Color.DarkGray;
+         separator.Height = 1;
+         separator.Dock = DockStyle.Top;
+         mPanel.Controls.Add(separator);
 
-         fimp2 = new Panel();
-         fimp2.BackColor = Color.White;
-         fimp2.Height = 1;
-         fimp2.Dock = DockStyle.Top;
-         mPanel.Controls.Add(fimp2);
+         separator = new Panel();
+         separator.BackColor = Color.White;
+         separator.Height = 1;
+         separator.Dock = DockStyle.Top;
+         mPanel.Controls.Add(separator);
 
 
          mToolBar = new ucORSFStatus();
@@ -145,11 +145,11 @@ namespace GALNONIX.TMPropagator
          mPanel.Controls.Add(mToolBar);
          mToolBar.DataSource = mDataSource;
 
-         fimp2 = new Panel();
-         fimp2.BackColor = Color.DarkGray;
-         fimp2.Height = 1;
-         fimp2.Dock = DockStyle.Top;
-         mPanel.Controls.Add(fimp2);
+         separator = new Panel();
+         separator.BackColor = Color.DarkGray;
+         separator.Height = 1;
+         separator.Dock = DockStyle.Top;
+         mPanel.Controls.Add(separator);
 
          // The header needs the data source before the parameter handlers below call its
          // OnLoginChange.
