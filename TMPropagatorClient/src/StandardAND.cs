@@ -502,7 +502,7 @@ namespace GALNONIX.TMPropagator
       mTimer.Dispose();
       mTimer = null;
 
-      Rectangle rect = ((MonoSpaceLabel)mEnteredRow).RectangleToScreen(((MonoSpaceLabel)mEnteredRow).ClientRectangle);
+      Rectangle rect = mEnteredRow.RectangleToScreen(mEnteredRow.ClientRectangle);
 
       Control myParent = mPanel.Parent;
       Form parentForm = null;
@@ -527,7 +527,7 @@ namespace GALNONIX.TMPropagator
         mPopupFrm.FieldLength = mPointValueWidth;
         mPopupFrm.ValueFormat = ORSFProject.GetDisplayFormat(paramRow.DisplayFormat, paramRow.Param);
         mPopupFrm.ValuePrecision = paramRow.PointValuePrecision;
-        mPopupFrm.Param = (IParameter)paramRow.Param;
+        mPopupFrm.Param = paramRow.Param;
         mPopupFrm.Location = GDIUtils.GetPopupRectangle(Screen.FromControl(mPanel).WorkingArea, rect, mPopupFrm.Size);
         mPopupFrm.ShowFloating();
       }

@@ -322,10 +322,10 @@ namespace GALNONIX.TMPropagator
             // value.
             mDescLabel.Text = mParam.GetAttribute("Description") == null
                                   ?
-                                      null : Convert.ToString((object)mParam.GetAttribute("Description"));
+                                      null : Convert.ToString(mParam.GetAttribute("Description"));
             mUnitsLabel.Text = mParam.GetAttribute("Units") == null
                                    ?
-                                       null : Convert.ToString((object)mParam.GetAttribute("Units"));
+                                       null : Convert.ToString(mParam.GetAttribute("Units"));
         }
 
 
