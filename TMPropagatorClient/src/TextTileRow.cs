@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using ClientServerCommon;
 using GALNONIX.Satmon.Controls;
 using GALNONIX.Satmon.CoreLib;
 
