@@ -244,9 +244,9 @@ namespace GALNONIX.TMPropagator
                     case 0: // generation time
                         // Column 0 is labelled generation time but reads filingTime, and column 1
                         // reads createTime.
-                        return ((Packet)row).filingTime;
+                        return row.filingTime;
                     case 1: // reception time
-                        return ((Packet)row).createTime;
+                        return row.createTime;
                     case 2: // APID
                         return row.apid;
                     case 3: // PID
