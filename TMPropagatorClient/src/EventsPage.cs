@@ -41,7 +41,7 @@ namespace GALNONIX.TMPropagator
         {
             // We want to display all events.
             //
-            _scrollingTableControl.ParameterId = int.MaxValue;
+            _scrollingTableControl.ParameterId = OnBoardEvent.PARAMETER_ID;
 
             _scrollingTableControl.LocalFilterFilename = @"\local_event_filters.xml";
         }
