@@ -250,8 +250,8 @@ namespace GALNONIX.TMPropagator
             // Colour status background
             if (e.ColumnIndex == COL_VERIFICATION_STATE)
             {
-                e.CellStyle.BackColor = GetStatusBackgroundColor((Telecommand)rowObject);
-                e.CellStyle.ForeColor = GetStatusForegroundColor((Telecommand)rowObject);
+                e.CellStyle.BackColor = GetStatusBackgroundColor(tc);
+                e.CellStyle.ForeColor = GetStatusForegroundColor(tc);
             }
 
             // The colours are set before this null check, so an empty verification cell is still
