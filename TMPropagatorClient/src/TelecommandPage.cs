@@ -517,8 +517,7 @@ namespace GALNONIX.TMPropagator
             sbHtml.Append("<tr>");
             foreach (string hdr in _scrollingTableControl.GetColumnHeaders())
             {
-                string hdrVal = hdr;
-                sbHtml.Append("<td><b>" + hdrVal + "</b></td>");
+                sbHtml.Append("<td><b>" + hdr + "</b></td>");
             }
             sbHtml.AppendLine("</tr>");
 
