@@ -248,7 +248,7 @@ namespace GALNONIX.TMPropagator
 			// Find the ILP template, first in the Project properties, then next to the application.
 			Uri urlTemplate = null;
 			string iplPageTemplate = null;
-			var prop = ((IDataSource)DataSource).Project.GetProjectProperty("InstantPlotTemplateUrl");
+			var prop = DataSource.Project.GetProjectProperty("InstantPlotTemplateUrl");
 			// The property can come back as a list, a Uri or a string; for a list, only the first
 			// value is used.
 			if (prop is List<ValVariant>) iplPageTemplate = (prop as List<ValVariant>)[0].Value as string;
@@ -259,13 +259,13 @@ namespace GALNONIX.TMPropagator
 			{
 				try
 				{
-					var projUrl = ((IDataSource)DataSource).Project.GetProjectProperty(ProjectProperties.ProjectRoot) as Uri;
+					var projUrl = DataSource.Project.GetProjectProperty(ProjectProperties.ProjectRoot) as Uri;
 					urlTemplate = new Uri(projUrl, "Pages/InstantLinePlot.xml");
 					if (urlTemplate.IsFile && !File.Exists(urlTemplate.LocalPath)) urlTemplate = null;
 				}
 				catch (Exception) { }
 			}
-			else urlTemplate = new Uri(((IDataSource)DataSource).SourceURI, iplPageTemplate);
+			else urlTemplate = new Uri(DataSource.SourceURI, iplPageTemplate);
 
 
 			if (urlTemplate == null)
@@ -285,7 +285,7 @@ namespace GALNONIX.TMPropagator
 				p.Add("mnemonic", tlm);
 				p.Add("title", tlm);
 				urlTemplate = new Uri(urlTemplate.ToString() + "?" + QueryUtils.EncodeParameters(p));
-				((IDataSource)DataSource).SatmonKernel.LoadDoc(urlTemplate);
+				DataSource.SatmonKernel.LoadDoc(urlTemplate);
 			}
 			else Log.CreateLogMessage("No instant plot template specified or found in application directory", LogEntryType.Warning);
 		}
