@@ -38,15 +38,15 @@ namespace GALNONIX.TMPropagator
 
             mPanel.SuspendLayout();
 
-            // Determine the server name using the document URL.
+            // Determine the gateway name using the document URL.
             //
-            string ServerName = null;
+            string gatewayName = null;
             string query = sourceURL.Query;
             if (!string.IsNullOrEmpty(query))
             {
-                // The server name is everything after the first '='; a query with no '=' gives
+                // The gateway name is everything after the first '='; a query with no '=' gives
                 // IndexOf -1, so the whole query including '?' is taken.
-                ServerName = Uri.UnescapeDataString(query.Substring(query.IndexOf('=') + 1));
+                gatewayName = Uri.UnescapeDataString(query.Substring(query.IndexOf('=') + 1));
             }
 
             _uc = new ucGatewayMonitoring() { Top = 0, Left = 0, Kernel = this.mKernel };
@@ -58,15 +58,15 @@ namespace GALNONIX.TMPropagator
             mPanel.Resize += new EventHandler(OnResize);
 
             // Set the page title to the name of the gateway.
-            mPanel.Parent.Text = "Gateway overview: " + ServerName;
+            mPanel.Parent.Text = "Gateway overview: " + gatewayName;
 
             // Set the datasource which is held in the gateway monitoring control.
-            GatewayData serverData = (DataSource as ORSFDataSource).MonitoringData.GetGatewayData(ServerName);
+            GatewayData gatewayData = (DataSource as ORSFDataSource).MonitoringData.GetGatewayData(gatewayName);
             // With no gateway data the binding source is left unset, but the control is still
             // initialised.
-            if (serverData != null)
+            if (gatewayData != null)
             {
-                _uc.gatewayDataBindingSource.DataSource = serverData;
+                _uc.gatewayDataBindingSource.DataSource = gatewayData;
             }
 
             _uc.Initialize();
