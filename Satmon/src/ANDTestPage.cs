@@ -113,7 +113,6 @@ namespace GALNONIX.Satmon
 			// The form takes the panel's colors so the area around the panel matches it.
 			mPanel.FindForm().BackColor = mPanel.BackColor;
 			mPanel.FindForm().ForeColor = mPanel.ForeColor;
-            var proj = DataSource.Project;
 			DataSource.ResumeRegistrations();
 		}
 		#endregion
