@@ -68,7 +68,7 @@ namespace GALNONIX.TMPropagator
             {
                 if (role.IsEntityAllowed(entityName))
                 {
-                    TmAccess access = (TmAccess)role.GetTmAccess(paramName);
+                    TmAccess access = role.GetTmAccess(paramName);
                     if (access != TmAccess.Hidden)
                     {
                         return true;

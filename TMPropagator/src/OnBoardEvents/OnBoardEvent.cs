@@ -349,7 +349,7 @@ namespace GALNONIX.TMPropagator.OnBoardEvents
                 return -1;
             }
             if (casted.ssc == null) return 1;
-            return ssc.Value.CompareTo((other as OnBoardEvent).ssc.Value);
+            return ssc.Value.CompareTo(casted.ssc.Value);
         }
     }
 }
