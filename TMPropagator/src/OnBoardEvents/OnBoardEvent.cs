@@ -320,8 +320,7 @@ namespace GALNONIX.TMPropagator.OnBoardEvents
         {
 			get
             {
-                object[] result = parameters;
-                return result;
+                return parameters;
             }
         }
 
