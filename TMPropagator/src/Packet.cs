@@ -28,7 +28,7 @@ namespace GALNONIX.TMPropagator
                     return new FixedTmPacket(br, false);
                 else if (paramID == 2147483646)
                     return new VariableTmPacket(br, false);
-                else if (paramID == int.MaxValue)
+                else if (paramID == OnBoardEvent.PARAMETER_ID)
                     return new OnBoardEvent(br, false);
                 else
                     throw new ArgumentException(
