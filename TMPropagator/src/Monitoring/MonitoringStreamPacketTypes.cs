@@ -159,15 +159,15 @@ namespace GALNONIX.TMPropagator.Monitoring
             }
 
             writer.Write(Clients.Count);
-            foreach (var pair in Clients)
+            foreach (var client in Clients)
             {
-                pair.Serialize(writer);
+                client.Serialize(writer);
             }
 
             writer.Write(LogEntries.Count);
-            foreach (var pair in LogEntries)
+            foreach (var entry in LogEntries)
             {
-                pair.Serialize(writer);
+                entry.Serialize(writer);
             }
         }
 
