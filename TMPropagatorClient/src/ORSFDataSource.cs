@@ -1376,7 +1376,7 @@ namespace GALNONIX.TMPropagator
             // formula RequestHistory uses. For example, param 7 and block 3 give 7 + 3 *
             // 2147483647 = 6442450948. The entry is removed before the status check, so an error
             // reply also clears it.
-            mdicOutstandingHistoryRequests.Remove(paramID + (long)blockID * (long)0x7FFFFFFF);
+            mdicOutstandingHistoryRequests.Remove(paramID + (long)blockID * 0x7FFFFFFF);
 
             SliceAvailability status = (SliceAvailability)br.ReadByte();
             if (status == SliceAvailability.ErrorDatabase)
@@ -1613,7 +1613,7 @@ namespace GALNONIX.TMPropagator
                             si = new StreamInfo() { Name = streamName };
                             StreamInfos.Add(streamName, si);
                         }
-                        si.Type = (StreamType)(int)br.ReadByte();
+                        si.Type = (StreamType)br.ReadByte();
                         si.IsActive = br.ReadBoolean();
 
                         // Only the stream currently selected for live data drives the
@@ -1774,7 +1774,7 @@ namespace GALNONIX.TMPropagator
                     value = new DateTime(reader.ReadInt64());
                     break;
                 case ParamValueType.SystemStatus:
-                    value = (EpochSystemStatus)(byte)reader.ReadByte();
+                    value = (EpochSystemStatus)reader.ReadByte();
                     break;
                 case ParamValueType.Null:
                 // A null or exception value carries no payload bytes. Unknown type codes also
@@ -2116,7 +2116,7 @@ namespace GALNONIX.TMPropagator
                 {
                     _server.RequestParamHistories(sliceIDs, new int[] { paramId });
                     foreach (int sliceId in sliceIDs)
-                        mdicOutstandingHistoryRequests[paramId + (long)sliceId * (long)0x7FFFFFFF] = null;
+                        mdicOutstandingHistoryRequests[paramId + (long)sliceId * 0x7FFFFFFF] = null;
                     return true;
                 }
                 else
@@ -2339,7 +2339,7 @@ namespace GALNONIX.TMPropagator
         {
             // 58628880 * 10^10 ticks is 678576 days, the distance from 0001-01-01 to 1858-11-17.
             // For example, 2000-01-01 00:00 UTC gives MJD 51544.0.
-            var ticks = UTC.Ticks - 58628880 * (long)10000000000; // subtract the ticks up to the MJD epoch (17.11.1858 00:00:00 UTC)
+            var ticks = UTC.Ticks - 58628880 * 10000000000; // subtract the ticks up to the MJD epoch (17.11.1858 00:00:00 UTC)
             var daysPart = ticks / (86400 * (long)10000000); // whole days
             var fractionalTicks = ticks % (86400 * (long)10000000); // remaining ticks that will equal a fraction of a day
             var fractionalPart = fractionalTicks / 864000000000.0; // fraction of day

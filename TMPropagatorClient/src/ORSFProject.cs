@@ -146,7 +146,7 @@ namespace GALNONIX.TMPropagator
          DisplayFormat dispFormat = inDisplayFormat;
          if (dispFormat == DisplayFormat.RAW /* RAW */)
          {
-            TLMConversionType paramDefaultConversion = (TLMConversionType)TLMConversionType.NONE;
+            TLMConversionType paramDefaultConversion = TLMConversionType.NONE;
             Object obj = param.GetAttribute("DefaultConversion");
             // With no DefaultConversion attribute, RAW is shown as RAWHEX. A conversion type
             // outside NONE, CC and PVS leaves the format as RAW.
