@@ -2340,8 +2340,8 @@ namespace GALNONIX.TMPropagator
             // 58628880 * 10^10 ticks is 678576 days, the distance from 0001-01-01 to 1858-11-17.
             // For example, 2000-01-01 00:00 UTC gives MJD 51544.0.
             var ticks = UTC.Ticks - 58628880 * 10000000000; // subtract the ticks up to the MJD epoch (17.11.1858 00:00:00 UTC)
-            var daysPart = ticks / (86400 * (long)10000000); // whole days
-            var fractionalTicks = ticks % (86400 * (long)10000000); // remaining ticks that will equal a fraction of a day
+            var daysPart = ticks / TimeSpan.TicksPerDay; // whole days
+            var fractionalTicks = ticks % TimeSpan.TicksPerDay; // remaining ticks that will equal a fraction of a day
             var fractionalPart = fractionalTicks / 864000000000.0; // fraction of day
             return daysPart + fractionalPart;
         }
