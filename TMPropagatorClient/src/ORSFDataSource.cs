@@ -391,20 +391,20 @@ namespace GALNONIX.TMPropagator
         {
             IParameter param = (IParameter)mdicParams[path.ToLower()];
 
-            var ucPath = path.ToLower();
+            var pathLower = path.ToLower();
             if (param == null)
             {
                 // Unknown "src/" and "orbit/" paths return null instead of creating a parameter.
                 // Those only exist when created by InitFromXML.
-                if (ucPath.StartsWith("src/") || path.ToLower().StartsWith("orbit/"))
+                if (pathLower.StartsWith("src/") || path.ToLower().StartsWith("orbit/"))
                 {
                     param = null;
                 }
-                else if (ucPath.StartsWith("sys#"))
+                else if (pathLower.StartsWith("sys#"))
                 {
                     param = SatmonKernel.GetParameter(new ParamUri(path));
                 }
-                else if (ucPath.StartsWith("tmprop/"))
+                else if (pathLower.StartsWith("tmprop/"))
                 {
                     return GetTmPropParameter(path);
                 }
@@ -912,12 +912,12 @@ namespace GALNONIX.TMPropagator
         {
 
             LoginResult res = LoginResult.UnknownError;
-            byte[] usernameash;
+            byte[] usernameHash;
             byte[] pwhash;
 
             // The user name goes to the server as the UTF-8 bytes of its Base64 text. The password
             // goes as a SHA-256 hash of its UTF-8 bytes.
-            usernameash = UTF8Encoding.UTF8.GetBytes(Convert.ToBase64String(UTF8Encoding.UTF8.GetBytes(username)));
+            usernameHash = UTF8Encoding.UTF8.GetBytes(Convert.ToBase64String(UTF8Encoding.UTF8.GetBytes(username)));
 
             SHA256Managed shash = new SHA256Managed();
             pwhash = shash.ComputeHash(UTF8Encoding.UTF8.GetBytes(pwd));
@@ -930,7 +930,7 @@ namespace GALNONIX.TMPropagator
 
                 // An exception in the call is a network failure, and the code below then treats
                 // the login as failed.
-                res = _server.Login(usernameash, pwhash, entity, mServerDef.Host, os);
+                res = _server.Login(usernameHash, pwhash, entity, mServerDef.Host, os);
                 noNetworkFailure = true;
             }
             catch (Exception e)
@@ -1495,11 +1495,11 @@ namespace GALNONIX.TMPropagator
             UpdateTmPropParameter(path + "/CpuUsage", now, gwData.CpuUsage);
             UpdateTmPropParameter(path + "/MemUsage", now, gwData.MemUsage);
 
-            foreach (var epEpData in gwData.ServerEndpoints)
+            foreach (var epData in gwData.ServerEndpoints)
             {
-                string epPath = path + "/serverendpoints/" + epEpData.Id;
-                UpdateTmPropParameter(epPath + "/MessageRate", now, epEpData.MessageRate);
-                UpdateTmPropParameter(epPath + "/CurrentQueueSize", now, epEpData.CurrentQueueSize);
+                string epPath = path + "/serverendpoints/" + epData.Id;
+                UpdateTmPropParameter(epPath + "/MessageRate", now, epData.MessageRate);
+                UpdateTmPropParameter(epPath + "/CurrentQueueSize", now, epData.CurrentQueueSize);
             }
 
             foreach (var shName in gwData.GetStreamHandlerNames())
