@@ -6,7 +6,6 @@ using System.Net;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using GALNONIX.Ccsds.Ccsds;
 using GALNONIX.TMPropagator.OnBoardEvents;
 
 using GALNONIX.TMPropagator.Properties;

@@ -24,7 +24,6 @@ using GALNONIX.Satmon.CoreLib;
 using GALNONIX.TMPropagator.Authorisation;
 using GALNONIX.TMPropagator.Monitoring;
 using GALNONIX.TMPropagator.TcHistory;
-using GALNONIX.TMPropagator.TcPackets;
 using static GALNONIX.LinePlot.Defaults;
 using Parameter = GALNONIX.Satmon.CoreLib.Parameter;
 
