@@ -306,20 +306,31 @@ namespace Satmon.Tests
         }
 
         /// <summary>
-        /// The header's Print button, clicked when the page was the last one worked in, opens the
-        /// print dialog for that page, not for the header the click activated.
+        /// The header's Print button, clicked when the page was the last one clicked into, opens the
+        /// print dialog for that page, not for a page opened later or the header the click activated.
         /// </summary>
         [Fact]
         public void HeaderPrintButtonPrintsThePageLastWorkedIn()
         {
             string printed = null;
+            bool otherOpened = false;
             RunOnPage((main, page) =>
             {
+                if (!otherOpened)
+                {
+                    // Another printable page is opened after it.
+                    main.LoadDoc(new Uri(Ui.ConfigFile("Thermal.xml")));
+                    otherOpened = true;
+                    return false;
+                }
                 var dialog = Ui.OpenForms().FirstOrDefault(f => f.Modal && f.GetType().Name == "DialogForm");
                 if (dialog == null)
                 {
                     // Clicked again until the dialog opens: a click while the system alert is open does nothing.
-                    page.Activate();
+                    // A click on a row tells the page window as Mono's X11 driver does (WM_PARENTNOTIFY of
+                    // WM_LBUTTONDOWN), which makes it the active window without MdiChildActivate.
+                    var notify = Message.Create(page.Handle, 0x210, (IntPtr)0x201, IntPtr.Zero);
+                    typeof(Form).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { notify });
                     var header = Ui.Window(main, "TMPropagator");
                     header.Activate();
                     Ui.Click(main, header, "btnPrint");

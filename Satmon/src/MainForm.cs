@@ -106,6 +106,7 @@ namespace GALNONIX.Satmon
                 if (page.DefaultIcon != null)
                     child.Icon = page.DefaultIcon;
                 child.FormClosed += OnPageClosed;
+                child.Activated += OnPageActivated;
                 mPages.Add(child, page);
                 // Shown before the page reads its document, so that its controls have handles when
                 // it updates them from there (the start page logs in from SetSourceDoc).
@@ -138,9 +139,16 @@ namespace GALNONIX.Satmon
         protected override void OnMdiChildActivate(EventArgs e)
         {
             base.OnMdiChildActivate(e);
+            OnPageActivated(ActiveMdiChild, e);
+        }
+
+        // Under Mono a click into another page window raises that window's Activated, not MdiChildActivate.
+        private void OnPageActivated(object sender, EventArgs e)
+        {
+            Form child = sender as Form;
             DisplayPageBase page;
-            if (ActiveMdiChild != null && mPages.TryGetValue(ActiveMdiChild, out page) && (!mStartPageWindows.Contains(ActiveMdiChild) || page.SupportsPrinting()))
-                mPrintWindow = ActiveMdiChild;
+            if (child != null && mPages.TryGetValue(child, out page) && (!mStartPageWindows.Contains(child) || page.SupportsPrinting()))
+                mPrintWindow = child;
         }
 
         private void OnPageClosed(object sender, FormClosedEventArgs e)
